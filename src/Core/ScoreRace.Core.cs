@@ -150,6 +150,29 @@ namespace ZALDEDEX.ScoreRace.Core {
         }
         public string[] Competitors { get { return Players.Where(id => !IsSpectator(id)).ToArray(); } }
         public bool IsSpectator(string id) { return Spectators.Contains(id); }
+        /// <summary>
+        /// Checks the plan as RaceOptions.Create and the host's team setup build it: an "N" id,
+        /// distinct numeric players holding host and self (one alone when solo), a level 1-20
+        /// loadout whose counts fit the settings' ranges (upgrades 0-50 plus variation 3), the
+        /// items those counts draw plus the fixed drones, and teams covering the competitors.
+        /// </summary>
+        public bool Validate(string host, string self) {
+            if (Id == null || !Guid.TryParseExact(Id, "N", out Guid id) || id.ToString("N") != Id || Environment == null ||
+                Environment.Length != 64 || !Environment.All(Uri.IsHexDigit) || string.IsNullOrEmpty(LevelName) || LevelName.Length > 256 ||
+                SettingsJson == null || SettingsHash != Hash.Text(SettingsJson) || Level < 1 || Level > 20 || Seed < 1 || Attempt < 0 ||
+                SharedRevives < 0 || SharedRevives > 99 || UnderdogPerMember < 0 || UnderdogPerMember > 2000) return false;
+            if (Players == null || Players.Length < 1 || Players.Length > Rules.MaximumPlayers || (!Multiplayer && Players.Length != 1) ||
+                Players.Any(p => !ulong.TryParse(p, out _)) || Players.Distinct(StringComparer.Ordinal).Count() != Players.Length ||
+                !Players.Contains(host) || !Players.Contains(self)) return false;
+            if (Spectators == null || (!Multiplayer && Spectators.Length != 0) || Spectators.Distinct(StringComparer.Ordinal).Count() != Spectators.Length ||
+                !Spectators.All(Players.Contains) || Competitors.Length < 1 || Competitors.Length > Rules.MaximumCompetitors) return false;
+            if (Teams == null || (HasTeams && !ZALDEDEX.ScoreRace.Core.Teams.Valid(Teams, Competitors))) return false;
+            var l = Loadout; int[] kit = l == null ? null : new[] { l.Carts, l.Heals, l.Melee, l.Control, l.Ranged };
+            if (kit == null || l.Level != Level || l.Set != Rules.ForLevel(Level).Set || Upgrades.Values(l).Any(v => v < 0 || v > 53) ||
+                kit.Any(v => v < 0 || v > 10) || kit.Sum() > Supplies.MaximumConfiguredItems) return false;
+            return Items != null && Items.Length == kit.Sum() + Supplies.FixedDrones.Count && Items.All(x => !string.IsNullOrEmpty(x) && x.Length <= 256) &&
+                Supplies.ValidWeaponItems(Items, l) && Supplies.ValidFixedItems(Items);
+        }
     }
     public static class SpectatorTargets {
         public static string Select(string[] available, string current, int direction, string viewer, string round) {
@@ -304,6 +327,20 @@ namespace ZALDEDEX.ScoreRace.Core {
             // pending revive. Once set, Eliminated stays true.
             Eliminated = c.Length == 0 || c.All(id => Dead.Contains(id) && !Pending.ContainsKey(id));
             return Eliminated;
+        }
+        /// <summary>
+        /// A state read from the room must fit the team: only members listed, a death counted for
+        /// every dead or revived player, pending revives only for the dead (trucks only for those),
+        /// and no more lives spent than the budget allows; each pending or confirmed revive spent one.
+        /// </summary>
+        public bool Valid(string[] members, int sharedRevives) {
+            if (Deaths == null || Revived == null || Pending == null || Dead == null || Truck == null ||
+                Remaining < 0) return false;
+            if (!Deaths.Keys.Concat(Revived.Keys).Concat(Pending.Keys).Concat(Dead).Concat(Truck).All(members.Contains) ||
+                Deaths.Values.Any(n => n < 1) || !Dead.All(Deaths.ContainsKey) || !Pending.Keys.All(Dead.Contains) || !Truck.All(Pending.ContainsKey)) return false;
+            return Pending.All(x => x.Value >= 1 && x.Value <= Deaths[x.Key]) &&
+                Revived.All(x => x.Value >= 1 && Deaths.TryGetValue(x.Key, out int n) && x.Value <= n) &&
+                Pending.Count + Revived.Count <= sharedRevives - Remaining;
         }
     }
     public sealed class PingRow {
