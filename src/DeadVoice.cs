@@ -48,7 +48,7 @@ internal sealed class DeadVoice : IDisposable
     /// players with no team pass 0.
     /// </summary>
     public DeadVoiceChannel EffectiveChannel => VoiceAudience.Effective(p.Race.Observing ? -1 : p.Race.Plan?.Team(p.Race.Net.Self)?.Number ?? 0, p.Race.LocalEliminated, channelRound == p.Race.Plan?.Id ? selectedChannel : DeadVoiceChannel.Global);
-    private bool CanSwitch => p.Game.Active && p.Race.Multiplayer && p.Race.Plan != null && !p.Race.Observing && p.Race.Plan.Team(p.Race.Net.Self) != null && p.Race.LocalDead && p.Race.LocalEliminated && p.Race.State >= Phase.Playing && p.Race.State <= Phase.Extracting;
+    private bool CanSwitch => p.Game.Active && p.Race.Multiplayer && p.Race.Plan != null && !p.Race.Observing && p.Race.Plan.Team(p.Race.Net.Self) != null && p.Race.LocalDead && p.Race.LocalEliminated && p.Race.State >= Phase.Running && p.Race.State <= Phase.Finished;
     private void ClearAudio()
     {
         capture = false;
@@ -111,7 +111,7 @@ internal sealed class DeadVoice : IDisposable
             selectedChannel = DeadVoiceChannel.Global;
         }
         if (CanSwitch && Application.isFocused && !ResultButtons.NativeMenuOpen && UnityEngine.Input.GetKeyDown(KeyCode.F2)) SwitchChannel();
-        bool playing = p.Game.Active && p.Race.Multiplayer && p.Race.Plan != null && p.Race.State >= Phase.Playing && p.Race.State <= Phase.Extracting;
+        bool playing = p.Game.Active && p.Race.Multiplayer && p.Race.Plan != null && p.Race.State >= Phase.Running && p.Race.State <= Phase.Finished;
         bool dead = playing && p.Race.LocalDead;
         blockNative = dead;
         var voiceChat = PlayerVoiceChat.instance;

@@ -53,7 +53,7 @@ internal sealed class DeliveryTracker
         {
             Before = entries,
             Value = box.CurrentValue,
-            Ready = entries.Reverse().Where(entry =>
+            Ready = Enumerable.Reverse(entries).Where(entry =>
                  {
                      var copy = Access.Read<GameObject>(entry, "meshCopy");
                      if (copy == null) return false;

@@ -76,7 +76,7 @@ internal sealed class SpectatorRuntime
     }
     public void Tick()
     {
-        if(!p.Game.Active||!p.Race.Multiplayer||p.Race.Plan is null||p.Race.State is < Phase.Starting or > Phase.Finished)
+        if(!p.Game.Active||!p.Race.Multiplayer||p.Race.Plan is null||p.Race.State is < Phase.Countdown or > Phase.Finished)
         { Watching=false;watchers.Clear();peers.Clear();round="";if(root)root.gameObject.SetActive(false);return; }
         if(round!=p.Race.Plan.Id){round=p.Race.Plan.Id;peers.Clear();watchers.Clear();receiver.Clear();
             preferWatch=true;wasDead=false;target="";lastPresence="";sequence=0;resultSeen=false;watchAfter=0;}
