@@ -46,8 +46,10 @@ internal abstract class Link
     public readonly ConcurrentQueue<Msg> Inbox = new();
     public abstract void Send(Msg m);
     static readonly RoomServer cloud = new();
-    /// <summary>Offline mode always gets a private service; online play shares this process's one.</summary>
-    public static Link Open(bool offline) => new LocalLink(offline ? new RoomServer() : cloud);
+    /// <summary>Offline mode always gets a private service; online play goes to the relay when
+    /// SCORERACE_RELAY=host:port is set, else shares this process's one.</summary>
+    public static Link Open(bool offline) =>
+        !offline && System.Environment.GetEnvironmentVariable("SCORERACE_RELAY") is { Length: > 0 } relay ? new RelayLink(relay) : new LocalLink(offline ? new RoomServer() : cloud);
 }
 
 internal interface IPeer { void Post(Msg m); }
@@ -69,6 +71,9 @@ internal sealed class RoomServer
     readonly Dictionary<IPeer, (R Room, int Actor)> seats = new();
     /// <summary>The service's clock: real time in milliseconds.</summary>
     internal static long Now => System.DateTime.UtcNow.Ticks / System.TimeSpan.TicksPerMillisecond;
+    /// <summary>A service setting: SCORERACE_ROOM_SIZE caps every room's player limit.</summary>
+    static readonly int Limit = int.TryParse(System.Environment.GetEnvironmentVariable("SCORERACE_ROOM_SIZE"), out var n) ? n : 0;
+    static int Cap(int max) => Limit > 0 && (max == 0 || max > Limit) ? Limit : max;
 
     public void Handle(IPeer p, Msg m)
     {
@@ -87,7 +92,7 @@ internal sealed class RoomServer
                 All(r, new Msg { Op = "props", Actor = m.Actor, Props = m.Props });
                 break;
             case "set" when r != null:
-                if (m.Name == "max") r.S.Max = m.Code; else r.S.Open = m.Code != 0;
+                if (m.Name == "max") r.S.Max = m.Code = Cap(m.Code); else r.S.Open = m.Code != 0;
                 All(r, m.Copy());
                 break;
             case "master" when r != null && r.Peers.ContainsKey(m.Actor):
@@ -113,7 +118,7 @@ internal sealed class RoomServer
         short fail = r == null ? (short)0 : !r.S.Open ? ErrorCode.GameClosed : r.S.Max > 0 && r.Peers.Count >= r.S.Max ? ErrorCode.GameFull : (short)0;
         if (fail != 0) { p.Post(new Msg { Op = "joinfail", Code = fail, Name = fail == ErrorCode.GameFull ? "Game full" : "Game closed" }); return; }
         Leave(p);
-        if (r == null) rooms[m.Name] = r = new R { S = new RoomSnap { Name = m.Name, Max = spec.Max, Open = spec.Open, Props = new Hashtable(spec.Props) } };
+        if (r == null) rooms[m.Name] = r = new R { S = new RoomSnap { Name = m.Name, Max = Cap(spec.Max), Open = spec.Open, Props = new Hashtable(spec.Props) } };
         var me = spec.Players[0].Copy();
         me.Actor = r.Next++;
         r.S.Players.Add(me);

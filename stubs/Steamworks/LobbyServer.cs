@@ -35,7 +35,8 @@ internal abstract class Link
 {
     public readonly ConcurrentQueue<Msg> Inbox = new();
     public abstract void Send(Msg m);
-    public static Link Open() => new LocalLink(new LobbyServer());
+    /// <summary>The relay's service when SCORERACE_RELAY=host:port is set, else a private one in process.</summary>
+    public static Link Open() => Environment.GetEnvironmentVariable("SCORERACE_RELAY") is { Length: > 0 } relay ? new RelayLink(relay) : new LocalLink(new LobbyServer());
 }
 
 internal interface IPeer { void Post(Msg m); }

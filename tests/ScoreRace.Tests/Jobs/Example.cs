@@ -12,18 +12,29 @@ namespace ScoreRace.Tests.Jobs;
 public sealed class Example
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-    static readonly string Program = Path.Combine(Root, "example/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/ScoreRace.Example.dll");
+    static readonly string Program = Built("example", "ScoreRace.Example.dll");
+    internal static string Built(string project, string dll) => Path.Combine(Root, project, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", dll);
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "scorerace-" + Guid.NewGuid().ToString("N"));
     public string Output = "";
 
     public string File(string path) => System.IO.File.ReadAllText(Path.Combine(Folder, path));
 
-    public Example Run(string script, string name = "Alice", int seconds = 120)
+    /// <summary>Writes the plug-in's config file before the run (its other settings take their defaults).</summary>
+    public Example Config(string text)
+    {
+        Directory.CreateDirectory(Path.Combine(Folder, "BepInEx/config"));
+        System.IO.File.WriteAllText(Path.Combine(Folder, "BepInEx/config/zaldedex.scorerace.cfg"), text);
+        return this;
+    }
+
+    /// <summary>With a relay address the player goes online through it (SCORERACE_RELAY).</summary>
+    public Example Run(string script, string name = "Alice", int seconds = 120, string relay = null)
     {
         var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
         System.IO.File.WriteAllText(file, script.Replace("; ", "\n") + "\nquit\n");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { Program, "--name", name, "--dir", Folder, "--script", file }) start.ArgumentList.Add(a);
+        if (relay != null) start.Environment["SCORERACE_RELAY"] = relay;
         using var process = Process.Start(start)!;
         var error = process.StandardError.ReadToEndAsync();
         Output = process.StandardOutput.ReadToEnd();
