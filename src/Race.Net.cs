@@ -84,16 +84,19 @@ internal sealed partial class Race
                 if (!Host)
                 {
                     if (sender != Net.Host || Initial == null) break;
-                    if (Codec.Write(stage) == Codec.Write(Initial)) Warmup();
+                    // A team plan's spectator generates alone and fingerprints items as a solo player does, so only
+                    // competitors check the host's stage there.
+                    if ((Plan.HasTeams && Plan.IsSpectator(Net.Self)) || Codec.Write(stage) == Codec.Write(Initial)) Warmup();
                     else Fail("This stage differs from the host's (seed " + Plan.Seed + ").");
                     break;
                 }
                 if (Plan.Players.Contains(sender)) stages[sender] = stage;
                 if (Initial == null || !Plan.Players.All(stages.ContainsKey)) break;
-                string own = Codec.Write(Initial);
-                string[] different = Plan.Players.Where(id => Codec.Write(stages[id]) != own).Select(NameOf).ToArray();
+                // Competitors are compared with each other and spectators with each other.
+                string Reference(bool spectator) => Codec.Write(stages[Plan.Players.First(id => Plan.IsSpectator(id) == spectator)]);
+                string[] different = Plan.Players.Where(id => Codec.Write(stages[id]) != Reference(Plan.IsSpectator(id))).Select(NameOf).ToArray();
                 if (different.Length > 0) { Fail("Generated stages differ (seed " + Plan.Seed + "): " + string.Join(", ", different)); break; }
-                Broadcast("stage", Initial);
+                Broadcast("stage", Plan.Competitors.Length > 0 ? stages[Plan.Competitors[0]] : Initial);
                 Warmup();
                 break;
             }

@@ -121,6 +121,9 @@ public sealed class Plugin : BaseUnityPlugin
         }
     }
 
+    // Quitting the game mid-race leaves the race as Esc does; one more tick sends the leave result before the process ends.
+    void OnApplicationQuit() { if (Ready && Game.Active && Race.HasSession) { Race.Exit(); Race.Tick(); } }
+
     void OnDestroy()
     {
         // Ready is cleared first so no tick or render runs against half-disposed parts. The game

@@ -77,7 +77,7 @@ public class LevelGenerator : MonoBehaviour
     void PlayerSpawn()
     {
         var at = Truck.position + new Vector3(Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber % 6 * 1.2f : 0, 0, 2);
-        var go = Instantiate(PlayerAvatar.Prefab, at, Quaternion.identity); // in a room: PhotonNetwork.Instantiate(PlayerAvatar.PrefabPath, ...) once the room stand-in has it
+        var go = Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.Instantiate(PlayerAvatar.PrefabPath, at, Quaternion.identity) : Instantiate(PlayerAvatar.Prefab, at, Quaternion.identity);
         go.GetComponent<PlayerAvatar>().PlayerSetup(WorldKit.LocalId, true);
     }
 

@@ -87,11 +87,11 @@ public class ValuableObject : MonoBehaviour
     public PhysGrabObject physGrabObject;
     [MethodImpl(NoInlining)] void Awake() => physGrabObject = GetComponent<PhysGrabObject>();
     [MethodImpl(NoInlining)] void Start() => DollarValueSetLogic();
-    /// <summary>The host draws the worth within the valuable's range.</summary>
+    /// <summary>The host draws the worth within the valuable's range; in a room every member draws the same from the shared seed (valuables carry no views).</summary>
     [MethodImpl(NoInlining)]
     public void DollarValueSetLogic()
     {
-        if (dollarValueSet || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+        if (dollarValueSet) return;
         DollarValueSet(Mathf.Round(Random.Range(valueMin, valueMax)));
     }
     public void DollarValueSet(float value) { dollarValueOriginal = dollarValueCurrent = value; dollarValueSet = true; }

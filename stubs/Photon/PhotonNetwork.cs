@@ -118,6 +118,11 @@ public static class PhotonNetwork
         return null;
     }
 
+    /// <summary>An object owned by the local player, made for everyone in the room (alone: here only).</summary>
+    public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null) =>
+        InRoom ? Spawn(prefabName, position, rotation, LocalPlayer.ActorNumber, null) : PrefabPool.Instantiate(prefabName, position, rotation) is { } go ? Activate(go) : null;
+    static GameObject Activate(GameObject go) { go.SetActive(true); return go; }
+
     /// <summary>Makes the object with its views numbered; a local spawn is announced to the others,
     /// who make the same object under the same view ids.</summary>
     static GameObject Spawn(string prefab, Vector3 position, Quaternion rotation, int owner, int[] ids)

@@ -23,9 +23,17 @@ internal sealed class RelayLink : Link
         var tcp = new TcpClient(hostPort[0], int.Parse(hostPort[1])) { NoDelay = true };
         stream = tcp.GetStream();
         stream.WriteByte((byte)'P');
-        new Thread(() => { try { for (byte[] f; (f = Wire.Read(stream)) != null;) Inbox.Enqueue(Wire.Decode(f)); } catch (IOException) { } }) { IsBackground = true }.Start();
+        new Thread(() =>
+        {
+            Msg m = null;
+            try { for (byte[] f; m?.Op != "bye" && (f = Wire.Read(stream)) != null;) Inbox.Enqueue(m = Wire.Decode(f)); }
+            catch (IOException) { }
+            // The connection ends after the service's goodbye; a relay that went away ends it as a disconnect.
+            if (m?.Op != "bye") Inbox.Enqueue(new Msg { Op = "bye" });
+            stream.Dispose();
+        }) { IsBackground = true }.Start();
     }
-    public override void Send(Msg m) => Wire.Write(stream, Wire.Encode(m));
+    public override void Send(Msg m) { try { Wire.Write(stream, Wire.Encode(m)); } catch (Exception e) when (e is IOException or ObjectDisposedException) { } }
 }
 
 /// <summary>The relay's side: one connected client of its room service.</summary>
@@ -33,13 +41,13 @@ internal sealed class RelayPeer : IPeer
 {
     readonly Stream stream;
     RelayPeer(Stream s) => stream = s;
-    public void Post(Msg m) { try { Wire.Write(stream, Wire.Encode(m)); } catch (IOException) { } }
+    public void Post(Msg m) { try { Wire.Write(stream, Wire.Encode(m)); } catch (Exception e) when (e is IOException or ObjectDisposedException) { } }
     /// <summary>Serves one client until it disconnects, which counts as its leaving.</summary>
     public static void Serve(Stream s, RoomServer server)
     {
         var peer = new RelayPeer(s);
         try { for (byte[] f; (f = Wire.Read(s)) != null;) { var m = Wire.Decode(f); lock (server) server.Handle(peer, m); } }
-        catch (IOException) { }
+        catch (Exception e) { if (e is not IOException) Console.Error.WriteLine("relay: dropped a room client: " + e.Message); }
         lock (server) server.Handle(peer, new Msg { Op = "bye" });
     }
 }

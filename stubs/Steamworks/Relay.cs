@@ -22,7 +22,7 @@ internal sealed class RelayLink : Link
         stream.WriteByte((byte)'S');
         new Thread(() => { try { for (Msg m; (m = Wire.Read(stream)) != null;) Inbox.Enqueue(m); } catch (IOException) { } }) { IsBackground = true }.Start();
     }
-    public override void Send(Msg m) => Wire.Write(stream, m);
+    public override void Send(Msg m) { try { Wire.Write(stream, m); } catch (Exception e) when (e is IOException or ObjectDisposedException) { } }
 }
 
 /// <summary>The relay's side: one connected client of its lobby service.</summary>
@@ -30,14 +30,14 @@ internal sealed class RelayPeer : IPeer
 {
     readonly Stream stream;
     RelayPeer(Stream s) => stream = s;
-    public void Post(Msg m) { try { Wire.Write(stream, m); } catch (IOException) { } }
+    public void Post(Msg m) { try { Wire.Write(stream, m); } catch (Exception e) when (e is IOException or ObjectDisposedException) { } }
     /// <summary>Serves one client until it disconnects, which counts as its leaving.</summary>
     public static void Serve(Stream s, LobbyServer server)
     {
         var peer = new RelayPeer(s);
         ulong user = 0;
         try { for (Msg m; (m = Wire.Read(s)) != null; user = m.User) lock (server) server.Handle(peer, m); }
-        catch (IOException) { }
+        catch (Exception e) { if (e is not IOException) Console.Error.WriteLine("relay: dropped a lobby client: " + e.Message); }
         lock (server) server.Handle(peer, new Msg { Op = "bye", User = user });
     }
 }

@@ -82,8 +82,8 @@ namespace UnityEngine
         static readonly object gate = new();
         /// <summary>Stand-in hook: the device names the platform lists (host sets).</summary>
         public static List<string> Devices { get; } = new() { "Stand-in Microphone" };
-        /// <summary>Stand-in hook: fills the next samples (mono, the recording's rate) for a device; null gives silence.</summary>
-        public static Action<string, float[]> Capture { get; set; }
+        /// <summary>Stand-in hook: fills the next samples (mono) for a device at the given rate; null gives silence.</summary>
+        public static Action<string, float[], int> Capture { get; set; }
         public static string[] devices => Devices.ToArray();
         static string Key(string device) => string.IsNullOrEmpty(device) ? Devices.FirstOrDefault() ?? "" : device;
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
@@ -106,7 +106,7 @@ namespace UnityEngine
                     if (!r.loop) n = Math.Min(n, r.clip.samples - r.position);
                     if (n <= 0) continue;
                     var buf = new float[n];
-                    Capture?.Invoke(pair.Key, buf);
+                    Capture?.Invoke(pair.Key, buf, r.clip.frequency);
                     r.clip.SetData(buf, r.position);
                     r.position = (r.position + n) % r.clip.samples;
                     if (!r.loop && r.position == 0) recs.Remove(pair.Key);

@@ -16,14 +16,16 @@ public sealed class Example
     internal static string Built(string project, string dll) => Path.Combine(Root, project, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", dll);
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "scorerace-" + Guid.NewGuid().ToString("N"));
     public string Output = "";
+    /// <summary>The player's microphone device (SCORERACE_MIC): a tone in Hz or a WAV file; none records silence.</summary>
+    public string Mic;
 
     public string File(string path) => System.IO.File.ReadAllText(Path.Combine(Folder, path));
 
-    /// <summary>Writes the plug-in's config file before the run (its other settings take their defaults).</summary>
-    public Example Config(string text)
+    /// <summary>Writes a config file before the run (the plug-in's own by default; its other settings keep their defaults).</summary>
+    public Example Config(string text, string file = "zaldedex.scorerace.cfg")
     {
         Directory.CreateDirectory(Path.Combine(Folder, "BepInEx/config"));
-        System.IO.File.WriteAllText(Path.Combine(Folder, "BepInEx/config/zaldedex.scorerace.cfg"), text);
+        System.IO.File.WriteAllText(Path.Combine(Folder, "BepInEx/config", file), text);
         return this;
     }
 
@@ -35,6 +37,7 @@ public sealed class Example
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { Program, "--name", name, "--dir", Folder, "--script", file }) start.ArgumentList.Add(a);
         if (relay != null) start.Environment["SCORERACE_RELAY"] = relay;
+        if (Mic != null) start.Environment["SCORERACE_MIC"] = Mic;
         using var process = Process.Start(start)!;
         var error = process.StandardError.ReadToEndAsync();
         Output = process.StandardOutput.ReadToEnd();
