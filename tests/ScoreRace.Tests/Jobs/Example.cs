@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
+// Each job test runs real-time example processes; one at a time keeps their frame pace on a small machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ScoreRace.Tests.Jobs;
 
 /// <summary>
