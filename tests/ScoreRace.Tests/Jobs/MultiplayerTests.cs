@@ -52,7 +52,7 @@ public class MultiplayerTests
     {
         using var relay = new Relay();
         Example alice = new Example().Config(Fixed), bob = new Example().Config(Fixed);
-        relay.Play((alice, "Alice", Start + "wait 2; " + Extract + "click BACK TO LOBBY; wait 30 until PLAYERS 2; screen"),
+        relay.Play((alice, "Alice", Start + "wait 2; " + Extract + "click BACK TO LOBBY; wait 30 until PLAYERS 2; wait 6; screen"),
             (bob, "Bob", Join + "wait 60 until Race in progress; die; wait 60 until YOUR POSITION: 2 / 2; screen; wait 40 until PLAYERS 2; screen"));
         Assert.NotEmpty(Stage(alice));
         Assert.Equal(Stage(alice), Stage(bob));
