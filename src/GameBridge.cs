@@ -135,7 +135,7 @@ internal sealed class GameBridge
             // Team members other than the master client wait here for the host to publish the
             // packed stage under "sr-stage". A missing property, a value that is not a byte array,
             // or an empty array all keep the wait going until the deadline.
-            while (!(PhotonNetwork.CurrentRoom.CustomProperties["sr-stage"] is byte[] packed) || packed.Length == 0)
+            while (!(PhotonNetwork.CurrentRoom?.CustomProperties["sr-stage"] is byte[] packed) || packed.Length == 0)
             {
                 if (Transport.Now > deadline) { error("Waiting for the team stage timed out."); yield break; }
                 yield return null;

@@ -73,7 +73,7 @@ internal sealed class NativeButtonVisual
                 rectTransform.anchoredPosition = Vector2.zero;
             }
         }
-        if (frame != null)
+        if (frame != null && frame[0] != null)
         {
             // Thickness is 2×scale, at least 0.75, capped at 8% of the button height. For scale 1
             // and height 20 that gives min(2, 1.6) = 1.6.

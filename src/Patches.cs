@@ -432,7 +432,7 @@ internal static class Patches{
  /// <summary>
  /// A solo race ends on local death. Team races end through the team path.
  /// </summary>
- public static void DeathAfter(PlayerHealth __instance){if(Isolated&&P.Race.State==Phase.Running&&__instance==PlayerAvatar.instance.playerHealth){P.Race.ObserveHealth();if(!P.Teams.Enabled)P.Race.Finish("death",true,"");}}
+ public static void DeathAfter(PlayerHealth __instance){if(Isolated&&!Hold&&P.Race.State==Phase.Running&&__instance==PlayerAvatar.instance.playerHealth){P.Race.ObserveHealth();if(!P.Teams.Enabled)P.Race.Finish("death",true,"");}}
  /// <summary>
  /// This only flags a death for the solo local avatar. Like the other pause gates, it skips the RPC
  /// while held.

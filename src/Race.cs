@@ -671,7 +671,7 @@ internal sealed partial class Race
         if (scan != null) return;
         afterScan = action;
         try { scan = scanner.Capture(force); }
-        catch (Exception ex) { Fail("Setup check: " + ex.Message); }
+        catch (Exception ex) { waitingReady = false; Fail("Setup check: " + ex.Message); }
     }
     private IEnumerator ForceScan(Action action)
     {

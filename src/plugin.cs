@@ -238,7 +238,7 @@ internal sealed class RaceHud
     /// <summary>
     /// For example, 125.34 s gives "02:05.3".
     /// </summary>
-    static string TimeText(double seconds) => ((int)(seconds / 60)).ToString("00", English) + ":" + (seconds % 60).ToString("00.0", English);
+    static string TimeText(double seconds) => ((int)(Math.Round(seconds, 1, MidpointRounding.AwayFromZero) / 60)).ToString("00", English) + ":" + (Math.Round(seconds, 1, MidpointRounding.AwayFromZero) % 60).ToString("00.0", English);
 
     bool Bind()
     {

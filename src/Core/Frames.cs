@@ -176,7 +176,7 @@ public sealed class ResultPages
                 string name = r.PlayerName.Replace('\n', ' ').Replace('\r', ' ');
                 if (name.Length > 20) name = name[..20] + "...";
                 // Seconds show as mm:ss.s, so 125.4 becomes "02:05.4".
-                string status = r.Died ? "ELIMINATED" : r.State == "aborted" ? "STOPPED" : r.State == "timeout" ? "TIME UP" : ((int)(r.Seconds / 60)).ToString("00", English) + ":" + (r.Seconds % 60).ToString("00.0", English);
+                string status = r.Died ? "ELIMINATED" : r.State == "aborted" ? "STOPPED" : r.State == "timeout" ? "TIME UP" : ((int)(Math.Round(r.Seconds, 1, MidpointRounding.AwayFromZero) / 60)).ToString("00", English) + ":" + (Math.Round(r.Seconds, 1, MidpointRounding.AwayFromZero) % 60).ToString("00.0", English);
                 b.Append(++n).Append(".  ").Append(name).Append("    ").Append(r.Points.Total.ToString("N0", English)).Append(" PTS    ").Append(status).AppendLine();
                 b.Append("DELIVERY ").Append(r.Points.Money.ToString("#,0.#", English)).Append("  TIME ").Append(r.Points.Time.ToString("#,0.#", English)).Append("  SAFETY ").Append(r.Points.Safety.ToString("#,0.#", English)).Append("  BOX +").Append(r.Points.Cosmetics.ToString("#,0.#", English)).Append("  HUNT +").Append(r.Points.Hunts.ToString("N0", English));
                 if (r.TeamNumber > 0) b.Append("  TEAM +").Append(r.Points.Underdog.ToString("N0", English));

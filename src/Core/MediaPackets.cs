@@ -16,7 +16,7 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// 0xff bytes are skipped, and TEM/RST markers carry no length. Segment length counts its own two
   /// bytes, and height precedes width.
   /// </summary>
-  public static bool SafeJpeg(byte[]data){if(data.Length<4||data[0]!=0xff||data[1]!=0xd8)return false;var p=2;while(p+4<data.Length){if(data[p++]!=0xff)return false;int marker=data[p++];while(marker==0xff&&p<data.Length)marker=data[p++];if(marker==0xd9||marker==0xda)return false;if(marker==1||(marker>=0xd0&&marker<=0xd7))continue;int length=(data[p]<<8)|data[p+1];if(length<2||p+length>data.Length)return false;if(marker==0xc0||marker==0xc1||marker==0xc2){if(length<8)return false;int height=(data[p+3]<<8)|data[p+4],width=(data[p+5]<<8)|data[p+6];return width>0&&height>0&&width<=640&&height<=360;}p+=length;}return false;}
+  public static bool SafeJpeg(byte[]data){if(data.Length<4||data[0]!=0xff||data[1]!=0xd8)return false;var p=2;while(p+4<data.Length){if(data[p++]!=0xff)return false;int marker=data[p++];while(marker==0xff&&p<data.Length)marker=data[p++];if(marker==0xd9||marker==0xda)return false;if(marker==1||(marker>=0xd0&&marker<=0xd7))continue;if(p+2>data.Length)return false;int length=(data[p]<<8)|data[p+1];if(length<2||p+length>data.Length)return false;if(marker==0xc0||marker==0xc1||marker==0xc2){if(length<8)return false;int height=(data[p+3]<<8)|data[p+4],width=(data[p+5]<<8)|data[p+6];return width>0&&height>0&&width<=640&&height<=360;}p+=length;}return false;}
   /// <summary>
   /// Mu-law: non-finite input becomes 0. The sample is clamped, capped at 32635 and biased by 132.
   /// The bits are inverted.

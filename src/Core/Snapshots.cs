@@ -98,7 +98,7 @@ namespace ZALDEDEX.ScoreRace.Core
         /// </summary>
         public static bool Same(byte[] previous, byte[] current)
         {
-            return ReferenceEquals(previous, current) || (previous != null && previous.SequenceEqual(current));
+            return ReferenceEquals(previous, current) || (previous != null && current != null && previous.SequenceEqual(current));
         }
     }
     public sealed class CosmeticBox

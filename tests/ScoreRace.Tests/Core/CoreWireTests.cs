@@ -164,6 +164,10 @@ public class MediaPacketsTests
     [InlineData(360, 640, 0xc0, true)] [InlineData(361, 640, 0xc2, false)] [InlineData(360, 0, 0xc1, false)] [InlineData(10, 10, 0xda, false)]
     public void SafeJpegNeedsSmallFrameBeforeScan(int h, int w, int sof, bool ok) => Assert.Equal(ok, MediaPackets.SafeJpeg(Jpeg(h, w, (byte)sof)));
 
+    [Theory]
+    [InlineData(0xff)] [InlineData(0xe0)]
+    public void SafeJpegRejectsDataEndingInPaddingOrAMarker(int last) => Assert.False(MediaPackets.SafeJpeg(new byte[] { 0xff, 0xd8, 0xff, 0xff, 0xff, 0xff, (byte)last }));
+
     [Fact]
     public void MuLawRoundTrips()
     {
@@ -185,6 +189,7 @@ public class SnapshotsTests
         foreach (var bad in new[] { flipped, longer, p.Take(40).ToArray(), new byte[] { 1 }.Concat(p.Skip(1)).ToArray() })
             Assert.Throws<InvalidDataException>(() => CheckpointPayload.Unpack(bad));
         Assert.Throws<InvalidDataException>(() => CheckpointPayload.Pack(""));
+        Assert.False(CheckpointPayload.Same(p, null) || CheckpointPayload.Same(Array.Empty<byte>(), null));
     }
 
     static CosmeticBox Box(int n, int rarity = 2, int max = 60) => new() { Id = Fx.Hex(n), Rarity = rarity, MaximumHealth = max, InitialHealth = max };
