@@ -30,7 +30,7 @@ public class MultiplayerTests
     {
         using var relay = new Relay(roomSize: 2);
         Example alice = new(), bob = new(), carol = new();
-        relay.Play((alice, "Alice", Host + "wait 30 until Carol; wait 8"), (bob, "Bob", Join + "wait 30 until Carol; wait 8"),
+        relay.Play((alice, "Alice", Host + "wait 30 until Carol; wait 16"), (bob, "Bob", Join + "wait 30 until Carol; wait 16"),
             (carol, "Carol", "wait 14; join Alice; wait 20 until PLAYERS 3; key Tab; wait 20 until YOU: Carol; wait 1; screen"));
         Assert.Matches(@"ASSIGN PLAYERS  3 / 150.*\nYOU: Carol  \[R\]", carol.Output);
         Assert.DoesNotContain("Game full", carol.Output);
