@@ -6,8 +6,8 @@ using ExitGames.Client.Photon;
 
 namespace Photon.Realtime;
 
-/// <summary>One message between a client and the room service. A relay link (issue 5,
-/// SCORERACE_RELAY=host:port) only has to carry these over its socket.</summary>
+/// <summary>One message between a client and the room service. A relay link
+/// (SCORERACE_RELAY=host:port) only has to carry these over its socket.</summary>
 internal sealed class Msg
 {
     public string Op, Name;
@@ -40,7 +40,7 @@ internal sealed class RoomSnap
 }
 
 /// <summary>The transport seam: the client sends requests and reads news from Inbox. The local link
-/// runs a service in process; a relay link replaces it when SCORERACE_RELAY is set (issue 5).</summary>
+/// runs a service in process; a relay link replaces it when SCORERACE_RELAY is set.</summary>
 internal abstract class Link
 {
     public readonly ConcurrentQueue<Msg> Inbox = new();

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Steamworks;
 
 /// <summary>One message between a client and the lobby service. Op names the request or the news;
-/// a relay link (issue 5, SCORERACE_RELAY=host:port) only has to carry these over its socket.</summary>
+/// a relay link (SCORERACE_RELAY=host:port) only has to carry these over its socket.</summary>
 internal sealed class Msg
 {
     public string Op, Key, Value;
@@ -30,7 +30,7 @@ internal sealed class LobbyRec
 }
 
 /// <summary>The transport seam: a client sends requests and reads news from Inbox. The local link
-/// runs the service in process; a relay link replaces it when SCORERACE_RELAY is set (issue 5).</summary>
+/// runs the service in process; a relay link replaces it when SCORERACE_RELAY is set.</summary>
 internal abstract class Link
 {
     public readonly ConcurrentQueue<Msg> Inbox = new();

@@ -41,7 +41,7 @@ namespace Steamworks
         public static string Name { get; private set; } = "";
 
         /// <summary>The stand-in's host hook: the host (the example) says which user this process
-        /// plays as. It opens the lobby service (in process, or the relay once issue 5 adds it).</summary>
+        /// plays as. It opens the lobby service (in process, or the relay when SCORERACE_RELAY is set).</summary>
         public static void StandIn(ulong id, string name)
         {
             if (IsValid) Steam.Close();

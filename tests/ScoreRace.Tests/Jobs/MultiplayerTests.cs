@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ScoreRace.Tests.Jobs;
 
-/// <summary>Jobs 6, 7, 8, 10 and 16 across processes: the relay and two or three example players on loopback.</summary>
+/// <summary>Online lobbies, races and leaving across processes: the relay and two or three example players on loopback.</summary>
 public class MultiplayerTests
 {
     // The joiner comes once the host's room is up: a joiner first in the room would be its master client.

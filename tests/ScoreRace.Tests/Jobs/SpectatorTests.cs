@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ScoreRace.Tests.Jobs;
 
-/// <summary>Jobs 12, 13 and 14 across processes: Alice hosts and races, others join through the loopback relay.</summary>
+/// <summary>Spectators, the live view and dead players' voice across processes: Alice hosts and races, others join through the loopback relay.</summary>
 public class SpectatorTests
 {
     const string Level1 = "[01 Level]\nRandomLevel = false\n", Race = "wait 60 until Race in progress; ";

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ScoreRace.Tests.Jobs;
 
-/// <summary>Jobs 9 and 11 across processes: the team overlay in a lobby and a race of two teams, through the loopback relay.</summary>
+/// <summary>Teams across processes: the team overlay in a lobby and a race of two teams, through the loopback relay.</summary>
 public class TeamTests
 {
     const string Host = "wait 1.5; click Host Game; click Europe; ";
