@@ -31,15 +31,15 @@ public static class Frames
         int count = (data.Length + ChunkBytes - 1) / ChunkBytes;
         for (int i = 0; i < count; i++)
         {
-            using var m = new MemoryStream();
+            using var stream = new MemoryStream();
             // The writer leaves the stream open and is disposed before ToArray, so the bytes are
             // flushed and still readable.
-            using (var w = new BinaryWriter(m, Encoding.UTF8, true))
+            using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
             {
-                w.Write(Magic); w.Write(Encoding.ASCII.GetBytes(id)); w.Write(count); w.Write(i); w.Write(data.Length);
-                int n = Math.Min(ChunkBytes, data.Length - i * ChunkBytes); w.Write(data, i * ChunkBytes, n);
+                writer.Write(Magic); writer.Write(Encoding.ASCII.GetBytes(id)); writer.Write(count); writer.Write(i); writer.Write(data.Length);
+                int size = Math.Min(ChunkBytes, data.Length - i * ChunkBytes); writer.Write(data, i * ChunkBytes, size);
             }
-            yield return m.ToArray();
+            yield return stream.ToArray();
         }
     }
 
@@ -54,42 +54,42 @@ public static class Frames
             foreach (var stale in pending.Where(x => now - x.Value.Created > 30).Select(x => x.Key).ToArray()) pending.Remove(stale);
             // 49 bytes is the header plus at least one payload byte.
             if (packet.Length is < 49 or > ChunkBytes + 48) return null;
-            using var b = new BinaryReader(new MemoryStream(packet), Encoding.UTF8);
-            if (b.ReadInt32() != Magic) return null;
-            string id = Encoding.ASCII.GetString(b.ReadBytes(32));
-            int count = b.ReadInt32(), i = b.ReadInt32(), length = b.ReadInt32();
+            using var reader = new BinaryReader(new MemoryStream(packet), Encoding.UTF8);
+            if (reader.ReadInt32() != Magic) return null;
+            string id = Encoding.ASCII.GetString(reader.ReadBytes(32));
+            int count = reader.ReadInt32(), index = reader.ReadInt32(), length = reader.ReadInt32();
             // Count must match the length, and each chunk's size must equal its slot's share, so
             // only the last chunk may be short.
             if (!id.All(Uri.IsHexDigit) || length <= 0 || length > MaxBytes || count < 1 || count > MaxChunks || count != (length + ChunkBytes - 1) / ChunkBytes ||
-                i < 0 || i >= count || packet.Length - 48 != Math.Min(ChunkBytes, length - i * ChunkBytes)) return null;
+                index < 0 || index >= count || packet.Length - 48 != Math.Min(ChunkBytes, length - index * ChunkBytes)) return null;
             // Keys include the sender, so equal ids from different peers never mix.
             string key = sender + ":" + id;
             // Finished messages are remembered, so a resent chunk never delivers the same message
             // twice.
             if (completed.ContainsKey(key)) return null;
-            if (!pending.TryGetValue(key, out var p))
+            if (!pending.TryGetValue(key, out var message))
             {
                 // At most 300 messages can be in flight in total, and two per sender.
                 if (pending.Count >= 300 || pending.Keys.Count(k => k.StartsWith(sender + ":", StringComparison.Ordinal)) >= 2) return null;
-                p = new Pending { Parts = new byte[count][], Length = length, Created = now };
-                pending.Add(key, p);
+                message = new Pending { Parts = new byte[count][], Length = length, Created = now };
+                pending.Add(key, message);
             }
             // A header that disagrees with the first chunk discards the whole pending message.
-            if (p.Length != length || p.Parts.Length != count) { pending.Remove(key); return null; }
-            byte[] part = b.ReadBytes(packet.Length - 48);
+            if (message.Length != length || message.Parts.Length != count) { pending.Remove(key); return null; }
+            byte[] part = reader.ReadBytes(packet.Length - 48);
             // A repeated chunk is ignored and not counted again.
-            if (p.Parts[i] != null) return null;
-            p.Parts[i] = part; p.Received++;
-            if (p.Received != count) return null;
+            if (message.Parts[index] != null) return null;
+            message.Parts[index] = part; message.Received++;
+            if (message.Received != count) return null;
             pending.Remove(key);
             // The remembered set is capped at 4096, evicting the oldest entry.
             if (completed.Count >= 4096) completed.Remove(completed.OrderBy(x => x.Value).First().Key);
             completed[key] = now;
-            byte[] value = new byte[length]; int o = 0;
-            foreach (var x in p.Parts) { Buffer.BlockCopy(x, 0, value, o, x.Length); o += x.Length; }
+            byte[] data = new byte[length]; int offset = 0;
+            foreach (var chunk in message.Parts) { Buffer.BlockCopy(chunk, 0, data, offset, chunk.Length); offset += chunk.Length; }
             // Decoding is strict: malformed UTF-8 throws here after the key is already marked
             // completed.
-            return new UTF8Encoding(false, true).GetString(value);
+            return new UTF8Encoding(false, true).GetString(data);
         }
         public void Clear() { pending.Clear(); completed.Clear(); }
     }
@@ -170,19 +170,19 @@ public sealed class ResultPages
     {
         get
         {
-            var b = new System.Text.StringBuilder(); int n = First;
+            var builder = new System.Text.StringBuilder(); int rank = First;
             foreach (var r in Visible)
             {
                 string name = r.PlayerName.Replace('\n', ' ').Replace('\r', ' ');
                 if (name.Length > 20) name = name[..20] + "...";
                 // Seconds show as mm:ss.s, so 125.4 becomes "02:05.4".
                 string status = r.Died ? "ELIMINATED" : r.State == "aborted" ? "STOPPED" : r.State == "timeout" ? "TIME UP" : ((int)(Math.Round(r.Seconds, 1, MidpointRounding.AwayFromZero) / 60)).ToString("00", English) + ":" + (Math.Round(r.Seconds, 1, MidpointRounding.AwayFromZero) % 60).ToString("00.0", English);
-                b.Append(++n).Append(".  ").Append(name).Append("    ").Append(r.Points.Total.ToString("N0", English)).Append(" PTS    ").Append(status).AppendLine();
-                b.Append("DELIVERY ").Append(r.Points.Money.ToString("#,0.#", English)).Append("  TIME ").Append(r.Points.Time.ToString("#,0.#", English)).Append("  SAFETY ").Append(r.Points.Safety.ToString("#,0.#", English)).Append("  BOX +").Append(r.Points.Cosmetics.ToString("#,0.#", English)).Append("  HUNT +").Append(r.Points.Hunts.ToString("N0", English));
-                if (r.TeamNumber > 0) b.Append("  TEAM +").Append(r.Points.Underdog.ToString("N0", English));
-                b.AppendLine();
+                builder.Append(++rank).Append(".  ").Append(name).Append("    ").Append(r.Points.Total.ToString("N0", English)).Append(" PTS    ").Append(status).AppendLine();
+                builder.Append("DELIVERY ").Append(r.Points.Money.ToString("#,0.#", English)).Append("  TIME ").Append(r.Points.Time.ToString("#,0.#", English)).Append("  SAFETY ").Append(r.Points.Safety.ToString("#,0.#", English)).Append("  BOX +").Append(r.Points.Cosmetics.ToString("#,0.#", English)).Append("  HUNT +").Append(r.Points.Hunts.ToString("N0", English));
+                if (r.TeamNumber > 0) builder.Append("  TEAM +").Append(r.Points.Underdog.ToString("N0", English));
+                builder.AppendLine();
             }
-            return b.ToString().TrimEnd();
+            return builder.ToString().TrimEnd();
         }
     }
     /// <summary>
@@ -198,7 +198,7 @@ public static class ResultReports
         if (r == null || sender == self || r.PlayerId != sender || !plan.Competitors.Contains(sender) || r.RoundId != plan.Id || r.Key != plan.RecordKey || r.Level != plan.Level || r.ReferenceValue != initial.Value ||
             r.MaximumHealth != initial.Health * (plan.Team(sender)?.Members.Length ?? 1) || r.ExtractionPoints < 1 || r.ExtractionPoints != initial.ExtractionPoints ||
             r.PlayerName == null || r.PlayerName.Length > 128 || r.Reason == null || r.Reason.Length > 1000 || !Rules.Finite(r.Seconds) || r.Seconds is < 0 or > 604800 ||
-            r.Delivered is < 0 or > 2147483647 || r.Damage is < 0 or > 2147483647 || r.CosmeticReferenceWeight != Cosmetics.ReferenceWeight(initial.CosmeticBoxes) ||
+            r.Delivered is < 0 or > int.MaxValue || r.Damage is < 0 or > int.MaxValue || r.CosmeticReferenceWeight != Cosmetics.ReferenceWeight(initial.CosmeticBoxes) ||
             !Cosmetics.Matches(r.CosmeticDeliveries, initial.CosmeticBoxes) || !Hunts.Same(r.EnemyGroups, initial.EnemyGroups) || !Hunts.ValidKills(initial.EnemyGroups, r.DefeatedEnemies) || !new[] { "complete", "death", "aborted", "timeout" }.Contains(r.State) || (r.State == "timeout" && !plan.UsesRaceClock))
             return false;
         var team = plan.Team(sender);

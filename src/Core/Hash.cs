@@ -14,12 +14,12 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// Each field is prefixed with its UTF-8 byte count, so ["ab","c"] and ["a","bc"] hash
   /// differently.
   /// </summary>
-  public static string Fields(System.Collections.Generic.IEnumerable<string>fields){using var stream=new MemoryStream();using(var writer=new BinaryWriter(stream,Encoding.UTF8,true))foreach(var f in fields){var data=Encoding.UTF8.GetBytes(f);writer.Write(data.Length);writer.Write(data);}return Bytes(stream.ToArray());}
-  private static string Hex(byte[]b)=>string.Concat(b.Select(x=>x.ToString("x2",System.Globalization.CultureInfo.InvariantCulture)));
+  public static string Fields(System.Collections.Generic.IEnumerable<string>fields){using var stream=new MemoryStream();using(var writer=new BinaryWriter(stream,Encoding.UTF8,true))foreach(var field in fields){var data=Encoding.UTF8.GetBytes(field);writer.Write(data.Length);writer.Write(data);}return Bytes(stream.ToArray());}
+  private static string Hex(byte[]bytes)=>string.Concat(bytes.Select(x=>x.ToString("x2",System.Globalization.CultureInfo.InvariantCulture)));
   /// <summary>
   /// The first four hash bytes, read little-endian, with the sign bit cleared, so the result is 0
   /// to int.MaxValue.
   /// </summary>
-  public static int Seed(string text){using var sha=SHA256.Create();var h=sha.ComputeHash(Encoding.UTF8.GetBytes(text));return(h[0]|h[1]<<8|h[2]<<16|h[3]<<24)&int.MaxValue;}
+  public static int Seed(string text){using var sha=SHA256.Create();var digest=sha.ComputeHash(Encoding.UTF8.GetBytes(text));return(digest[0]|digest[1]<<8|digest[2]<<16|digest[3]<<24)&int.MaxValue;}
  }
 }

@@ -12,9 +12,9 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// </summary>
   static double? Mean(string id,string[]members,IDictionary<string,PingRow>rows,double now,double maximumAge){
    if(!rows.TryGetValue(id,out var row)||row?.Milliseconds==null||row.Samples==null||!Rules.Finite(row.At)||Math.Abs(now-row.At)>maximumAge)return null;
-   var others=members.Where(x=>x!=id).Distinct(StringComparer.Ordinal).ToArray();
-   if(!others.All(x=>row.Milliseconds.TryGetValue(x,out var ms)&&Rules.Finite(ms)&&ms>=0&&row.Samples.TryGetValue(x,out var n)&&n>=1))return null;
-   return others.Length==0?0:others.Average(x=>row.Milliseconds[x]);}
+   var others=members.Where(member=>member!=id).Distinct(StringComparer.Ordinal).ToArray();
+   if(!others.All(other=>row.Milliseconds.TryGetValue(other,out var ms)&&Rules.Finite(ms)&&ms>=0&&row.Samples.TryGetValue(other,out var count)&&count>=1))return null;
+   return others.Length==0?0:others.Average(other=>row.Milliseconds[other]);}
   public static bool Ready(string[]members,IDictionary<string,PingRow>rows,double now,double maximumAge)=>members.Length>0&&members.All(id=>Mean(id,members,rows,now,maximumAge).HasValue);
   /// <summary>
   /// Lowest mean wins. Members without a usable row rank last; ties go to preferred, then ordinal

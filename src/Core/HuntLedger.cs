@@ -10,12 +10,12 @@ public sealed class HuntLedger {
  /// seen before. The pair is recorded last, so a call rejected by an earlier check leaves it
  /// unused.
  /// </summary>
- public bool Defeat(string id,int life=0){if(life<0||!members.Contains(id)||killed.Count(x=>x==id)>=3||!observedLives.Add(id+":"+life))return false;killed.Add(id);return true;}
+ public bool Defeat(string id,int life=0){if(life<0||!members.Contains(id)||killed.Count(x=>x==id)>=Hunts.MaximumDefeats||!observedLives.Add(id+":"+life))return false;killed.Add(id);return true;}
  /// <summary>
  /// Replaces both kill and observed-life state. Only the kills are checked against the groups;
  /// observed entries are only capped at 3072.
  /// </summary>
- public string[]ObservedLives=>observedLives.ToArray();public void Restore(string[]kills,string[]observed){if(!Hunts.ValidKills(Groups,kills)||observed.Length>3072)throw new ArgumentException("Invalid hunt checkpoint.");killed.Clear();killed.AddRange(kills);observedLives.Clear();foreach(var c in observed)observedLives.Add(c);}
+ public string[]ObservedLives=>observedLives.ToArray();public void Restore(string[]kills,string[]observed){if(!Hunts.ValidKills(Groups,kills)||observed.Length>3072)throw new ArgumentException("Invalid hunt checkpoint.");killed.Clear();killed.AddRange(kills);observedLives.Clear();foreach(var entry in observed)observedLives.Add(entry);}
  /// <summary>
  /// Sorted copy, so counts and bonus do not depend on kill order.
  /// </summary>

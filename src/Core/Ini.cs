@@ -13,7 +13,7 @@ namespace ZALDEDEX.ScoreRace.Core {
     if(line.StartsWith("[",System.StringComparison.Ordinal)&&line.EndsWith("]",System.StringComparison.Ordinal)){section=line.Substring(1,line.Length-2).Trim();continue;}
     // A line with no '=' or a leading '=' rejects the whole text. The split is at the first '=',
     // so values may contain '='. A key repeated in the same section throws.
-    var i=line.IndexOf('=');if(i<=0)throw new InvalidDataException("Unsupported Config line.");var key=section+"\0"+line.Substring(0,i).Trim();if(result.ContainsKey(key))throw new InvalidDataException("Duplicate Config key: "+key.Replace('\0','/'));result.Add(key,line.Substring(i+1).Trim());
+    var separator=line.IndexOf('=');if(separator<=0)throw new InvalidDataException("Unsupported Config line.");var key=section+"\0"+line.Substring(0,separator).Trim();if(result.ContainsKey(key))throw new InvalidDataException("Duplicate Config key: "+key.Replace('\0','/'));result.Add(key,line.Substring(separator+1).Trim());
    }
    return result;
   }

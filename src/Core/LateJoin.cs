@@ -7,11 +7,11 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// The player must be in the current room and either missing from the plan's roster or listed as
   /// departed, so a returning player can rejoin.
   /// </summary>
-  public static bool Eligible(string player,RoundPlan plan,string[]current,IEnumerable<string>departed)=>plan.Multiplayer&&current.Length<=150&&current.Contains(player)&&(!plan.Players.Contains(player)||departed.Contains(player));
+  public static bool Eligible(string player,RoundPlan plan,string[]current,IEnumerable<string>departed)=>plan.Multiplayer&&current.Length<=Rules.MaximumPlayers&&current.Contains(player)&&(!plan.Players.Contains(player)||departed.Contains(player));
   /// <summary>
   /// Observers must be distinct numeric ids already in the room. A null list is rejected.
   /// </summary>
-  public static bool ValidAudience(string[]observers,string[]current)=>observers!=null&&current.Length<=150&&observers.Length<=150&&observers.Distinct(StringComparer.Ordinal).Count()==observers.Length&&observers.All(id=>ulong.TryParse(id,out _)&&current.Contains(id));
+  public static bool ValidAudience(string[]observers,string[]current)=>observers!=null&&current.Length<=Rules.MaximumPlayers&&observers.Length<=Rules.MaximumPlayers&&observers.Distinct(StringComparer.Ordinal).Count()==observers.Length&&observers.All(id=>ulong.TryParse(id,out _)&&current.Contains(id));
   /// <summary>
   /// Everyone a round message goes to: the plan's players, then late spectators still in the room,
   /// each once.

@@ -7,9 +7,9 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// <summary>
   /// Rooms 0 to 6 hold 20. Room 7 gets 150-140=10, so the total is 150.
   /// </summary>
-  public static byte Capacity(int index){if(index<0||index>=Count)throw new ArgumentOutOfRangeException(nameof(index));return (byte)Math.Min(Size,150-index*Size);}
+  public static byte Capacity(int index){if(index<0||index>=Count)throw new ArgumentOutOfRangeException(nameof(index));return (byte)Math.Min(Size,Rules.MaximumPlayers-index*Size);}
   /// <summary>
-  /// Called only for its range check.
+  /// Capacity is called only for its range check.
   /// </summary>
   public static string Name(string basis,int index){Capacity(index);return index==0?basis:basis+"-ScoreRace-overflow-"+index;}
  }

@@ -5,7 +5,7 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// <summary>
   /// Clears any earlier request first, so a rejected request also cancels a pending one.
   /// </summary>
-  public bool Request(int competitors,double now){Cancel();if(competitors<1||competitors>144||!Rules.Finite(now))return false;Pending=true;requestedAt=now;return true;}
+  public bool Request(int competitors,double now){Cancel();if(competitors<1||competitors>Rules.MaximumCompetitors||!Rules.Finite(now))return false;Pending=true;requestedAt=now;return true;}
   public void Cancel(){Pending=false;requestedAt=0;}
   /// <summary>
   /// Stays pending for exactly 60 seconds; it expires only beyond that.

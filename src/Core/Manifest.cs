@@ -32,7 +32,7 @@ namespace ZALDEDEX.ScoreRace.Core {
    var result=new List<string>();var mine=Entries.ToDictionary(x=>x.Category+"\0"+x.Key,StringComparer.Ordinal);var theirs=other.Entries.ToDictionary(x=>x.Category+"\0"+x.Key,StringComparer.Ordinal);
    // "+" means only the peer has the entry, "-" means only this side has it. Past the limit one
    // "..." is added, which leaves no room for errors.
-   foreach(var key in mine.Keys.Union(theirs.Keys).OrderBy(x=>x,StringComparer.Ordinal)){if(result.Count>=limit){result.Add("...");break;}if(!mine.TryGetValue(key,out var a))result.Add("+ "+theirs[key].Key+" : "+theirs[key].Display);else if(!theirs.TryGetValue(key,out var b))result.Add("- "+a.Key+" : "+a.Display);else if(a.Digest!=b.Digest)result.Add(a.Key+" : host=["+a.Display+"] / peer=["+b.Display+"]");}
+   foreach(var key in mine.Keys.Union(theirs.Keys).OrderBy(x=>x,StringComparer.Ordinal)){if(result.Count>=limit){result.Add("...");break;}if(!mine.TryGetValue(key,out var own))result.Add("+ "+theirs[key].Key+" : "+theirs[key].Display);else if(!theirs.TryGetValue(key,out var peer))result.Add("- "+own.Key+" : "+own.Display);else if(own.Digest!=peer.Digest)result.Add(own.Key+" : host=["+own.Display+"] / peer=["+peer.Display+"]");}
    // The peer's errors fill whatever room is left under the limit.
    result.AddRange(other.Errors.Take(Math.Max(0,limit-result.Count)));return result;
   }

@@ -15,17 +15,17 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// <summary>
   /// Fastest completed clear plus 1500 seconds, e.g. 600 gives 2100. Single-player runs have none.
   /// </summary>
-  public static double? Deadline(bool multiplayer,IEnumerable<Result>results){var f=multiplayer?Fastest(results):null;return f.HasValue?f.Value+1500:(double?)null;}
+  public static double? Deadline(bool multiplayer,IEnumerable<Result>results){var fastest=multiplayer?Fastest(results):null;return fastest.HasValue?fastest.Value+Rules.MatchTimeAfterFirstClear:(double?)null;}
   /// <summary>
   /// Expired once elapsed reaches the deadline exactly.
   /// </summary>
-  public static bool Expired(bool multiplayer,IEnumerable<Result>results,double elapsed){var d=Deadline(multiplayer,results);return d.HasValue&&elapsed>=d.Value;}
+  public static bool Expired(bool multiplayer,IEnumerable<Result>results,double elapsed){var deadline=Deadline(multiplayer,results);return deadline.HasValue&&elapsed>=deadline.Value;}
   /// <summary>
   /// Materialised once so fastest and the updates see the same results. Single-team time disables
   /// the fastest comparison, so no run times out.
   /// </summary>
   public static void Apply(bool multiplayer,IEnumerable<Result>results,bool singleTeamTime=false){var all=results.ToArray();var fastest=multiplayer&&!singleTeamTime?Fastest(all):null;
    // A completed run at or beyond fastest+1500 becomes "timeout" before Recalculate.
-   foreach(var r in all){r.Multiplayer=multiplayer;r.SingleTeamTime=multiplayer&&singleTeamTime;r.FastestClearSeconds=fastest;if(multiplayer&&fastest.HasValue&&r.Completed&&r.Seconds>=fastest.Value+1500)r.State="timeout";r.Recalculate();}}
+   foreach(var r in all){r.Multiplayer=multiplayer;r.SingleTeamTime=multiplayer&&singleTeamTime;r.FastestClearSeconds=fastest;if(multiplayer&&fastest.HasValue&&r.Completed&&r.Seconds>=fastest.Value+Rules.MatchTimeAfterFirstClear)r.State="timeout";r.Recalculate();}}
  }
 }

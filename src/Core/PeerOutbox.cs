@@ -17,16 +17,16 @@ public sealed class PeerOutbox
     public bool Enqueue(string peer, byte[][] packets, double now)
     {
         if (packets.Length == 0 || packets.Length > 512) return false;
-        if (!queues.TryGetValue(peer, out var q))
+        if (!queues.TryGetValue(peer, out var queue))
         {
-            if (queues.Count >= 150) return false;
-            queues[peer] = q = new();
+            if (queues.Count >= Rules.MaximumPlayers) return false;
+            queues[peer] = queue = new();
             turns.Enqueue(peer);
         }
-        while (q.Count > 0 && q.Peek().expiry <= now) q.Dequeue();
+        while (queue.Count > 0 && queue.Peek().expiry <= now) queue.Dequeue();
         // A message is queued whole or not at all.
-        if (q.Count + packets.Length > 512) return false;
-        foreach (var p in packets) q.Enqueue((p, now + 30));
+        if (queue.Count + packets.Length > 512) return false;
+        foreach (var packet in packets) queue.Enqueue((packet, now + 30));
         return true;
     }
 
@@ -37,16 +37,16 @@ public sealed class PeerOutbox
         int guard = budget + turns.Count;
         while (turns.Count > 0 && budget > 0 && guard-- > 0)
         {
-            var peer = turns.Dequeue(); var q = queues[peer];
-            while (q.Count > 0 && q.Peek().expiry <= now) q.Dequeue();
-            if (!allowed(peer)) q.Clear();
-            if (q.Count > 0 && !blocked.Contains(peer) && --budget >= 0)
+            var peer = turns.Dequeue(); var queue = queues[peer];
+            while (queue.Count > 0 && queue.Peek().expiry <= now) queue.Dequeue();
+            if (!allowed(peer)) queue.Clear();
+            if (queue.Count > 0 && !blocked.Contains(peer) && --budget >= 0)
             {
                 // A failed send keeps the packet at the head and skips the peer until the next
                 // drain, so chunk order holds.
-                if (send(peer, q.Peek().data)) q.Dequeue(); else blocked.Add(peer);
+                if (send(peer, queue.Peek().data)) queue.Dequeue(); else blocked.Add(peer);
             }
-            if (q.Count == 0) queues.Remove(peer); else turns.Enqueue(peer);
+            if (queue.Count == 0) queues.Remove(peer); else turns.Enqueue(peer);
         }
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// Create validates the settings again on every call before building a round plan.
+/// Host race settings. Create validates them again on every call before building a round plan.
 /// </summary>
 public sealed class RaceOptions
 {
@@ -18,11 +18,11 @@ public sealed class RaceOptions
     public string StagePool = string.Empty, FixedStage = string.Empty;
     public string[] ItemPools = ItemPoolDefaults.Create();
     public int[][] Upgrades = Enumerable.Range(1, 20).Select(ZALDEDEX.ScoreRace.Core.Upgrades.ForLevel).ToArray();
-    public int[][] Kits = new[] { 1, 4, 7, 10, 13, 17 }.Select(n => { var r = Rules.ForLevel(n); return new[] { r.Carts, r.Heals, r.Melee, r.Control, r.Ranged }; }).ToArray();
+    public int[][] Kits = new[] { 1, 4, 7, 10, 13, 17 }.Select(level => { var loadout = Rules.ForLevel(level); return new[] { loadout.Carts, loadout.Heals, loadout.Melee, loadout.Control, loadout.Ranged }; }).ToArray();
 
     public void Validate()
     {
-        if (TeamCount is < 0 or > 24 || SharedRevives is < 0 or > 99 || UnderdogPerMember is < 0 or > 2000 ||
+        if (TeamCount is < 0 or > Teams.MaximumTeams || SharedRevives is < 0 or > 99 || UnderdogPerMember is < 0 or > 2000 ||
             MinLevel is < 1 or > 20 || MaxLevel is < 1 or > 20 || MinLevel > MaxLevel ||
             FixedLevel is < 1 or > 20 || FixedSeed < 1 || UpgradeVariation is < 0 or > 3 || StagePool.Length > 4096 ||
             FixedStage.Length > 256 ||
@@ -30,8 +30,8 @@ public sealed class RaceOptions
             throw new ArgumentException("Invalid host settings.");
         // Each level row holds ten upgrade counts and each kit row five category counts; a kit
         // totals at most 24 items, with the fixed drones added on top.
-        if (Upgrades.Any(r => r.Length != 10 || r.Any(v => v is < 0 or > 50)) ||
-            Kits.Any(r => r.Length != 5 || r.Any(v => v is < 0 or > 10) || r.Sum() > 24) ||
+        if (Upgrades.Any(r => r.Length != ZALDEDEX.ScoreRace.Core.Upgrades.Count || r.Any(v => v is < 0 or > 50)) ||
+            Kits.Any(r => r.Length != 5 || r.Any(v => v is < 0 or > 10) || r.Sum() > Supplies.MaximumConfiguredItems) ||
             ItemPools.Any(x => Split(x).Length == 0 || x.Length > 4096))
             throw new ArgumentException("Invalid settings: ten upgrade counts, five item counts, at most 24 configured items plus three fixed drones.");
         if (ItemPools.SelectMany(Split).Any(Supplies.IsReservedItem))
@@ -49,8 +49,8 @@ public sealed class RaceOptions
         // catalog.
         if (pool.Length == 0 || pool.Any(s => !stages.Contains(s)))
             throw new ArgumentException("Unknown or empty stage pool. See BepInEx/ScoreRace/catalog.txt.");
-        string selectedLevel = RandomStage ? pool[Rules.RandomInt(0, pool.Length)] : FixedStage;
-        if (!stages.Contains(selectedLevel))
+        string stage = RandomStage ? pool[Rules.RandomInt(0, pool.Length)] : FixedStage;
+        if (!stages.Contains(stage))
             throw new ArgumentException("FixedStage must be an exact stage ID from BepInEx/ScoreRace/catalog.txt.");
         int seed = FixedSeed;
         if (RandomSeed)
@@ -91,7 +91,7 @@ public sealed class RaceOptions
         return new RoundPlan
         {
             Id = Guid.NewGuid().ToString("N"), Environment = environment, Players = players, Level = level, Seed = seed,
-            LevelName = selectedLevel, Loadout = loadout, Items = selected.ToArray()
+            LevelName = stage, Loadout = loadout, Items = selected.ToArray()
         };
     }
 }

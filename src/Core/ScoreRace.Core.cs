@@ -22,13 +22,13 @@ namespace ZALDEDEX.ScoreRace.Core {
             if (level < 1 || level > 20) throw new ArgumentOutOfRangeException("level");
             // Levels 1-3 map to set A, 4-6 to B, 7-9 to C, 10-12 to D, 13-16 to E and 17-20 to F.
             int set = level <= 3 ? 0 : level <= 6 ? 1 : level <= 9 ? 2 : level <= 12 ? 3 : level <= 16 ? 4 : 5;
-            var c = Upgrades.ForLevel(level);
-            var l = new Loadout();
-            l.Level = level; l.Set = ((char)('A' + set)).ToString(); l.Carts = set >= 3 ? 2 : 1;
-            l.Heals = new[] { 1, 2, 2, 3, 3, 4 }[set]; l.Melee = set >= 3 ? 2 : 1;
-            l.Control = new[] { 1, 0, 1, 2, 2, 3 }[set]; l.Ranged = set >= 4 ? 2 : set >= 2 ? 1 : 0;
-            Upgrades.Apply(l, c);
-            return l;
+            var counts = Upgrades.ForLevel(level);
+            var loadout = new Loadout();
+            loadout.Level = level; loadout.Set = ((char)('A' + set)).ToString(); loadout.Carts = set >= 3 ? 2 : 1;
+            loadout.Heals = new[] { 1, 2, 2, 3, 3, 4 }[set]; loadout.Melee = set >= 3 ? 2 : 1;
+            loadout.Control = new[] { 1, 0, 1, 2, 2, 3 }[set]; loadout.Ranged = set >= 4 ? 2 : set >= 2 ? 1 : 0;
+            Upgrades.Apply(loadout, counts);
+            return loadout;
         }
         public static int RandomInt(int minimum, int maximumExclusive) {
             if (minimum >= maximumExclusive) throw new ArgumentException("Invalid range.");
@@ -83,7 +83,7 @@ namespace ZALDEDEX.ScoreRace.Core {
             double safety = MaximumSafetyPoints * Clamp(1 - (double)damage / (2L * maximumHealth));
             // 50 points per unit of cosmetic weight. Validation caps the weight at
             // cosmeticReferenceWeight, itself at most 8192.
-            double cosmetics = MaximumSafetyPoints / 40 * cosmeticWeight;
+            double cosmetics = Cosmetics.PointsPerWeight * cosmeticWeight;
             return new Score { Money = money, Time = time, Safety = safety, Cosmetics = cosmetics, Hunts = huntBonus,
                 Total = Math.Round(money + time + safety + cosmetics + huntBonus, MidpointRounding.AwayFromZero) };
         }
@@ -135,7 +135,7 @@ namespace ZALDEDEX.ScoreRace.Core {
         public bool SingleTeamTime { get { return HasTeams && Teams.Length == 1; } }
         public bool UsesRaceClock { get { return Multiplayer && !SingleTeamTime; } }
         public TeamDefinition Team(string player) { return Teams.FirstOrDefault(t => t.Members.Contains(player)); }
-        public string[] Teammates(string player) { var t = Team(player); return t == null ? new[] { player } : t.Members; }
+        public string[] Teammates(string player) { var team = Team(player); return team == null ? new[] { player } : team.Members; }
         public string RecordKey {
             get {
                 // Team sizes are sorted, so rounds with the same team shape share a key whatever
@@ -167,11 +167,11 @@ namespace ZALDEDEX.ScoreRace.Core {
             if (Spectators == null || (!Multiplayer && Spectators.Length != 0) || Spectators.Distinct(StringComparer.Ordinal).Count() != Spectators.Length ||
                 !Spectators.All(Players.Contains) || Competitors.Length < 1 || Competitors.Length > Rules.MaximumCompetitors) return false;
             if (Teams == null || (HasTeams && !ZALDEDEX.ScoreRace.Core.Teams.Valid(Teams, Competitors))) return false;
-            var l = Loadout; int[] kit = l == null ? null : new[] { l.Carts, l.Heals, l.Melee, l.Control, l.Ranged };
-            if (kit == null || l.Level != Level || l.Set != Rules.ForLevel(Level).Set || Upgrades.Values(l).Any(v => v < 0 || v > 53) ||
+            var loadout = Loadout; int[] kit = loadout == null ? null : new[] { loadout.Carts, loadout.Heals, loadout.Melee, loadout.Control, loadout.Ranged };
+            if (kit == null || loadout.Level != Level || loadout.Set != Rules.ForLevel(Level).Set || Upgrades.Values(loadout).Any(v => v < 0 || v > 53) ||
                 kit.Any(v => v < 0 || v > 10) || kit.Sum() > Supplies.MaximumConfiguredItems) return false;
             return Items != null && Items.Length == kit.Sum() + Supplies.FixedDrones.Count && Items.All(x => !string.IsNullOrEmpty(x) && x.Length <= 256) &&
-                Supplies.ValidWeaponItems(Items, l) && Supplies.ValidFixedItems(Items);
+                Supplies.ValidWeaponItems(Items, loadout) && Supplies.ValidFixedItems(Items);
         }
     }
     public static class SpectatorTargets {
@@ -281,10 +281,10 @@ namespace ZALDEDEX.ScoreRace.Core {
                 .Select(b => new TeamDefinition { Number = b.Key, Members = b.Value.OrderBy(x => x, StringComparer.Ordinal).ToArray() }).ToArray();
         }
         public static int Bonus(TeamDefinition[] teams, int team, int perMissing) {
-            TeamDefinition t = teams.First(x => x.Number == team);
+            TeamDefinition ownTeam = teams.First(x => x.Number == team);
             // Gives perMissing for each player short of the largest team: largest 4, this team 2,
             // 100 each gives 200. Throws if the team number is absent.
-            return Math.Max(0, teams.Max(x => x.Members.Length) - t.Members.Length) * perMissing;
+            return Math.Max(0, teams.Max(x => x.Members.Length) - ownTeam.Members.Length) * perMissing;
         }
         public static bool CanWatch(int viewerTeam, bool viewerDead, bool viewerWiped, int targetTeam, bool targetAlive) {
             // Only dead viewers watch, and only living targets. They watch their own team unless
@@ -307,7 +307,7 @@ namespace ZALDEDEX.ScoreRace.Core {
         /// <summary>
         /// Repeated deaths while already dead are not counted again.
         /// </summary>
-        public void Die(string id) { if (!Dead.Add(id)) return; int n; Deaths.TryGetValue(id, out n); Deaths[id] = n + 1; }
+        public void Die(string id) { if (!Dead.Add(id)) return; int deaths; Deaths.TryGetValue(id, out deaths); Deaths[id] = deaths + 1; }
         public bool Reserve(string id, bool truck = false) {
             if (Eliminated || Remaining <= 0 || !Dead.Contains(id) || Pending.ContainsKey(id)) return false;
             // The life is spent at reservation. The death count recorded here must still match at
@@ -315,17 +315,17 @@ namespace ZALDEDEX.ScoreRace.Core {
             Remaining--; Pending[id] = Deaths[id]; if (truck) Truck.Add(id); return true;
         }
         public bool Allowed(string id) {
-            int n, current; return !Eliminated && Dead.Contains(id) && Pending.TryGetValue(id, out n) && Deaths.TryGetValue(id, out current) && n == current;
+            int reserved, current; return !Eliminated && Dead.Contains(id) && Pending.TryGetValue(id, out reserved) && Deaths.TryGetValue(id, out current) && reserved == current;
         }
         public bool Confirm(string id) {
             if (!Allowed(id)) return false; Revived[id] = Pending[id]; Pending.Remove(id); Truck.Remove(id); Dead.Remove(id); return true;
         }
         public bool CheckWipe(IEnumerable<string> connected) {
             if (Eliminated) return true;
-            string[] c = connected.ToArray();
+            string[] present = connected.ToArray();
             // A team is wiped when nobody is connected, or every connected member is dead with no
             // pending revive. Once set, Eliminated stays true.
-            Eliminated = c.Length == 0 || c.All(id => Dead.Contains(id) && !Pending.ContainsKey(id));
+            Eliminated = present.Length == 0 || present.All(id => Dead.Contains(id) && !Pending.ContainsKey(id));
             return Eliminated;
         }
         /// <summary>
@@ -339,7 +339,7 @@ namespace ZALDEDEX.ScoreRace.Core {
             if (!Deaths.Keys.Concat(Revived.Keys).Concat(Pending.Keys).Concat(Dead).Concat(Truck).All(members.Contains) ||
                 Deaths.Values.Any(n => n < 1) || !Dead.All(Deaths.ContainsKey) || !Pending.Keys.All(Dead.Contains) || !Truck.All(Pending.ContainsKey)) return false;
             return Pending.All(x => x.Value >= 1 && x.Value <= Deaths[x.Key]) &&
-                Revived.All(x => x.Value >= 1 && Deaths.TryGetValue(x.Key, out int n) && x.Value <= n) &&
+                Revived.All(x => x.Value >= 1 && Deaths.TryGetValue(x.Key, out int deaths) && x.Value <= deaths) &&
                 Pending.Count + Revived.Count <= sharedRevives - Remaining;
         }
     }

@@ -71,15 +71,15 @@ namespace ZALDEDEX.ScoreRace.Core
                 using (var deflate = new DeflateStream(input, CompressionMode.Decompress))
                 using (var output = new MemoryStream())
                 {
-                    var bytes = new byte[8192];
+                    var buffer = new byte[8192];
                     int read;
-                    while ((read = deflate.Read(bytes, 0, bytes.Length)) > 0)
+                    while ((read = deflate.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         // Inflation stops as soon as it passes the declared length, so memory
                         // stays under 1 MiB however far the body would expand.
                         if (output.Length + read > expectedLength)
                             throw new InvalidDataException("Team checkpoint inflation limit exceeded.");
-                        output.Write(bytes, 0, read);
+                        output.Write(buffer, 0, read);
                     }
                     var raw = output.ToArray();
                     using (var hash = SHA256.Create())
@@ -273,11 +273,11 @@ namespace ZALDEDEX.ScoreRace.Core
             if (s.Delivered < 0 || s.Original.Count > 32768 || s.Boxes.Count > 4096 || s.Extracting.Count > 4096 || s.Consumed.Length > 32768 || s.Excluded.Length > 32768 || s.Original.Values.Any(x => x < 0) || s.Boxes.Values.Concat(s.Extracting.Values).Any(x => !Rules.Finite(x) || x < 0)) throw new ArgumentException("Invalid delivery checkpoint.");
             Clear();
             Delivered = s.Delivered;
-            foreach (var v in s.Original) original[v.Key] = v.Value;
-            foreach (var v in s.Consumed) consumed.Add(v);
-            foreach (var v in s.Excluded) excluded.Add(v);
-            foreach (var v in s.Boxes) boxes[v.Key] = v.Value;
-            foreach (var v in s.Extracting) extracting[v.Key] = v.Value;
+            foreach (var entry in s.Original) original[entry.Key] = entry.Value;
+            foreach (var source in s.Consumed) consumed.Add(source);
+            foreach (var source in s.Excluded) excluded.Add(source);
+            foreach (var entry in s.Boxes) boxes[entry.Key] = entry.Value;
+            foreach (var entry in s.Extracting) extracting[entry.Key] = entry.Value;
         }
         public void Clear() { original.Clear(); consumed.Clear(); excluded.Clear(); boxes.Clear(); extracting.Clear(); Delivered = 0; }
     }
@@ -330,14 +330,14 @@ namespace ZALDEDEX.ScoreRace.Core
             Points(tier);
             if (!ValidKills(groups, killed)) throw new ArgumentException("Invalid enemy defeat record.");
             var counts = killed.GroupBy(id => id, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
-            return groups.Where(g => g.Tier == tier).Sum(g => g.Members.Min(id => counts.TryGetValue(id, out var c) ? c : 0));
+            return groups.Where(g => g.Tier == tier).Sum(g => g.Members.Min(id => counts.TryGetValue(id, out var kills) ? kills : 0));
         }
         public static int Bonus(EnemyGroup[] groups, string[] killed)
         {
             if (!ValidKills(groups, killed)) throw new ArgumentException("Invalid enemy defeat record.");
             var counts = killed.GroupBy(id => id, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
             // A tier 2 group wiped twice gives 50 × 2 = 100.
-            return groups.Sum(g => Points(g.Tier) * g.Members.Min(id => counts.TryGetValue(id, out var c) ? c : 0));
+            return groups.Sum(g => Points(g.Tier) * g.Members.Min(id => counts.TryGetValue(id, out var kills) ? kills : 0));
         }
     }
 }

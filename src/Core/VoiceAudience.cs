@@ -12,7 +12,7 @@ namespace ZALDEDEX.ScoreRace.Core {
   /// Both must be dead and on the same effective channel; Team also needs the same team.
   /// </summary>
   public static bool CanTalk(int aTeam,bool aDead,bool aWiped,DeadVoiceChannel aChannel,int bTeam,bool bDead,bool bWiped,DeadVoiceChannel bChannel){
-   var a=Effective(aTeam,aWiped,aChannel);
-   return aDead&&bDead&&a==Effective(bTeam,bWiped,bChannel)&&(a==DeadVoiceChannel.Global||aTeam==bTeam);}
+   var channel=Effective(aTeam,aWiped,aChannel);
+   return aDead&&bDead&&channel==Effective(bTeam,bWiped,bChannel)&&(channel==DeadVoiceChannel.Global||aTeam==bTeam);}
  }
 }
