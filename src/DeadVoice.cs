@@ -61,7 +61,7 @@ internal sealed class DeadVoice : IDisposable
             frame.Clear();
             resample = 0;
         }
-        foreach (var source in speakers.Values) source.Dispose();
+        foreach (var speaker in speakers.Values) speaker.Dispose();
         speakers.Clear();
     }
     private void SwitchChannel()
@@ -119,8 +119,8 @@ internal sealed class DeadVoice : IDisposable
         sourceVoice = recorder != null ? Access.Read<LocalVoice>(recorder, "voice") : null;
         if (recorder != null)
         {
-            var source = Access.Read<IAudioDesc>(recorder, "inputSource");
-            if (source != null) { sourceRate = source.SamplingRate; sourceChannels = Math.Max(1, source.Channels); }
+            var inputSource = Access.Read<IAudioDesc>(recorder, "inputSource");
+            if (inputSource != null) { sourceRate = inputSource.SamplingRate; sourceChannels = Math.Max(1, inputSource.Channels); }
         }
         gain = voiceChat != null ? Mathf.Clamp(Access.Read<float>(voiceChat, "microphoneVolumeMultiplier"), 0, 4) : 1;
         string[] receivers = playing ? p.Race.Participants.Where(id => id != p.Race.Net.Self && p.Spectators.CanTalk(id)).ToArray() : Array.Empty<string>();
@@ -175,18 +175,18 @@ internal sealed class DeadVoice : IDisposable
             // The channel must match both our effective channel and the sender's announced
             // presence channel.
             if (packetSequence < 0 || packetChannel != EffectiveChannel || packetChannel != p.Spectators.Presence(id)?.VoiceChannel) continue;
-            if (!speakers.TryGetValue(id, out var source)) speakers[id] = source = new Playback(id);
+            if (!speakers.TryGetValue(id, out var speaker)) speakers[id] = speaker = new Playback(id);
             // Sequence must increase. Duplicate and older packets are dropped. Playback starts at
             // -1, so sequence 0 is accepted.
-            if (packetSequence <= source.Sequence) continue;
-            source.Sequence = packetSequence;
-            source.At = Transport.Now;
-            source.Add(data);
-            if (voiceChat != null) source.Source.outputAudioMixerGroup = voiceChat.mixerMicrophoneSpectate;
+            if (packetSequence <= speaker.Sequence) continue;
+            speaker.Sequence = packetSequence;
+            speaker.LastPacketAt = Transport.Now;
+            speaker.Add(data);
+            if (voiceChat != null) speaker.Source.outputAudioMixerGroup = voiceChat.mixerMicrophoneSpectate;
         }
         // Speakers are dropped once we are alive again, once they may no longer talk, or after
-        // more than 3 Transport.Now units without a packet.
-        foreach (string id in speakers.Keys.Where(id => !dead || !p.Spectators.CanTalk(id) || Transport.Now - speakers[id].At > 3).ToArray())
+        // more than 3 seconds without a packet.
+        foreach (string id in speakers.Keys.Where(id => !dead || !p.Spectators.CanTalk(id) || Transport.Now - speakers[id].LastPacketAt > 3).ToArray())
         {
             speakers[id].Dispose();
             speakers.Remove(id);
@@ -229,8 +229,8 @@ internal sealed class DeadVoice : IDisposable
             for (int c = 0; c < channels; c++) mixed += samples[i + c];
             frame.Add(MediaPackets.MuLaw(mixed / channels * gain));
             if (frame.Count != Samples) continue;
-            using var ms = new MemoryStream();
-            using var writer = new BinaryWriter(ms);
+            using var stream = new MemoryStream();
+            using var writer = new BinaryWriter(stream);
             writer.Write(Magic);
             writer.Write(roundBytes);
             writer.Write(sequence++);
@@ -239,7 +239,7 @@ internal sealed class DeadVoice : IDisposable
             frame.Clear();
             // When 10 frames are queued, the oldest is dropped.
             if (outgoing.Count >= 10) outgoing.Dequeue();
-            outgoing.Enqueue(ms.ToArray());
+            outgoing.Enqueue(stream.ToArray());
         }
     }
     private void FallbackMicrophone()
@@ -308,9 +308,9 @@ internal sealed class DeadVoice : IDisposable
                 if (!muted.ContainsKey(source)) muted[source] = source.mute;
                 source.mute = true;
             }
-            else if (muted.TryGetValue(source, out bool archivedMute))
+            else if (muted.TryGetValue(source, out bool originalMute))
             {
-                source.mute = archivedMute;
+                source.mute = originalMute;
                 muted.Remove(source);
             }
         }
@@ -329,7 +329,7 @@ internal sealed class DeadVoice : IDisposable
         sourceVoice = null;
         StopMicrophone();
         RestoreMute();
-        foreach (var source in speakers.Values) source.Dispose();
+        foreach (var speaker in speakers.Values) speaker.Dispose();
         speakers.Clear();
         lock (captureLock) { frame.Clear(); outgoing.Clear(); }
     }
@@ -340,7 +340,7 @@ internal sealed class DeadVoice : IDisposable
         private readonly Queue<float> queue = new();
         private readonly object gate = new();
         public int Sequence = -1;
-        public double At;
+        public double LastPacketAt;
         public Playback(string id)
         {
             var holder = new GameObject("ScoreRace Dead Voice " + id);

@@ -76,17 +76,17 @@ internal sealed class GameBridge
     public readonly HuntTracker Hunts = new();
     private readonly Dictionary<ValuableObject, float> startingValues = new();
     private readonly List<(NavMeshAgent agent, bool stopped)> agents = new();
-    private StatSnapshot stats;
-    private StatSnapshot run;
-    private StatSnapshot progress;
-    private SimulationMode physics;
+    private StatSnapshot statsSnapshot;
+    private StatSnapshot runSnapshot;
+    private StatSnapshot progressSnapshot;
+    private SimulationMode simulationMode;
     private float timeScale;
     private int normalMaxPlayers;
     private int normalPhotonMax;
     private UnityEngine.Random.State random;
 
     public bool Active { get; private set; }
-    public bool Protected => stats != null;
+    public bool Protected => statsSnapshot != null;
     public bool Frozen { get; private set; }
     public bool AllowStart { get; private set; }
     public RoundPlan Plan;
@@ -109,10 +109,10 @@ internal sealed class GameBridge
             PhotonNetwork.Disconnect();
             // A bounded wait for the solo disconnect. It fails with an error rather than loading
             // the stage while still connected.
-            var empty = Transport.Now + 20;
+            var disconnectDeadline = Transport.Now + 20;
             while (PhotonNetwork.IsConnected)
             {
-                if (Transport.Now > empty) { error("Photon disconnect timed out."); yield break; }
+                if (Transport.Now > disconnectDeadline) { error("Photon disconnect timed out."); yield break; }
                 yield return null;
             }
         }
@@ -144,16 +144,16 @@ internal sealed class GameBridge
         try
         {
             VerifyLocalAuthority();
-            var values = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
+            var valuables = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
             // Every price must already be set before the starting values are recorded. Otherwise
             // unset prices would be captured as the baseline.
-            if (values.Any(v => !Access.Read<bool>(v, "dollarValueSet")))
+            if (valuables.Any(v => !Access.Read<bool>(v, "dollarValueSet")))
                 throw new InvalidOperationException("Valuable prices are not ready.");
             startingValues.Clear();
-            foreach (var value in values) startingValues.Add(value, Access.Read<float>(value, "dollarValueOriginal"));
+            foreach (var valuable in valuables) startingValues.Add(valuable, Access.Read<float>(valuable, "dollarValueOriginal"));
             VerifyStartingValuables();
-            Deliveries.Capture(values);
-            var expected = UnityEngine.Object.FindObjectsOfType<ItemAttributes>()
+            Deliveries.Capture(valuables);
+            var generated = UnityEngine.Object.FindObjectsOfType<ItemAttributes>()
                 .Where(x => x.item != null && plan.Items.Contains(x.item.name))
                 .Select(x => x.item.name).OrderBy(x => x, StringComparer.Ordinal).ToArray();
             // The required list is the plan's items repeated once per teammate in team play,
@@ -162,12 +162,12 @@ internal sealed class GameBridge
             // the comparison.
             var required = Enumerable.Range(0, plan.HasTeams && !plan.IsSpectator(self) ? plan.Teammates(self).Length : 1)
                 .SelectMany(_ => plan.Items).ToArray();
-            if (!expected.SequenceEqual(required.OrderBy(x => x, StringComparer.Ordinal)))
+            if (!generated.SequenceEqual(required.OrderBy(x => x, StringComparer.Ordinal)))
                 throw new InvalidOperationException("The generated item quantities do not match the host loadout.");
             // 100 base health plus 20 per health upgrade, so Loadout.Health 2 means 140. This must
             // match the playerHealth value that Prepare writes.
-            var health = 100 + 20 * plan.Loadout.Health;
-            if (Health != health || MaxHealth != Health)
+            var expectedHealth = 100 + 20 * plan.Loadout.Health;
+            if (Health != expectedHealth || MaxHealth != Health)
                 throw new InvalidOperationException("Starting health does not match the host loadout.");
             var avatar = PlayerAvatar.instance;
             var controller = PlayerController.instance;
@@ -195,20 +195,20 @@ internal sealed class GameBridge
                 "charging-station:" + Pose(ChargingStation.instance.transform) + ":30/3"
             };
             foreach (var module in UnityEngine.Object.FindObjectsOfType<Module>()) records.Add("module:" + Pose(module.transform));
-            foreach (var value in values) records.Add("value:" + Pose(value.transform) + ":" +
-                Access.Read<float>(value, "dollarValueOriginal").ToString("R", CultureInfo.InvariantCulture) + "/" +
-                Access.Read<float>(value, "dollarValueCurrent").ToString("R", CultureInfo.InvariantCulture));
+            foreach (var valuable in valuables) records.Add("value:" + Pose(valuable.transform) + ":" +
+                Access.Read<float>(valuable, "dollarValueOriginal").ToString("R", CultureInfo.InvariantCulture) + "/" +
+                Access.Read<float>(valuable, "dollarValueCurrent").ToString("R", CultureInfo.InvariantCulture));
             foreach (var enemy in UnityEngine.Object.FindObjectsOfType<EnemyParent>()) records.Add("enemy:" + Pose(enemy.transform));
             foreach (var extraction in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>()) records.Add("extraction:" + Pose(extraction.transform));
             if (!plan.HasTeams || plan.IsSpectator(self))
-                foreach (var item in UnityEngine.Object.FindObjectsOfType<ItemAttributes>())
-                    records.Add("item:" + item.item.name + ":" + Pose(item.transform));
+                foreach (var attributes in UnityEngine.Object.FindObjectsOfType<ItemAttributes>())
+                    records.Add("item:" + attributes.item.name + ":" + Pose(attributes.transform));
             if (!plan.HasTeams || plan.IsSpectator(self))
-                foreach (var physics in UnityEngine.Object.FindObjectsOfType<PhysGrabObject>())
+                foreach (var grabObject in UnityEngine.Object.FindObjectsOfType<PhysGrabObject>())
                 {
-                    records.Add("physics:" + Pose(physics.transform));
-                    var body = physics.GetComponent<Rigidbody>();
-                    if (body != null) records.Add("mass:" + Pose(physics.transform) + ":" +
+                    records.Add("physics:" + Pose(grabObject.transform));
+                    var body = grabObject.GetComponent<Rigidbody>();
+                    if (body != null) records.Add("mass:" + Pose(grabObject.transform) + ":" +
                         body.mass.ToString("R", CultureInfo.InvariantCulture));
                 }
             foreach (var battery in UnityEngine.Object.FindObjectsOfType<ItemBattery>())
@@ -233,7 +233,7 @@ internal sealed class GameBridge
                 var teamStage = Codec.Read<TeamStage>(CheckpointPayload.Unpack(
                     (byte[])PhotonNetwork.CurrentRoom.CustomProperties["sr-stage"]));
                 Hunts.Restore(teamStage.Hunts);
-                if (teamStage.Stage.Value != values.Sum(v => (long)Access.Read<float>(v, "dollarValueOriginal")) ||
+                if (teamStage.Stage.Value != valuables.Sum(v => (long)Access.Read<float>(v, "dollarValueOriginal")) ||
                     teamStage.Stage.Health != MaxHealth ||
                     teamStage.Stage.ExtractionPoints != extractions)
                     throw new InvalidOperationException("Team stage values differ.");
@@ -241,7 +241,7 @@ internal sealed class GameBridge
                 yield break;
             }
             Plugin.Log.LogInfo("Cosmetic boxes captured: " + Cosmetics.Initial.Length +
-                               "; full-health bonus: " + Cosmetics.ReferenceWeight * 50);
+                               "; full-health bonus: " + Cosmetics.ReferenceWeight * Core.Cosmetics.PointsPerWeight);
             if (!plan.HasTeams || plan.IsSpectator(self))
                 records.Add("spawn:" + Pose(PlayerAvatar.instance.transform));
             records.Add("goal:" + Access.Read<int>(RoundDirector.instance, "haulGoal") + ":" +
@@ -249,7 +249,7 @@ internal sealed class GameBridge
             // Each valuable is truncated to a whole number before summing, so 99.9 + 100.6 gives
             // 99 + 100 = 199. The team comparison above sums the values the same way, so the two
             // must stay identical.
-            var stageValue = values.Sum(v => (long)Access.Read<float>(v, "dollarValueOriginal"));
+            var stageValue = valuables.Sum(v => (long)Access.Read<float>(v, "dollarValueOriginal"));
             if (stageValue <= 0) throw new InvalidOperationException("No initial valuable value.");
             // The records are sorted ordinally before hashing, so the fingerprint does not depend
             // on the order FindObjectsOfType returns objects in.
@@ -308,7 +308,7 @@ internal sealed class GameBridge
         CaptureNormalState();
         try
         {
-            GameManager.instance.SetMaxPlayers(150);
+            GameManager.instance.SetMaxPlayers(Rules.MaximumPlayers);
             GameManager.instance.localTest = false;
             RunManager.instance.ResetProgress();
             GameManager.instance.SetConnectRandom(false);
@@ -333,10 +333,10 @@ internal sealed class GameBridge
         // OpenPrivateLobby would otherwise overwrite the pre-race state with already altered
         // values. Restore clears the snapshot again.
         if (Protected) return;
-        stats = new StatSnapshot(StatsManager.instance);
-        run = new StatSnapshot(RunManager.instance);
-        if (ProgressionManager.instance != null) progress = new StatSnapshot(ProgressionManager.instance);
-        physics = Physics.simulationMode;
+        statsSnapshot = new StatSnapshot(StatsManager.instance);
+        runSnapshot = new StatSnapshot(RunManager.instance);
+        if (ProgressionManager.instance != null) progressSnapshot = new StatSnapshot(ProgressionManager.instance);
+        simulationMode = Physics.simulationMode;
         timeScale = Time.timeScale;
         random = UnityEngine.Random.state;
         normalMaxPlayers = GameManager.instance.maxPlayers;
@@ -375,8 +375,8 @@ internal sealed class GameBridge
         stats.runStats["lives"] = 1;
         // Three charges out of a total of 30. VerifyStartingStation later requires chargeTotal 30,
         // chargeInt 3 and chargeFloat 0.3.
-        stats.runStats["chargingStationCharge"] = 3;
-        stats.runStats["chargingStationChargeTotal"] = 30;
+        stats.runStats["chargingStationCharge"] = Supplies.StationCrystals;
+        stats.runStats["chargingStationChargeTotal"] = Supplies.StationChargePercent;
         stats.runStats["totalHaul"] = 0;
 
         // Steam discovery order is nondeterministic; the exact host-owned roster is authoritative.
@@ -454,14 +454,14 @@ internal sealed class GameBridge
     {
         foreach (var pair in startingValues)
         {
-            var value = pair.Key;
+            var valuable = pair.Key;
             // Exact float equality is intended. A valuable counts as untouched only if both its
             // original and current price still equal the price captured at load. Destroyed,
             // negative or non-finite entries fail the check.
-            if (value == null || !Access.Read<bool>(value, "dollarValueSet") ||
+            if (valuable == null || !Access.Read<bool>(valuable, "dollarValueSet") ||
                 !Rules.Finite(pair.Value) || pair.Value < 0 ||
-                Access.Read<float>(value, "dollarValueOriginal") != pair.Value ||
-                Access.Read<float>(value, "dollarValueCurrent") != pair.Value)
+                Access.Read<float>(valuable, "dollarValueOriginal") != pair.Value ||
+                Access.Read<float>(valuable, "dollarValueCurrent") != pair.Value)
                 throw new InvalidOperationException("A starting valuable was damaged, removed or changed before the race.");
         }
     }
@@ -469,8 +469,8 @@ internal sealed class GameBridge
     private void VerifyStartingStation()
     {
         var station = ChargingStation.instance;
-        if (station == null || Access.Read<int>(station, "chargeTotal") != 30 ||
-            Access.Read<int>(station, "chargeInt") != 3 ||
+        if (station == null || Access.Read<int>(station, "chargeTotal") != Supplies.StationChargePercent ||
+            Access.Read<int>(station, "chargeInt") != Supplies.StationCrystals ||
             !Mathf.Approximately(Access.Read<float>(station, "chargeFloat"), 0.3f))
             throw new InvalidOperationException("The charging station must start at 30% with three installed crystals.");
     }
@@ -508,7 +508,7 @@ internal sealed class GameBridge
         foreach (var item in agents)
             if (item.agent != null && item.agent.enabled && item.agent.isOnNavMesh) item.agent.isStopped = item.stopped;
         agents.Clear();
-        Physics.simulationMode = physics;
+        Physics.simulationMode = simulationMode;
         Frozen = false;
         Plugin.Log.LogInfo("Native menu key: " + InputManager.instance.GetKeyString(InputKey.Menu));
     }
@@ -522,7 +522,7 @@ internal sealed class GameBridge
             if (item.agent != null && item.agent.enabled && item.agent.isOnNavMesh)
                 item.agent.isStopped = item.stopped;
         agents.Clear();
-        Physics.simulationMode = physics;
+        Physics.simulationMode = simulationMode;
         Frozen = false;
     }
 
@@ -591,8 +591,8 @@ internal sealed class GameBridge
         Active = false; Frozen = false; AllowStart = false;
         Plan = null;
         agents.Clear(); Cosmetics.Clear(); Deliveries.Clear(); Hunts.Clear(); startingValues.Clear();
-        Physics.simulationMode = physics; Time.timeScale = 1;
-        GameManager.instance.SetMaxPlayers(150); GameManager.instance.SetGameMode(0);
+        Physics.simulationMode = simulationMode; Time.timeScale = 1;
+        GameManager.instance.SetMaxPlayers(Rules.MaximumPlayers); GameManager.instance.SetGameMode(0);
         GameManager.instance.localTest = false; GameManager.instance.SetConnectRandom(false);
         GameManager.instance.SetLobbyType(GameManager.LobbyTypes.Private);
         RunManager.instance.ResetProgress();
@@ -658,17 +658,17 @@ internal sealed class GameBridge
     {
         // Nothing to undo when no snapshot is held and no race is active.
         if (!Protected && !Active) return;
-        stats?.Restore();
-        run?.Restore();
-        progress?.Restore();
+        statsSnapshot?.Restore();
+        runSnapshot?.Restore();
+        progressSnapshot?.Restore();
         // Clearing the snapshots lets the next CaptureNormalState take a fresh one.
-        stats = run = progress = null;
+        statsSnapshot = runSnapshot = progressSnapshot = null;
         if (GameManager.instance != null)
         {
             GameManager.instance.maxPlayers = normalMaxPlayers;
             GameManager.instance.maxPlayersPhoton = normalPhotonMax;
         }
-        Physics.simulationMode = physics;
+        Physics.simulationMode = simulationMode;
         Time.timeScale = timeScale;
         UnityEngine.Random.state = random;
         Active = Frozen = AllowStart = false;

@@ -174,7 +174,7 @@ internal static class Determinism
                 __originalMethod.DeclaringType == typeof(EnemyParent) && (__originalMethod.Name == "Logic" || __originalMethod.Name == "PlayerCloseLogic"));
         }
     }
-    public static void Install(Harmony h)
+    public static void Install(Harmony harmony)
     {
         foreach (var name in new[] { "LevelGenerator", "ValuableDirector", "ValuableObject", "Module", "ModulePropSwitch", "ModulePropLight", "ModuleProp",
             "EnemyDirector", "EnemyParent", "Enemy", "RoundDirector", "ExtractionPoint", "LevelPoint", "LevelPointEnemy", "LevelPointNavMesh", "PhysGrabObject", "ItemAttributes" })
@@ -187,10 +187,10 @@ internal static class Determinism
                 // Generic and abstract methods cannot be patched.
                 if (method.IsGenericMethod || method.IsAbstract) continue;
                 if (method.ReturnType == typeof(System.Collections.IEnumerator))
-                    h.Patch(method, postfix: new HarmonyMethod(typeof(Determinism), nameof(Wrap)));
+                    harmony.Patch(method, postfix: new HarmonyMethod(typeof(Determinism), nameof(Wrap)));
                 else if (method.Name == "Start" || method.Name == "Awake" || method.Name.Contains("Setup") || method.Name.Contains("Generation") ||
                     method.Name.Contains("Spawn") || method.Name == "DollarValueSetLogic" || method.Name == "GetEnemy" || method.Name == "GetValue")
-                    h.Patch(method, prefix: new HarmonyMethod(typeof(Determinism), nameof(Enter)),
+                    harmony.Patch(method, prefix: new HarmonyMethod(typeof(Determinism), nameof(Enter)),
                         finalizer: new HarmonyMethod(typeof(Determinism), nameof(Leave)));
             }
         }
@@ -207,7 +207,7 @@ internal sealed class EnvironmentScan(string ownConfigPath)
         var errors = new System.Collections.Generic.List<string>();
         var configs = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.SortedDictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
         // Digests are compared. Display is only for people.
-        void Add(string c, string k, string value, string display) => entries.Add(new() { Category = c, Key = k, Digest = Hash.Text(value), Display = display });
+        void Add(string category, string key, string value, string display) => entries.Add(new() { Category = category, Key = key, Digest = Hash.Text(value), Display = display });
         Add("runtime", "game", Application.version, Application.version);
         Add("runtime", "loader", typeof(BepInEx.BaseUnityPlugin).Assembly.GetName().Version.ToString(),
             typeof(BepInEx.BaseUnityPlugin).Assembly.GetName().Version.ToString());
@@ -276,7 +276,7 @@ internal sealed class EnvironmentScan(string ownConfigPath)
                         if (extension == ".log" || extension == ".pdb" ||
                             new[] { "readme.md", "changelog.md", "license", "license.txt", "manifest.json", "icon.png" }.Contains(System.IO.Path.GetFileName(path).ToLowerInvariant())) continue;
                         string key = Logical(path, BepInEx.Paths.BepInExRootPath);
-                        try { string h = FileHash(path, force); entries.Add(new() { Category = "file", Key = key, Digest = h, Display = "SHA256 " + h.Substring(0, 12) }); }
+                        try { string hash = FileHash(path, force); entries.Add(new() { Category = "file", Key = key, Digest = hash, Display = "SHA256 " + hash.Substring(0, 12) }); }
                         catch (Exception x) { errors.Add("File " + key + ": " + x.Message); }
                     }
                 }
@@ -329,29 +329,29 @@ internal sealed class StatSnapshot
     private readonly System.Collections.Generic.List<Action> restore = new();
     public StatSnapshot(object instance)
     {
-        foreach (var f in instance.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
+        foreach (var fieldInfo in instance.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
         {
-            object? v = f.GetValue(instance);
+            object? value = fieldInfo.GetValue(instance);
             // Collections are refilled in place so references held elsewhere stay valid. Element
             // copies are shallow.
-            if (v is System.Collections.Generic.Dictionary<string, int> d)
-            { var copy = d.ToArray(); restore.Add(() => { d.Clear(); foreach (var e in copy) d[e.Key] = e.Value; }); continue; }
-            if (v is System.Collections.Generic.Dictionary<string, string> ds)
-            { var copy = ds.ToArray(); restore.Add(() => { ds.Clear(); foreach (var e in copy) ds[e.Key] = e.Value; }); continue; }
-            if (v is System.Collections.Generic.List<string> ls)
-            { var copy = ls.ToArray(); restore.Add(() => { ls.Clear(); ls.AddRange(copy); }); continue; }
-            if (v is System.Collections.Generic.List<EnemySetup> le)
-            { var copy = le.ToArray(); restore.Add(() => { le.Clear(); le.AddRange(copy); }); continue; }
+            if (value is System.Collections.Generic.Dictionary<string, int> intTable)
+            { var copy = intTable.ToArray(); restore.Add(() => { intTable.Clear(); foreach (var entry in copy) intTable[entry.Key] = entry.Value; }); continue; }
+            if (value is System.Collections.Generic.Dictionary<string, string> stringTable)
+            { var copy = stringTable.ToArray(); restore.Add(() => { stringTable.Clear(); foreach (var entry in copy) stringTable[entry.Key] = entry.Value; }); continue; }
+            if (value is System.Collections.Generic.List<string> stringList)
+            { var copy = stringList.ToArray(); restore.Add(() => { stringList.Clear(); stringList.AddRange(copy); }); continue; }
+            if (value is System.Collections.Generic.List<EnemySetup> setupList)
+            { var copy = setupList.ToArray(); restore.Add(() => { setupList.Clear(); setupList.AddRange(copy); }); continue; }
             // Level references are restored even from readonly fields, because this check comes
             // before the readonly skip.
-            if (v is Level)
-            { restore.Add(() => f.SetValue(instance, v)); continue; }
-            if (f.IsInitOnly)
+            if (value is Level)
+            { restore.Add(() => fieldInfo.SetValue(instance, value)); continue; }
+            if (fieldInfo.IsInitOnly)
                 continue;
             // Other reference-typed fields are not captured.
-            if (f.FieldType.IsPrimitive || f.FieldType.IsEnum || f.FieldType == typeof(string))
-                restore.Add(() => f.SetValue(instance, v));
+            if (fieldInfo.FieldType.IsPrimitive || fieldInfo.FieldType.IsEnum || fieldInfo.FieldType == typeof(string))
+                restore.Add(() => fieldInfo.SetValue(instance, value));
         }
     }
-    public void Restore() { foreach (var a in restore) a(); }
+    public void Restore() { foreach (var action in restore) action(); }
 }

@@ -56,11 +56,11 @@ internal static class LobbyCapacity
         }
         if (SteamManager.instance != null)
         {
-            Lobby value = Access.Read<Lobby>(SteamManager.instance, "currentLobby");
+            Lobby lobby = Access.Read<Lobby>(SteamManager.instance, "currentLobby");
             // Only the lobby owner may write MaxMembers.
-            if (value.Id.IsValid && SteamClient.IsValid && value.IsOwnedBy(SteamClient.SteamId))
+            if (lobby.Id.IsValid && SteamClient.IsValid && lobby.IsOwnedBy(SteamClient.SteamId))
             {
-                value.MaxMembers = 150;
+                lobby.MaxMembers = 150;
             }
         }
         return false;

@@ -19,7 +19,7 @@ internal static class MenuPointerOverlay
 
     private static readonly Vector3[] corners = new Vector3[4];
 
-    private static GameObject nativeMesh;
+    private static GameObject nativePointer;
 
     private static bool restoreNative;
 
@@ -37,10 +37,10 @@ internal static class MenuPointerOverlay
 
     public static void Render()
     {
-        GameObject gameObject = ((MenuCursor.instance != null && MenuCursor.instance.transform.childCount > 0) ? MenuCursor.instance.transform.GetChild(0).gameObject : null);
-        RawImage rawImage = ((gameObject != null) ? gameObject.GetComponentInChildren<RawImage>(includeInactive: true) : null);
+        GameObject pointer = ((MenuCursor.instance != null && MenuCursor.instance.transform.childCount > 0) ? MenuCursor.instance.transform.GetChild(0).gameObject : null);
+        RawImage pointerImage = ((pointer != null) ? pointer.GetComponentInChildren<RawImage>(includeInactive: true) : null);
         // If anything is missing, the overlay is hidden and the native pointer is handed back.
-        if (requestedFrame != Time.frameCount || !Application.isFocused || rawImage == null || rawImage.texture == null)
+        if (requestedFrame != Time.frameCount || !Application.isFocused || pointerImage == null || pointerImage.texture == null)
         {
             if (root != null)
             {
@@ -51,36 +51,36 @@ internal static class MenuPointerOverlay
         }
         // When the cursor object changes, the old one is restored first. restoreNative records
         // whether the new one was active, so it is re-shown only in that case.
-        if (nativeMesh != gameObject)
+        if (nativePointer != pointer)
         {
             RestoreNative();
-            nativeMesh = gameObject;
-            restoreNative = gameObject.activeSelf;
+            nativePointer = pointer;
+            restoreNative = pointer.activeSelf;
         }
         if (root == null)
         {
-            GameObject obj = new GameObject("ScoreRace Foreground Cursor", typeof(RectTransform), typeof(Canvas));
+            GameObject rootObject = new GameObject("ScoreRace Foreground Cursor", typeof(RectTransform), typeof(Canvas));
             // Survives scene loads, so only Dispose removes it.
-            Object.DontDestroyOnLoad(obj);
-            root = obj.GetComponent<RectTransform>();
-            Canvas component = obj.GetComponent<Canvas>();
-            component.renderMode = RenderMode.ScreenSpaceOverlay;
-            component.sortingOrder = 32760;
-            GameObject obj2 = new GameObject("Native pointer", typeof(RectTransform), typeof(RawImage));
-            obj2.transform.SetParent(root, worldPositionStays: false);
-            arrow = obj2.GetComponent<RectTransform>();
+            Object.DontDestroyOnLoad(rootObject);
+            root = rootObject.GetComponent<RectTransform>();
+            Canvas overlayCanvas = rootObject.GetComponent<Canvas>();
+            overlayCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            overlayCanvas.sortingOrder = 32760;
+            GameObject arrowObject = new GameObject("Native pointer", typeof(RectTransform), typeof(RawImage));
+            arrowObject.transform.SetParent(root, worldPositionStays: false);
+            arrow = arrowObject.GetComponent<RectTransform>();
             arrow.anchorMax = (arrow.anchorMin = new Vector2(0.5f, 0.5f));
-            image = obj2.GetComponent<RawImage>();
+            image = arrowObject.GetComponent<RawImage>();
             image.raycastTarget = false;
             image.maskable = false;
         }
         root.gameObject.SetActive(value: true);
-        image.texture = rawImage.texture;
-        image.material = rawImage.material;
-        image.color = rawImage.color;
-        image.uvRect = rawImage.uvRect;
-        rawImage.rectTransform.GetWorldCorners(corners);
-        Canvas canvas = rawImage.canvas;
+        image.texture = pointerImage.texture;
+        image.material = pointerImage.material;
+        image.color = pointerImage.color;
+        image.uvRect = pointerImage.uvRect;
+        pointerImage.rectTransform.GetWorldCorners(corners);
+        Canvas canvas = pointerImage.canvas;
         // Screen-space overlay canvases have no camera. Other canvases use their own camera, or
         // else CameraOverlay's.
         Camera camera = ((canvas == null || canvas.renderMode != RenderMode.ScreenSpaceOverlay) ? (canvas?.worldCamera ?? CameraOverlay.instance?.GetComponent<Camera>()) : null);
@@ -90,35 +90,35 @@ internal static class MenuPointerOverlay
             {
                 return RectTransformUtility.WorldToScreenPoint(null, world);
             }
-            Vector3 vector = camera.WorldToViewportPoint(world);
-            return new Vector2(vector.x * (float)Screen.width, vector.y * (float)Screen.height);
+            Vector3 viewport = camera.WorldToViewportPoint(world);
+            return new Vector2(viewport.x * (float)Screen.width, viewport.y * (float)Screen.height);
         }
         // GetWorldCorners returns bottom-left, top-left, top-right, bottom-right. Corner 3 minus
         // corner 0 is the bottom edge (width and angle), and corner 1 minus corner 0 is the
         // height.
-        Vector2 vector2 = ScreenPoint(corners[3]) - ScreenPoint(corners[0]);
-        Vector2 vector3 = ScreenPoint(corners[1]) - ScreenPoint(corners[0]);
-        arrow.sizeDelta = new Vector2(vector2.magnitude, vector3.magnitude);
-        arrow.pivot = rawImage.rectTransform.pivot;
+        Vector2 bottomEdge = ScreenPoint(corners[3]) - ScreenPoint(corners[0]);
+        Vector2 leftEdge = ScreenPoint(corners[1]) - ScreenPoint(corners[0]);
+        arrow.sizeDelta = new Vector2(bottomEdge.magnitude, leftEdge.magnitude);
+        arrow.pivot = pointerImage.rectTransform.pivot;
         // 57.29578 converts the radians from Atan2 into degrees.
-        arrow.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(vector2.y, vector2.x) * 57.29578f);
+        arrow.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(bottomEdge.y, bottomEdge.x) * 57.29578f);
         // Keeps the image's offset from the cursor root, applied on top of the mouse position.
-        Vector2 vector4 = ScreenPoint(rawImage.rectTransform.position) - ScreenPoint(MenuCursor.instance.transform.position);
-        RectTransformUtility.ScreenPointToLocalPointInRectangle(root, (Vector2)Input.mousePosition + vector4, null, out var localPoint);
+        Vector2 offset = ScreenPoint(pointerImage.rectTransform.position) - ScreenPoint(MenuCursor.instance.transform.position);
+        RectTransformUtility.ScreenPointToLocalPointInRectangle(root, (Vector2)Input.mousePosition + offset, null, out var localPoint);
         arrow.anchoredPosition = localPoint;
         // The object is deactivated each frame, so OR keeps the earlier "was active" until
         // RestoreNative.
-        restoreNative |= gameObject.activeSelf;
-        gameObject.SetActive(value: false);
+        restoreNative |= pointer.activeSelf;
+        pointer.SetActive(value: false);
     }
 
     private static void RestoreNative()
     {
-        if (nativeMesh != null && restoreNative)
+        if (nativePointer != null && restoreNative)
         {
-            nativeMesh.SetActive(value: true);
+            nativePointer.SetActive(value: true);
         }
-        nativeMesh = null;
+        nativePointer = null;
         restoreNative = false;
     }
 

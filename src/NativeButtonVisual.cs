@@ -36,53 +36,53 @@ internal sealed class NativeButtonVisual
             }
         }
         wasHover = hover;
-        bool flag = pressed || Time.unscaledTime < flashUntil;
+        bool flashing = pressed || Time.unscaledTime < flashUntil;
         // The flash fades from Click to Hover over 0.2 s. At press it is Click, 0.1 s later it is
         // halfway, and at 0.2 s it is Hover.
-        background.color = (enabled ? (flag ? Color.Lerp(Click, Hover, 1f - Mathf.Clamp01((flashUntil - Time.unscaledTime) / 0.2f)) : ((hover || selected) ? Hover : Color.clear)) : Color.clear);
-        label.color = (enabled ? ((flag || selected) ? Click : (hover ? Color.white : Color.gray)) : new Color(0.3f, 0.3f, 0.3f));
+        background.color = (enabled ? (flashing ? Color.Lerp(Click, Hover, 1f - Mathf.Clamp01((flashUntil - Time.unscaledTime) / 0.2f)) : ((hover || selected) ? Hover : Color.clear)) : Color.clear);
+        label.color = (enabled ? ((flashing || selected) ? Click : (hover ? Color.white : Color.gray)) : new Color(0.3f, 0.3f, 0.3f));
         label.rectTransform.anchoredPosition = new Vector2(0f, hover ? scale : 0f);
-        bool flag2 = enabled && (hover || selected || flag);
+        bool outlined = enabled && (hover || selected || flashing);
         // The outline is built lazily and rebuilt if the Unity objects were destroyed, which makes
         // frame[0] compare equal to null.
-        if (flag2 && (frame == null || frame[0] == null))
+        if (outlined && (frame == null || frame[0] == null))
         {
             frame = new Image[4];
             for (int i = 0; i < frame.Length; i++)
             {
-                GameObject gameObject = new GameObject("Focus outline " + i, typeof(RectTransform), typeof(Image));
-                gameObject.layer = background.gameObject.layer;
-                gameObject.transform.SetParent(background.transform, worldPositionStays: false);
-                frame[i] = gameObject.GetComponent<Image>();
+                GameObject edgeObject = new GameObject("Focus outline " + i, typeof(RectTransform), typeof(Image));
+                edgeObject.layer = background.gameObject.layer;
+                edgeObject.transform.SetParent(background.transform, worldPositionStays: false);
+                frame[i] = edgeObject.GetComponent<Image>();
                 frame[i].raycastTarget = false;
-                RectTransform rectTransform = frame[i].rectTransform;
+                RectTransform edge = frame[i].rectTransform;
                 // Indices 0 and 1 are the bottom and top edges. Indices 2 and 3 are the left and
                 // right edges.
                 if (i < 2)
                 {
-                    rectTransform.anchorMin = new Vector2(0f, i);
-                    rectTransform.anchorMax = new Vector2(1f, i);
-                    rectTransform.pivot = new Vector2(0.5f, i);
+                    edge.anchorMin = new Vector2(0f, i);
+                    edge.anchorMax = new Vector2(1f, i);
+                    edge.pivot = new Vector2(0.5f, i);
                 }
                 else
                 {
-                    rectTransform.anchorMin = new Vector2(i - 2, 0f);
-                    rectTransform.anchorMax = new Vector2(i - 2, 1f);
-                    rectTransform.pivot = new Vector2(i - 2, 0.5f);
+                    edge.anchorMin = new Vector2(i - 2, 0f);
+                    edge.anchorMax = new Vector2(i - 2, 1f);
+                    edge.pivot = new Vector2(i - 2, 0.5f);
                 }
-                rectTransform.anchoredPosition = Vector2.zero;
+                edge.anchoredPosition = Vector2.zero;
             }
         }
         if (frame != null && frame[0] != null)
         {
             // Thickness is 2×scale, at least 0.75, capped at 8% of the button height. For scale 1
             // and height 20 that gives min(2, 1.6) = 1.6.
-            float num = Mathf.Min(Mathf.Max(0.75f, 2f * scale), background.rectTransform.rect.height * 0.08f);
+            float thickness = Mathf.Min(Mathf.Max(0.75f, 2f * scale), background.rectTransform.rect.height * 0.08f);
             for (int j = 0; j < frame.Length; j++)
             {
-                frame[j].gameObject.SetActive(flag2);
+                frame[j].gameObject.SetActive(outlined);
                 frame[j].color = (hover ? Color.white : Click);
-                frame[j].rectTransform.sizeDelta = ((j < 2) ? new Vector2(0f, num) : new Vector2(num, 0f));
+                frame[j].rectTransform.sizeDelta = ((j < 2) ? new Vector2(0f, thickness) : new Vector2(thickness, 0f));
             }
         }
     }

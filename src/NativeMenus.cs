@@ -10,7 +10,7 @@ using UnityEngine.UI;
 namespace ZALDEDEX.ScoreRace;
 
 /// <summary>
-/// Blocks a second region pick while a host is still pending.
+/// Hides title buttons and hosts after a region pick; a second pick is blocked while a host is pending.
 /// </summary>
 internal static class NativeMenus
 {
@@ -22,60 +22,58 @@ internal static class NativeMenus
         {
             return;
         }
-        MenuButton[] array = (from b in ((Component)page).GetComponentsInChildren<MenuButton>(true)
-            where ((Component)b).gameObject.activeSelf
+        MenuButton[] buttons = (from b in page.GetComponentsInChildren<MenuButton>(true)
+            where b.gameObject.activeSelf
             select b).ToArray();
         // Hidden buttons are the tutorial, random play and public game buttons.
-        MenuButton[] hidden = array.Where((MenuButton b) => (UnityEngine.Object)(object)b == page.tutorialButton || NativeMenus.HasMainMenuAction(b, "ButtonEventTutorial") || NativeMenus.HasMainMenuAction(b, "ButtonEventPlayRandom") || NativeMenus.IsPublicGameButton(b)).ToArray();
+        MenuButton[] hidden = buttons.Where((MenuButton b) => b == page.tutorialButton || NativeMenus.HasMainMenuAction(b, "ButtonEventTutorial") || NativeMenus.HasMainMenuAction(b, "ButtonEventPlayRandom") || NativeMenus.IsPublicGameButton(b)).ToArray();
         if (hidden.Length == 0)
         {
             return;
         }
-        Plugin.Log.LogInfo((object)("Title buttons hidden: " + string.Join(", ", hidden.Select((MenuButton b) => ((UnityEngine.Object)(object)b).name).ToArray())));
+        Plugin.Log.LogInfo("Title buttons hidden: " + string.Join(", ", hidden.Select((MenuButton b) => b.name).ToArray()));
         // In each parent holding more than one button, visible buttons move up into the highest
         // slots in order. With slots 100, 50, 0 and -50 and the second button hidden, the others
         // take 100, 50 and 0.
-        foreach (IGrouping<Transform, MenuButton> item in (from b in array
-            group b by ((Component)b).transform.parent into ds
-            where ds.Count() > 1
-            select ds).ToArray())
+        foreach (IGrouping<Transform, MenuButton> siblings in (from b in buttons
+            group b by b.transform.parent into g
+            where g.Count() > 1
+            select g).ToArray())
         {
-            MenuButton[] array3 = (from ds in item
-                orderby ((Component)ds).transform.localPosition.y descending
-                select ds).ToArray();
-            float[] arrYPositions = (from ds in array3
-                select ((Component)ds).transform.localPosition.y).ToArray();
-            int num = 0;
-            MenuButton[] array4 = array3;
-            foreach (MenuButton menuButton in array4.Where((MenuButton b) => !hidden.Contains(b)))
+            MenuButton[] ordered = (from b in siblings
+                orderby b.transform.localPosition.y descending
+                select b).ToArray();
+            float[] slotY = (from b in ordered
+                select b.transform.localPosition.y).ToArray();
+            int slot = 0;
+            foreach (MenuButton menuButton in ordered.Where((MenuButton b) => !hidden.Contains(b)))
             {
-                Vector3 localPosition = ((Component)menuButton).transform.localPosition;
-                localPosition.y = arrYPositions[num++];
-                ((Component)menuButton).transform.localPosition = localPosition;
+                Vector3 localPosition = menuButton.transform.localPosition;
+                localPosition.y = slotY[slot++];
+                menuButton.transform.localPosition = localPosition;
                 // The stored original position is updated so it matches the new slot.
                 Access.Set(menuButton, "originalButtonPosition", (Vector2)localPosition);
             }
         }
-        MenuButton[] array5 = hidden;
-        foreach (MenuButton menuButton2 in array5)
+        foreach (MenuButton menuButton in hidden)
         {
-            Button component = ((Component)menuButton2).GetComponent<Button>();
-            if (component != null)
+            Button button = menuButton.GetComponent<Button>();
+            if (button != null)
             {
-                component.interactable = false;
+                button.interactable = false;
             }
-            Access.Set(menuButton2, "disabled", true);
-            ((Component)menuButton2).gameObject.SetActive(false);
+            Access.Set(menuButton, "disabled", true);
+            menuButton.gameObject.SetActive(false);
         }
         Access.Set(page, "tutorialButtonBlinkActive", false);
-        MenuPage component2 = ((Component)page).GetComponent<MenuPage>();
+        MenuPage menuPage = page.GetComponent<MenuPage>();
         // Selectable elements under hidden buttons are dropped so menu navigation skips them.
-        Access.Read<System.Collections.Generic.List<MenuSelectableElement>>(component2, "selectableElements").RemoveAll((MenuSelectableElement e) => (UnityEngine.Object)(object)e != null && hidden.Any((MenuButton b) => ((Component)e).transform.IsChildOf(((Component)b).transform)));
-        MenuButton[] array6 = array.Where((MenuButton b) => !hidden.Contains(b)).ToArray();
-        if (array6.Length != 0)
+        Access.Read<System.Collections.Generic.List<MenuSelectableElement>>(menuPage, "selectableElements").RemoveAll((MenuSelectableElement e) => e != null && hidden.Any((MenuButton b) => e.transform.IsChildOf(b.transform)));
+        MenuButton[] remaining = buttons.Where((MenuButton b) => !hidden.Contains(b)).ToArray();
+        if (remaining.Length != 0)
         {
             // Recomputed from the remaining buttons after they have been moved.
-            Access.Set(component2, "bottomElementYPos", array6.Min((MenuButton b) => ((Component)b).transform.localPosition.y));
+            Access.Set(menuPage, "bottomElementYPos", remaining.Min((MenuButton b) => b.transform.localPosition.y));
         }
     }
 
@@ -97,7 +95,7 @@ internal static class NativeMenus
         Access.Set(DataDirector.instance, "networkRegion", region);
         SemiFunc.MainMenuSetMultiplayer();
         MenuManager.instance.PageCloseAll();
-        ((MonoBehaviour)Plugin.Instance).StartCoroutine(HostAfterRegionCloses(page));
+        Plugin.Instance.StartCoroutine(HostAfterRegionCloses(page));
         return false;
     }
 
@@ -119,7 +117,7 @@ internal static class NativeMenus
         }
         if ((bool)page)
         {
-            Plugin.Log.LogError((object)"The region page did not close before private lobby creation.");
+            Plugin.Log.LogError("The region page did not close before private lobby creation.");
             MenuManager.instance.PageCloseAll();
             MenuManager.instance.PageOpen(MenuPageIndex.Main);
         }
@@ -131,15 +129,15 @@ internal static class NativeMenus
 
     internal static bool HasMainMenuAction(MenuButton menuButton, string method)
     {
-        Button button = ((Component)menuButton).GetComponent<Button>();
-        if ((UnityEngine.Object)button == (UnityEngine.Object)null)
+        Button button = menuButton.GetComponent<Button>();
+        if (button == null)
         {
             return false;
         }
         // Only persistent listeners that target MenuPageMain are checked. Listeners added at
         // runtime are not seen.
-        return Enumerable.Range(0, ((UnityEvent)button.onClick).GetPersistentEventCount()).Any((int i) => {
-            return (object)((UnityEvent)button.onClick).GetPersistentTarget(i) is MenuPageMain && ((UnityEvent)button.onClick).GetPersistentMethodName(i) == method;
+        return Enumerable.Range(0, button.onClick.GetPersistentEventCount()).Any((int i) => {
+            return button.onClick.GetPersistentTarget(i) is MenuPageMain && button.onClick.GetPersistentMethodName(i) == method;
         });
     }
 
@@ -147,7 +145,7 @@ internal static class NativeMenus
     {
         // Keeps only letters and digits, then uppercases them. "Public Game" becomes "PUBLICGAME",
         // and null becomes empty.
-        return new string(Enumerable.ToArray<char>(Enumerable.Where<char>((IEnumerable<char>)(text ?? ""), (Func<char, bool>)char.IsLetterOrDigit))).ToUpperInvariant();
+        return new string(Enumerable.ToArray<char>(Enumerable.Where<char>(text ?? "", char.IsLetterOrDigit))).ToUpperInvariant();
     }
 
     /// <summary>
@@ -155,10 +153,10 @@ internal static class NativeMenus
     /// </summary>
     internal static bool IsPublicGameButton(MenuButton b)
     {
-        if (!(Normalize(b.buttonTextString) == "PUBLICGAME") && !(Normalize(((UnityEngine.Object)b).name) == "MENUBUTTONPUBLICGAME"))
+        if (!(Normalize(b.buttonTextString) == "PUBLICGAME") && !(Normalize(b.name) == "MENUBUTTONPUBLICGAME"))
         {
-            TextMeshProUGUI componentInChildren = ((Component)b).GetComponentInChildren<TextMeshProUGUI>(true);
-            return Normalize(((object)componentInChildren != null) ? componentInChildren.text : null ?? "") == "PUBLICGAME";
+            TextMeshProUGUI label = b.GetComponentInChildren<TextMeshProUGUI>(true);
+            return Normalize(((object)label != null) ? label.text : null ?? "") == "PUBLICGAME";
         }
         return true;
     }

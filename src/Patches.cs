@@ -14,7 +14,7 @@ internal static class Patches{
  /// Nesting count of local-player Hurt calls. HurtFinally decrements it and clamps it at zero, so
  /// an exception inside Hurt cannot leave it raised.
  /// </summary>
- private static int depth;
+ private static int hurtDepth;
  private static Plugin P=>Plugin.Instance;
  public static bool Isolated=>P!=null&&P.Game.Active;
  /// <summary>
@@ -151,9 +151,9 @@ internal static class Patches{
    Access.Field(typeof(PlayerVoiceChat),n);
   foreach(string n in new[]{"voice","inputSource"})Access.Field(typeof(Photon.Voice.Unity.Recorder),n);
   Access.Field(typeof(ItemValuableBox),nameof(ItemValuableBox.activeAbsorptions));
-  Type active=typeof(ItemValuableBox).GetNestedType("AbsorbingValuable",BindingFlags.NonPublic)
+  Type absorbingType=typeof(ItemValuableBox).GetNestedType("AbsorbingValuable",BindingFlags.NonPublic)
    ?? throw new MissingMemberException("ItemValuableBox.AbsorbingValuable");
-  foreach(string n in new[]{"meshCopy","timer","effectiveDuration","valueToAdd"})Access.Field(active,n);
+  foreach(string n in new[]{"meshCopy","timer","effectiveDuration","valueToAdd"})Access.Field(absorbingType,n);
   h.Patch(AccessTools.Method(typeof(Photon.Voice.LocalVoiceFramed<float>),"PushData"),
    prefix:new HarmonyMethod(typeof(Patches),nameof(VoiceInputFloat)));
   h.Patch(AccessTools.Method(typeof(Photon.Voice.LocalVoiceFramed<short>),"PushData"),
@@ -164,8 +164,8 @@ internal static class Patches{
   // Every hook needs a prefix, so pure postfix or finalizer hooks pass BoxAlways. A missing target
   // throws, and install fails instead of running half-patched.
   void Hook(Type type,string methodName,string prefix,string postfix=null,string finalizer=null){
-   MethodInfo m=AccessTools.Method(type,methodName)??throw new MissingMethodException(type.Name,methodName);
-   h.Patch(m,new HarmonyMethod(typeof(Patches),prefix),
+   MethodInfo method=AccessTools.Method(type,methodName)??throw new MissingMethodException(type.Name,methodName);
+   h.Patch(method,new HarmonyMethod(typeof(Patches),prefix),
     postfix==null?null:new HarmonyMethod(typeof(Patches),postfix),
     null,finalizer==null?null:new HarmonyMethod(typeof(Patches),finalizer));}}
  /// <summary>
@@ -296,8 +296,8 @@ internal static class Patches{
  /// </summary>
  public static bool SpawnProtection(PhysGrabObjectImpactDetector __instance){
   if(!Hold)return true;
-  PhysGrabObject obj=__instance.GetComponent<PhysGrabObject>();
-  if(obj!=null)obj.OverrideIndestructible(.1f);
+  PhysGrabObject grabObject=__instance.GetComponent<PhysGrabObject>();
+  if(grabObject!=null)grabObject.OverrideIndestructible(.1f);
   return false;}
  public static bool ValuableDamage(PhysGrabObjectImpactDetector __instance){
   // While held, break and destroy are blocked only for objects carrying a ValuableObject. Other
@@ -347,8 +347,8 @@ internal static class Patches{
   else P.Race.Exit();return false;}
  public static bool QuitGame(){if(!P.Game.Active)return true;Application.Quit();return false;}
  /// <summary>
- /// Teams are notified first. Native handling then runs only outside a race, or while the race is
- /// Preparing.
+ /// Teams are notified first. Native handling then runs only outside a race, and never while the
+ /// race is Preparing.
  /// </summary>
  public static bool MasterChanged(){
   if(P.Teams.Enabled)P.Teams.MasterChanged();
@@ -420,11 +420,11 @@ internal static class Patches{
  /// </summary>
  public static bool HurtBefore(PlayerHealth __instance,out int __state){__state=-1;
   if(!Isolated)return true;if(P.Race.State!=Phase.Running)return false;
-  if(__instance==PlayerAvatar.instance.playerHealth){P.Race.ObserveHealth();__state=depth++;}
+  if(__instance==PlayerAvatar.instance.playerHealth){P.Race.ObserveHealth();__state=hurtDepth++;}
   return true;}
  public static void HurtAfter(PlayerHealth __instance,int __state){if(__state>=0)P.Race.ObserveHealth();}
  public static Exception HurtFinally(Exception __exception,int __state){
-  if(__state>=0)depth=Math.Max(0,depth-1);return __exception;}
+  if(__state>=0)hurtDepth=Math.Max(0,hurtDepth-1);return __exception;}
  public static bool HealBefore(){if(Isolated&&P.Race.State==Phase.Running)P.Race.ObserveHealth();
   return!Hold;}
  public static bool DeathBefore(PlayerHealth __instance){if(Isolated&&P.Race.State==Phase.Running)P.Race.ObserveHealth();

@@ -29,12 +29,12 @@ internal sealed partial class Race
             case "manifest" when Host:
             {
                 var message = Codec.Read<ManifestMessage>(data);
-                Manifest m = message.Manifest;
+                Manifest manifest = message.Manifest;
                 // A manifest that fails its own digest without listing errors is malformed; one
                 // with errors is kept so its differences show.
-                if (m?.Entries == null || m.Errors == null || !m.Verify() && m.Errors.Length == 0) return;
-                if (manifests.TryGetValue(sender, out Manifest old) && old.Digest != m.Digest) votes[sender] = false;
-                manifests[sender] = m;
+                if (manifest?.Entries == null || manifest.Errors == null || !manifest.Verify() && manifest.Errors.Length == 0) return;
+                if (manifests.TryGetValue(sender, out Manifest old) && old.Digest != manifest.Digest) votes[sender] = false;
+                manifests[sender] = manifest;
                 string name = (message.Name ?? "").Trim();
                 names[sender] = name.Length > 64 ? name[..64] : name;
                 PublishLobby();
@@ -45,14 +45,14 @@ internal sealed partial class Race
                 var vote = Codec.Read<ReadyVote>(data);
                 // Ready counts only for the current settings and a setup identical to the host's.
                 votes[sender] = vote.Ready && vote.Settings == SettingsHash && local != null && vote.Environment == local.Digest &&
-                    manifests.TryGetValue(sender, out Manifest m) && m.Digest == vote.Environment && m.Errors.Length == 0;
+                    manifests.TryGetValue(sender, out Manifest manifest) && manifest.Digest == vote.Environment && manifest.Errors.Length == 0;
                 PublishLobby();
                 break;
             }
             case "lobby" when fromHost && State == Phase.Lobby:
             {
                 var view = Codec.Read<LobbyView>(data);
-                if (view.Peers == null || view.Peers.Length > Rules.MaximumPlayers || view.Peers.Any(r => r?.Differences == null) ||
+                if (view.Peers == null || view.Peers.Length > Rules.MaximumPlayers || view.Peers.Any(row => row?.Differences == null) ||
                     view.Teams == null || view.Spectators == null) return;
                 Rows = view.Peers; LobbyTeams = view.Teams; LobbySpectators = view.Spectators;
                 // The host publishes the roster only from its lobby, so no round is left to observe.
@@ -303,12 +303,12 @@ internal sealed partial class Race
         catch (ArgumentException) { LobbyTeams = Array.Empty<TeamDefinition>(); }
         Rows = members.Select(id =>
         {
-            bool known = manifests.TryGetValue(id, out Manifest m);
-            bool same = known && local != null && m.Digest == local.Digest && m.Errors.Length == 0;
+            bool known = manifests.TryGetValue(id, out Manifest manifest);
+            bool same = known && local != null && manifest.Digest == local.Digest && manifest.Errors.Length == 0;
             bool ready = same && votes.TryGetValue(id, out bool vote) && vote;
             string[] differences = Array.Empty<string>();
             if (known && local != null && !same)
-                try { differences = local.Differences(m, 20).ToArray(); }
+                try { differences = local.Differences(manifest, 20).ToArray(); }
                 catch (ArgumentException) { differences = new[] { "Malformed setup report." }; }
             return new PeerRow
             {

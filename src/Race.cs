@@ -85,7 +85,7 @@ internal sealed partial class Race
 
     public void OpenSpectatorLobby()
     {
-        // Only the host that owns the Steam lobby reopens it. StartRound locks the lobby, and this
+        // Only the host that owns the Steam lobby reopens it. Starting the round locks the lobby, and this
         // makes it joinable again for late spectators while a round is running.
         if (!Host || !AcceptingSpectators || SteamManager.instance == null) return;
         Lobby lobby = Access.Read<Lobby>(SteamManager.instance, "currentLobby");
@@ -279,7 +279,7 @@ internal sealed partial class Race
     }
     public void ChooseTeam(int number)
     {
-        if (State == Phase.Lobby && number >= 1 && number <= 24) ToHost("choose-team", number);
+        if (State == Phase.Lobby && number >= 1 && number <= Teams.MaximumTeams) ToHost("choose-team", number);
     }
     public void SendPeer(string id, string kind, object value)
     {
@@ -504,7 +504,7 @@ internal sealed partial class Race
         if (State != Phase.Lobby) return;
         startRequest.Cancel();
         // Hard cap of 150 lobby members, matching the limit in CanStart.
-        if (Net.Members.Length > 150)
+        if (Net.Members.Length > Rules.MaximumPlayers)
         {
             Status = "ScoreRace supports up to 150 participants (144 competitors).";
             plugin.LogMessage(Status);
@@ -553,7 +553,7 @@ internal sealed partial class Race
         if (observerOffer.Length == 0 && now >= nextAutoReady && !Busy && !waitingReady &&
             !ReadySelf && local != null && local.Verify() && HostSettings.Length > 0)
         {
-            // Checking + Send will advance this peer to ready without a toolbar action.
+            // ToggleReady runs the forced scan and then sends the ready vote.
             nextAutoReady = now + 1.0;
             ToggleReady();
         }
@@ -701,14 +701,14 @@ internal sealed partial class Race
     /// layout is checked only in a Steam lobby.
     /// </summary>
     public bool CanStart =>
-        Host && State == Phase.Lobby && HostSettings.Length > 0 && Net.Members.Length > 0 && Net.Members.Length <= 150 &&
+        Host && State == Phase.Lobby && HostSettings.Length > 0 && Net.Members.Length > 0 && Net.Members.Length <= Rules.MaximumPlayers &&
         Net.Members.Any(id => !LobbySpectators.Contains(id)) &&
         (Net.LobbyId.Length == 0 || Teams.Valid(LobbyTeams,
             Net.Members.Where(id => !LobbySpectators.Contains(id)).ToArray())) &&
         Net.Members.All(id =>
-            votes.TryGetValue(id, out bool r) && r &&
-            manifests.TryGetValue(id, out Manifest m) && local != null &&
-            m.Digest == local.Digest && m.Verify());
+            votes.TryGetValue(id, out bool ready) && ready &&
+            manifests.TryGetValue(id, out Manifest manifest) && local != null &&
+            manifest.Digest == local.Digest && manifest.Verify());
     public void StartRound()
     {
         if (!CanStart) return;
@@ -1271,10 +1271,10 @@ internal sealed partial class Race
             Directory.CreateDirectory(directory);
             var document = new { Version = "4.1.0", RecordedAt = DateTime.UtcNow, Plan, Initial, Result = result };
             WriteRecord(Path.Combine(directory, result.RoundId + ".json"), Codec.Write(document));
-            string best = Path.Combine(directory, "best-" + result.Key + ".json");
+            string bestPath = Path.Combine(directory, "best-" + result.Key + ".json");
             if (result.Scored)
             {
-                Result existing = File.Exists(best) ? Codec.Read<Result>(File.ReadAllText(best)) : null;
+                Result existing = File.Exists(bestPath) ? Codec.Read<Result>(File.ReadAllText(bestPath)) : null;
                 // When the stored best is this same round, the best is rebuilt from the other
                 // round records, so an earlier value of this round cannot outrank its update.
                 if (existing != null && existing.RoundId == result.RoundId)
@@ -1302,7 +1302,7 @@ internal sealed partial class Race
                 // Result.Compare below zero means ranked ahead; the new result wins only when
                 // strictly better.
                 Result stored = existing == null || Result.Compare(result, existing) < 0 ? result : existing;
-                WriteRecord(best, Codec.Write(stored));
+                WriteRecord(bestPath, Codec.Write(stored));
                 Best = ReferenceEquals(stored, result) ? "NEW PERSONAL BEST" : "PERSONAL BEST: " + stored.Points.Total + " points";
             }
             // Marked saved only after success, so a failed save is retried on the next call.

@@ -23,12 +23,12 @@ internal sealed class ResultButtons {
   private readonly RectTransform root;
   private readonly Entry[] entries, pages;
   public ResultButtons(RectTransform root, TextMeshProUGUI native) {
-    this.root=root; entries=new[]{E(ResultAction.Rematch,"REMATCH",0),E(ResultAction.Lobby,"BACK TO LOBBY",0),E(ResultAction.MainMenu,"MAIN MENU",0)};
-    pages=new[]{E(ResultAction.None,"< PREV",-1),E(ResultAction.None,"NEXT >",1)};
+    this.root=root; entries=new[]{Create(ResultAction.Rematch,"REMATCH",0),Create(ResultAction.Lobby,"BACK TO LOBBY",0),Create(ResultAction.MainMenu,"MAIN MENU",0)};
+    pages=new[]{Create(ResultAction.None,"< PREV",-1),Create(ResultAction.None,"NEXT >",1)};
     // The label copies the native font and material. Background and label ignore raycasts and the
     // transition is None, so only Draw's onClick.Invoke fires a button. A nonzero pageDelta turns
     // a button into a pager instead of a result action.
-    Entry E(ResultAction action,string label,int pageDelta=0){GameObject go=new(label,typeof(RectTransform),typeof(Image),typeof(Button));go.layer=root.gameObject.layer;go.transform.SetParent(root,false);GameObject text=new("Label",typeof(RectTransform),typeof(TextMeshProUGUI)){layer=go.layer};text.transform.SetParent(go.transform,false);var tmp=text.GetComponent<TextMeshProUGUI>();tmp.font=native.font;tmp.fontSharedMaterial=native.fontSharedMaterial;tmp.text=label;tmp.alignment=TextAlignmentOptions.Center;tmp.richText=false;tmp.raycastTarget=false;tmp.enableWordWrapping=false;tmp.enableAutoSizing=false;tmp.rectTransform.anchorMin=Vector2.zero;tmp.rectTransform.anchorMax=Vector2.one;tmp.rectTransform.offsetMin=new Vector2(8,0);tmp.rectTransform.offsetMax=new Vector2(-8,0);var e=new Entry{Action=action,PageDelta=pageDelta,Rect=go.GetComponent<RectTransform>(),Background=go.GetComponent<Image>(),Label=tmp,Button=go.GetComponent<Button>()};e.Background.raycastTarget=false;e.Button.transition=Selectable.Transition.None;e.Button.onClick.AddListener(()=>{if(pageDelta!=0)Plugin.Instance.Race.Pages.Move(pageDelta);else Plugin.Instance.Race.SelectResult(action);});return e;}
+    Entry Create(ResultAction action,string label,int pageDelta=0){GameObject go=new(label,typeof(RectTransform),typeof(Image),typeof(Button));go.layer=root.gameObject.layer;go.transform.SetParent(root,false);GameObject labelObject=new("Label",typeof(RectTransform),typeof(TextMeshProUGUI)){layer=go.layer};labelObject.transform.SetParent(go.transform,false);var tmp=labelObject.GetComponent<TextMeshProUGUI>();tmp.font=native.font;tmp.fontSharedMaterial=native.fontSharedMaterial;tmp.text=label;tmp.alignment=TextAlignmentOptions.Center;tmp.richText=false;tmp.raycastTarget=false;tmp.enableWordWrapping=false;tmp.enableAutoSizing=false;tmp.rectTransform.anchorMin=Vector2.zero;tmp.rectTransform.anchorMax=Vector2.one;tmp.rectTransform.offsetMin=new Vector2(8,0);tmp.rectTransform.offsetMax=new Vector2(-8,0);var e=new Entry{Action=action,PageDelta=pageDelta,Rect=go.GetComponent<RectTransform>(),Background=go.GetComponent<Image>(),Label=tmp,Button=go.GetComponent<Button>()};e.Background.raycastTarget=false;e.Button.transition=Selectable.Transition.None;e.Button.onClick.AddListener(()=>{if(pageDelta!=0)Plugin.Instance.Race.Pages.Move(pageDelta);else Plugin.Instance.Race.SelectResult(action);});return e;}
   }
   /// <summary>
   /// True while a native menu page is shown and not handling or closing. Render then drops pointer
@@ -48,10 +48,10 @@ internal sealed class ResultButtons {
     float scale=Mathf.Max(minimumUiScale,root.rect.height/720f);
     var visibleEntries=entries.Where(e=>e.Rect.gameObject.activeSelf).ToArray();
     float buttonSpacing=16f*scale;
-    const float preferredButtonWidth=310f; float preferredSpacing=preferredButtonWidth*scale;
+    const float preferredButtonWidth=310f; float preferredWidth=preferredButtonWidth*scale;
     // Preferred width is 310 × scale, shrunk so every visible button and its gaps fit in 90% of
     // the root width. At scale 1 with width 800 and three buttons: (720 − 32) / 3 ≈ 229.
-    float width=Mathf.Min(preferredSpacing,(root.rect.width*0.9f-buttonSpacing*(visibleEntries.Length-1))/visibleEntries.Length);
+    float width=Mathf.Min(preferredWidth,(root.rect.width*0.9f-buttonSpacing*(visibleEntries.Length-1))/visibleEntries.Length);
     var cursor=MenuCursor.instance;
     var pointerRoot=cursor!=null?cursor.transform.parent:null;
     bool input=Application.isFocused&&!NativeMenuOpen&&cursor!=null&&pointerRoot!=null&&CameraOverlay.instance!=null;

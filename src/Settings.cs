@@ -34,8 +34,8 @@ internal sealed class Settings {
     // Stored lines with exactly five counts are converted by Core.Upgrades.Migrate for that level.
     // Lines that fail to parse are left untouched here.
     for(int i=0;i<upgrades.Length;i++){try{var values=Parse(upgrades[i].Value);if(values.Length==5)upgrades[i].Value=string.Join(",",Core.Upgrades.Migrate(i+1,values));}catch(FormatException){}catch(OverflowException){}}
-    ConfigEntry<T> Bind<T>(string s,string k,T v,string d)=>c.Bind(s,k,v,d);
-    ConfigEntry<int> BindRange(string s,string k,int v,int lo,int hi,string d)=>c.Bind(s,k,v,new ConfigDescription(d,new AcceptableValueRange<int>(lo,hi)));
+    ConfigEntry<T> Bind<T>(string section,string key,T defaultValue,string description)=>c.Bind(section,key,defaultValue,description);
+    ConfigEntry<int> BindRange(string section,string key,int defaultValue,int lo,int hi,string description)=>c.Bind(section,key,defaultValue,new ConfigDescription(description,new AcceptableValueRange<int>(lo,hi)));
   }
   public RaceOptions Capture()=>new(){RandomTeams=randomTeams.Value,TeamCount=teamCount.Value,SharedRevives=sharedRevives.Value,UnderdogPerMember=underdog.Value,
     RandomLevel=randomLevel.Value,RandomStage=randomStage.Value,RandomSeed=randomSeed.Value,RandomItems=randomItems.Value,MinLevel=min.Value,MaxLevel=max.Value,FixedLevel=fixedLevel.Value,FixedSeed=seed.Value,

@@ -47,7 +47,7 @@ internal sealed class SpectatorRuntime
         if(id==p.Race.Net.Self)return Local;
         // A presence older than 3 seconds counts as absent. Peers send one at least every second,
         // so about three missed sends hide a peer.
-        return peers.TryGetValue(id,out var state)&&Transport.Now-state.Time<3?state.State:null;
+        return peers.TryGetValue(id,out var entry)&&Transport.Now-entry.Time<3?entry.State:null;
     }
     public bool CanWatch(string viewer,string subject)=>Presence(viewer) is {} watcher&&Presence(subject) is {} candidate&&
         Teams.CanWatch(watcher.Team,watcher.Dead,watcher.Wiped,candidate.Team,!candidate.Dead && candidate.Running);
@@ -88,14 +88,14 @@ internal sealed class SpectatorRuntime
         if(state.Dead&&!wasDead)preferWatch=true;
         wasDead=state.Dead;
         // Being dead only permits watching for team 0, for a wiped team, or for observers.
-        bool dead=state.Dead&&(state.Team==0||state.Wiped||state.Observer);
-        if(dead&&Input.GetKeyDown(KeyCode.F1))preferWatch=!preferWatch;
+        bool mayWatch=state.Dead&&(state.Team==0||state.Wiped||state.Observer);
+        if(mayWatch&&Input.GetKeyDown(KeyCode.F1))preferWatch=!preferWatch;
         // After the round finishes, non-observers wait 2 seconds before the live view can take
         // over.
         if(!state.Observer&&p.Race.State==Phase.Finished&&!resultSeen){resultSeen=true;watchAfter=now+2;}
         // Once nobody is left to watch, fall back to the results screen.
         if((p.Race.FinalResults||p.Race.State==Phase.Finished)&&Targets.Length==0)preferWatch=false;
-        Watching=dead&&preferWatch&&now>=watchAfter;
+        Watching=mayWatch&&preferWatch&&now>=watchAfter;
         if(Watching)
         {
             // A target that is gone or no longer watchable is replaced. Direction 0 keeps the
@@ -122,10 +122,10 @@ internal sealed class SpectatorRuntime
             if(packet is null)break;
             // Only frames from the current target are shown.
             if(!Watching||packet.Value.SteamId.ToString()!=target||!CanWatch(p.Race.Net.Self,target))continue;
-            var image=receiver.Accept(round,packet.Value.Data,now);if(image is null||!MediaPackets.SafeJpeg(image))continue;
+            var jpeg=receiver.Accept(round,packet.Value.Data,now);if(jpeg is null||!MediaPackets.SafeJpeg(jpeg))continue;
             // The 2x2 size is a placeholder. LoadImage resizes the texture to fit the JPEG.
             if(receivedTexture==null)receivedTexture=new Texture2D(2,2,TextureFormat.RGB24,false);
-            if(!receivedTexture.LoadImage(image))continue;
+            if(!receivedTexture.LoadImage(jpeg))continue;
             lastFrame=now;if(screen)screen.texture=receivedTexture;
         }
     }
@@ -173,8 +173,8 @@ internal sealed class SpectatorRuntime
             root.SetParent(HUDCanvas.instance.transform,false);root.gameObject.layer=native.gameObject.layer;
             root.anchorMin=Vector2.zero;root.anchorMax=Vector2.one;root.offsetMin=root.offsetMax=Vector2.zero;
             var canvas=root.GetComponent<Canvas>();canvas.overrideSorting=true;canvas.sortingOrder=80;
-            var image=new GameObject("Live view",typeof(RectTransform),typeof(RawImage));image.transform.SetParent(root,false);
-            image.layer=root.gameObject.layer;screen=image.GetComponent<RawImage>();screen.raycastTarget=false;screen.color=Color.white;
+            var viewObject=new GameObject("Live view",typeof(RectTransform),typeof(RawImage));viewObject.transform.SetParent(root,false);
+            viewObject.layer=root.gameObject.layer;screen=viewObject.GetComponent<RawImage>();screen.raycastTarget=false;screen.color=Color.white;
             label=new(root,native,"");previous=new(root,native,"< PLAYER");next=new(root,native,"PLAYER >");
             results=new(root,native,"RESULTS [F1]");
         }
@@ -214,9 +214,9 @@ internal sealed class SimpleButton
     private readonly NativeButtonVisual visual=new();private float scale=1;
     public SimpleButton(RectTransform root,TextMeshProUGUI native,string text)
     {
-        var background=new GameObject(text,typeof(RectTransform),typeof(Image));background.transform.SetParent(root,false);background.layer=root.gameObject.layer;
-        Rect=background.GetComponent<RectTransform>();Background=background.GetComponent<Image>();Background.raycastTarget=false;
-        var textObject=new GameObject("Label",typeof(RectTransform),typeof(TextMeshProUGUI));textObject.transform.SetParent(background.transform,false);textObject.layer=background.layer;
+        var backgroundObject=new GameObject(text,typeof(RectTransform),typeof(Image));backgroundObject.transform.SetParent(root,false);backgroundObject.layer=root.gameObject.layer;
+        Rect=backgroundObject.GetComponent<RectTransform>();Background=backgroundObject.GetComponent<Image>();Background.raycastTarget=false;
+        var textObject=new GameObject("Label",typeof(RectTransform),typeof(TextMeshProUGUI));textObject.transform.SetParent(backgroundObject.transform,false);textObject.layer=backgroundObject.layer;
         Label=textObject.GetComponent<TextMeshProUGUI>();Label.font=native.font;Label.fontSharedMaterial=native.fontSharedMaterial;Label.text=text;
         Label.richText=false;Label.raycastTarget=false;Label.alignment=TextAlignmentOptions.Center;Label.enableWordWrapping=false;Label.overflowMode=TextOverflowModes.Overflow;Label.rectTransform.anchorMin=Vector2.zero;Label.rectTransform.anchorMax=Vector2.one;Label.rectTransform.offsetMin=new(5,0);Label.rectTransform.offsetMax=new(-5,0);
     }
@@ -236,8 +236,8 @@ internal sealed class SimpleButton
             return RectTransformUtility.RectangleContainsScreenPoint(Rect,Input.mousePosition);
         if(MenuCursor.instance?.transform.parent is not {} cursorParent)
             return false;
-        var point=Rect.rect;
-        return point.Contains(Rect.InverseTransformPoint(cursorParent.TransformPoint(SemiFunc.UIMousePosToUIPos())));
+        var bounds=Rect.rect;
+        return bounds.Contains(Rect.InverseTransformPoint(cursorParent.TransformPoint(SemiFunc.UIMousePosToUIPos())));
     }
     public bool Draw(bool selected=false,bool enabled=true,
         bool input=true,bool? focused=null)

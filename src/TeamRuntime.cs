@@ -141,8 +141,8 @@ namespace ZALDEDEX.ScoreRace
                 }
                 yield return null;
             }
-            // master and roster are the baseline that Tick compares against to detect a later host
-            // change.
+            // master is the baseline that Tick compares against to detect a later host change;
+            // roster records the membership it was taken with.
             master = PhotonNetwork.MasterClient.ActorNumber; roster = Roster(); Connecting = false;
             Plugin.Log.LogInfo("Initial team host selected: " + HostId + " using mean teammate RTT.");
         }
@@ -220,7 +220,7 @@ namespace ZALDEDEX.ScoreRace
             // Reported damage is accepted only within 0..int.MaxValue and never lowers a stored
             // value.
             foreach (Player player in Players)
-                if (player.CustomProperties["sr-damage"] is long damage && damage >= 0 && damage <= 2147483647)
+                if (player.CustomProperties["sr-damage"] is long damage && damage >= 0 && damage <= int.MaxValue)
                     damageByPlayer[Identity(player)] = Math.Max(damageByPlayer.TryGetValue(Identity(player), out long stored) ? stored : 0, damage);
             // The host's own damage comes from the local race rather than its room property.
             damageByPlayer[p.Race.Net.Self] = p.Race.Damage;
@@ -295,7 +295,7 @@ namespace ZALDEDEX.ScoreRace
             {
                 // At most one probe per peer is outstanding, and it is retried after 10 seconds
                 // without a pong.
-                string id = Identity(player); if (probes.TryGetValue(id, out double stored) && now - stored < 10) continue;
+                string id = Identity(player); if (probes.TryGetValue(id, out double sentAt) && now - sentAt < 10) continue;
                 probes[id] = now; p.Race.SendPeer(id, "team-ping", new Ping { Sent = now, Round = round });
             }
             PingRow row = samples.Snapshot(now, PhotonNetwork.Time);
@@ -381,7 +381,7 @@ namespace ZALDEDEX.ScoreRace
             byte[] raw = PhotonNetwork.CurrentRoom.CustomProperties[CheckpointKey] as byte[]; if (raw == null || raw.Length == 0 || CheckpointPayload.Same(checkpointData, raw)) return;
             // Checkpoints from another round, older revisions, or out-of-range damage or seconds
             // are ignored. The raw bytes are remembered only once accepted.
-            TeamCheckpoint next = Codec.Read<TeamCheckpoint>(CheckpointPayload.Unpack(raw)); if (next.Round != round || next.Revision < Latest.Revision || next.Damage < 0 || next.Damage > 2147483647 || !Rules.Finite(next.Seconds) || next.Seconds < 0) return; checkpointData = raw;
+            TeamCheckpoint next = Codec.Read<TeamCheckpoint>(CheckpointPayload.Unpack(raw)); if (next.Round != round || next.Revision < Latest.Revision || next.Damage < 0 || next.Damage > int.MaxValue || !Rules.Finite(next.Seconds) || next.Seconds < 0) return; checkpointData = raw;
             // Clients that are not host, or are mid-migration, adopt the checkpoint so they can
             // take over from it.
             if (!PhotonNetwork.IsMasterClient || Migrating) { Latest = next; if (p.Race.Initial != null) RestoreScore(next); }

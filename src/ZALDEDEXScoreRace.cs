@@ -126,23 +126,23 @@ namespace ZALDEDEX.ScoreRace
             if (previous.Draw(enabled: scroll > 0)) scroll = Math.Max(0, scroll - pageSize);
             if (next.Draw(enabled: scroll < maximumScroll)) scroll = Math.Min(maximumScroll, scroll + pageSize);
             Member dragTarget = null;
-            var roles = MemberList.Page(race.Rows.Select(r => r.Id).ToArray(), race.Net.Self, scroll, VisibleMembers);
-            for (var i = 0; i < roles.Length; i++)
+            var pageIds = MemberList.Page(race.Rows.Select(r => r.Id).ToArray(), race.Net.Self, scroll, VisibleMembers);
+            for (var i = 0; i < pageIds.Length; i++)
             {
-                var row = race.Rows.First(r => r.Id == roles[i]);
-                var chip = rosterMembers[i]; chip.Id = row.Id; chip.Chip.Rect.gameObject.SetActive(true); chip.Chip.Place(-493, 244 - i * 40, 244, 38, 18, scale);
-                chip.Chip.Label.text = (row.Id == race.Net.Self ? "YOU: " : "") + Name(row, row.Id == race.Net.Self ? 12 : 17) + "  " + (row.Spectator ? "[S]" : row.Team == 0 ? "[R]" : "[T" + row.Team + "]");
-                chip.Chip.Label.alignment = TextAlignmentOptions.MidlineLeft;
+                var row = race.Rows.First(r => r.Id == pageIds[i]);
+                var member = rosterMembers[i]; member.Id = row.Id; member.Chip.Rect.gameObject.SetActive(true); member.Chip.Place(-493, 244 - i * 40, 244, 38, 18, scale);
+                member.Chip.Label.text = (row.Id == race.Net.Self ? "YOU: " : "") + Name(row, row.Id == race.Net.Self ? 12 : 17) + "  " + (row.Spectator ? "[S]" : row.Team == 0 ? "[R]" : "[T" + row.Team + "]");
+                member.Chip.Label.alignment = TextAlignmentOptions.MidlineLeft;
                 var draggable = race.Host || row.Id == race.Net.Self;
-                chip.Chip.Draw(selected: row.Id == gesture.Selected, enabled: draggable);
-                if (draggable && chip.Chip.Over()) dragTarget = chip;
+                member.Chip.Draw(selected: row.Id == gesture.Selected, enabled: draggable);
+                if (draggable && member.Chip.Over()) dragTarget = member;
             }
             int used = 0;
             foreach (var slot in slots)
             {
                 var extra = slot.Number <= 0; float x, y, width, height;
                 if (extra) { x = slot.Number < 0 ? -116 : 374; y = -281; width = 478; height = 64; }
-                else { var number = slot.Number - 1; x = -280 + (number % 6) * 164; y = 222 - (number / 6) * 134; width = 154; height = 128; }
+                else { var index = slot.Number - 1; x = -280 + (index % 6) * 164; y = 222 - (index / 6) * 134; width = 154; height = 128; }
                 slot.Card.Place(x, y, width, height, extra ? 22 : 18, scale);
                 var members = race.Rows.Where(r => SlotOf(r) == slot.Number).ToArray();
                 slot.Card.Label.alignment = extra ? TextAlignmentOptions.Center : TextAlignmentOptions.Top;
@@ -153,12 +153,12 @@ namespace ZALDEDEX.ScoreRace
                     for (var i = 0; i < members.Length && i < 6; i++)
                     {
                         var row = members[i];
-                        var chip = teamMembers[used++]; chip.Id = row.Id; chip.Chip.Rect.gameObject.SetActive(true);
-                        chip.Chip.Place(x, y + height / 2 - 31 - i * 17, width - 8, 17, 14, scale);
-                        chip.Chip.Label.text = Name(row, 16);
+                        var member = teamMembers[used++]; member.Id = row.Id; member.Chip.Rect.gameObject.SetActive(true);
+                        member.Chip.Place(x, y + height / 2 - 31 - i * 17, width - 8, 17, 14, scale);
+                        member.Chip.Label.text = Name(row, 16);
                         var draggable = race.Host || row.Id == race.Net.Self;
-                        chip.Chip.Draw(selected: row.Id == gesture.Selected, enabled: draggable);
-                        if (draggable && chip.Chip.Over()) dragTarget = chip;
+                        member.Chip.Draw(selected: row.Id == gesture.Selected, enabled: draggable);
+                        if (draggable && member.Chip.Over()) dragTarget = member;
                     }
             }
             // If the selected player left the room, the selection is dropped so Assign and the

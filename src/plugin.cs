@@ -149,7 +149,7 @@ internal sealed class RaceHud
     static readonly Color Accent = new(1f, 0.72f, 0.18f);
     RectTransform root; ResultButtons actions;
     TextMeshProUGUI caption, timer, metrics, heading, number, detail, results, version, boxes, matchClock;
-    float nextRefresh; int previousResultPage; Phase previous;
+    float nextRefresh; int previousResultPage; Phase previousState;
 
     public void Render(Race race)
     {
@@ -164,9 +164,9 @@ internal sealed class RaceHud
         // Result buttons update every frame. The text below redraws at most every 0.05 s unless
         // the phase or result page changes.
         root.gameObject.SetActive(true); actions.Render(race);
-        if (race.State == previous && previousResultPage == race.Pages.Page && Time.unscaledTime < nextRefresh) return;
+        if (race.State == previousState && previousResultPage == race.Pages.Page && Time.unscaledTime < nextRefresh) return;
         // Layout resets every label, because Countdown, GO and results move some of them.
-        previous = race.State; previousResultPage = race.Pages.Page; nextRefresh = Time.unscaledTime + 0.05f; Layout();
+        previousState = race.State; previousResultPage = race.Pages.Page; nextRefresh = Time.unscaledTime + 0.05f; Layout();
         // Cleared on each redraw so text from the previous phase never lingers.
         foreach (var label in new[] { caption, timer, metrics, heading, number, detail, results, version, boxes, matchClock }) label.text = "";
         heading.color = Accent; number.color = Color.white;
@@ -211,9 +211,9 @@ internal sealed class RaceHud
 
     void ShowResult(Race race)
     {
-        var raw = BuildManager.instance != null && BuildManager.instance.version != null ? BuildManager.instance.version.title : Application.version;
+        var gameVersion = BuildManager.instance != null && BuildManager.instance.version != null ? BuildManager.instance.version.title : Application.version;
         // A leading v or V is removed so the prefix is not doubled.
-        version.text = "R.E.P.O. v" + raw.Trim().TrimStart('v', 'V') + "    ScoreRace v4.1.0";
+        version.text = "R.E.P.O. v" + gameVersion.Trim().TrimStart('v', 'V') + "    ScoreRace v4.1.0";
         heading.text = race.Observing ? "RACE RESULTS" :
             race.DeathObserved ? "ELIMINATED - 0 POINTS" :
             race.Results.TryGetValue(race.Net.Self, out var own) && own.State == "aborted" ? "RUN STOPPED - 0 POINTS" :
@@ -293,8 +293,8 @@ internal sealed class RaceHud
         // Sizes are authored for a 720-unit-high canvas. For example, a height of 1080 gives a
         // scale of 1.5, so a size-32 heading becomes 48.
         var scale = Mathf.Max(0.1f, root.rect.height / 720f);
-        var r = text.rectTransform; r.anchorMin = r.anchorMax = new(x, y); r.pivot = new(0.5f, .5f)
-            ; r.anchoredPosition = new(0, offset * scale); r.sizeDelta = new(Mathf.Min(width * scale, root.rect.width * .9f), height * scale);
+        var rect = text.rectTransform; rect.anchorMin = rect.anchorMax = new(x, y); rect.pivot = new(0.5f, .5f)
+            ; rect.anchoredPosition = new(0, offset * scale); rect.sizeDelta = new(Mathf.Min(width * scale, root.rect.width * .9f), height * scale);
         text.fontSize = size * scale;
     }
 
