@@ -19,7 +19,7 @@ internal sealed class DeadVoice : IDisposable
     /// </summary>
     private const int Channel = 95, Rate = 8000, Samples = Rate / 50;
     private const int Magic = 1397899576;
-    private readonly Plugin p;
+    private readonly Plugin plugin;
     /// <summary>
     /// These fields are read by Input on the voice thread, which is why they are volatile.
     /// </summary>
@@ -42,13 +42,13 @@ internal sealed class DeadVoice : IDisposable
     private AudioClip? mic;
     private int micPosition;
     private byte[] roundBytes = Array.Empty<byte>();
-    public DeadVoice(Plugin plugin) { p = plugin; }
+    public DeadVoice(Plugin plugin) { this.plugin = plugin; }
     /// <summary>
     /// A selected channel holds only for the plan it was chosen in. Observers pass team -1, and
     /// players with no team pass 0.
     /// </summary>
-    public DeadVoiceChannel EffectiveChannel => VoiceAudience.Effective(p.Race.Observing ? -1 : p.Race.Plan?.Team(p.Race.Net.Self)?.Number ?? 0, p.Race.LocalEliminated, channelRound == p.Race.Plan?.Id ? selectedChannel : DeadVoiceChannel.Global);
-    private bool CanSwitch => p.Game.Active && p.Race.Multiplayer && p.Race.Plan != null && !p.Race.Observing && p.Race.Plan.Team(p.Race.Net.Self) != null && p.Race.LocalDead && p.Race.LocalEliminated && p.Race.State >= Phase.Running && p.Race.State <= Phase.Finished;
+    public DeadVoiceChannel EffectiveChannel => VoiceAudience.Effective(plugin.Race.Observing ? -1 : plugin.Race.Plan?.Team(plugin.Race.Net.Self)?.Number ?? 0, plugin.Race.LocalEliminated, channelRound == plugin.Race.Plan?.Id ? selectedChannel : DeadVoiceChannel.Global);
+    private bool CanSwitch => plugin.Game.Active && plugin.Race.Multiplayer && plugin.Race.Plan != null && !plugin.Race.Observing && plugin.Race.Plan.Team(plugin.Race.Net.Self) != null && plugin.Race.LocalDead && plugin.Race.LocalEliminated && plugin.Race.State >= Phase.Running && plugin.Race.State <= Phase.Finished;
     private void ClearAudio()
     {
         capture = false;
@@ -69,7 +69,7 @@ internal sealed class DeadVoice : IDisposable
         if (!CanSwitch) return;
         ClearAudio();
         selectedChannel = EffectiveChannel == DeadVoiceChannel.Global ? DeadVoiceChannel.Team : DeadVoiceChannel.Global;
-        channelRound = p.Race.Plan!.Id;
+        channelRound = plugin.Race.Plan!.Id;
         // Clearing the policy makes the next Tick treat the state as changed.
         policy = "";
     }
@@ -103,7 +103,7 @@ internal sealed class DeadVoice : IDisposable
     }
     public void Tick()
     {
-        string currentRound = p.Race.Plan?.Id ?? "";
+        string currentRound = plugin.Race.Plan?.Id ?? "";
         // On a new plan the selection goes back to Global.
         if (channelRound != currentRound)
         {
@@ -111,8 +111,8 @@ internal sealed class DeadVoice : IDisposable
             selectedChannel = DeadVoiceChannel.Global;
         }
         if (CanSwitch && Application.isFocused && !ResultButtons.NativeMenuOpen && UnityEngine.Input.GetKeyDown(KeyCode.F2)) SwitchChannel();
-        bool playing = p.Game.Active && p.Race.Multiplayer && p.Race.Plan != null && p.Race.State >= Phase.Running && p.Race.State <= Phase.Finished;
-        bool dead = playing && p.Race.LocalDead;
+        bool playing = plugin.Game.Active && plugin.Race.Multiplayer && plugin.Race.Plan != null && plugin.Race.State >= Phase.Running && plugin.Race.State <= Phase.Finished;
+        bool dead = playing && plugin.Race.LocalDead;
         blockNative = dead;
         var voiceChat = PlayerVoiceChat.instance;
         var recorder = voiceChat != null ? Access.Read<Recorder>(voiceChat, "recorder") : null;
@@ -123,11 +123,11 @@ internal sealed class DeadVoice : IDisposable
             if (inputSource != null) { sourceRate = inputSource.SamplingRate; sourceChannels = Math.Max(1, inputSource.Channels); }
         }
         gain = voiceChat != null ? Mathf.Clamp(Access.Read<float>(voiceChat, "microphoneVolumeMultiplier"), 0, 4) : 1;
-        string[] receivers = playing ? p.Race.Participants.Where(id => id != p.Race.Net.Self && p.Spectators.CanTalk(id)).ToArray() : Array.Empty<string>();
-        string desiredRound = playing ? p.Race.Plan!.Id : "";
+        string[] receivers = playing ? plugin.Race.Participants.Where(id => id != plugin.Race.Net.Self && plugin.Spectators.CanTalk(id)).ToArray() : Array.Empty<string>();
+        string desiredRound = playing ? plugin.Race.Plan!.Id : "";
         // Any change in round, death, elimination, channel or receiver set flushes queued and
         // playing audio. This keeps frames from crossing to a different audience.
-        string nextPolicy = desiredRound + ":" + dead + ":" + p.Race.LocalEliminated + ":" + EffectiveChannel + ":" + string.Join("|", receivers);
+        string nextPolicy = desiredRound + ":" + dead + ":" + plugin.Race.LocalEliminated + ":" + EffectiveChannel + ":" + string.Join("|", receivers);
         if (policy != nextPolicy) { ClearAudio(); policy = nextPolicy; }
         if (round != desiredRound)
         {
@@ -153,7 +153,7 @@ internal sealed class DeadVoice : IDisposable
             lock (captureLock) chunk = outgoing.Count > 0 ? outgoing.Dequeue() : null;
             if (chunk == null) break;
             // CanTalk is checked again at send time for each receiver.
-            if (capture) foreach (string id in receivers.Where(p.Spectators.CanTalk)) SteamNetworking.SendP2PPacket((SteamId)ulong.Parse(id), chunk, chunk.Length, Channel, P2PSend.Unreliable);
+            if (capture) foreach (string id in receivers.Where(plugin.Spectators.CanTalk)) SteamNetworking.SendP2PPacket((SteamId)ulong.Parse(id), chunk, chunk.Length, Channel, P2PSend.Unreliable);
         }
         // At most 256 packets are read per tick.
         for (int packetIndex = 0; packetIndex < 256 && SteamNetworking.IsP2PPacketAvailable(Channel); packetIndex++)
@@ -163,7 +163,7 @@ internal sealed class DeadVoice : IDisposable
             string id = packet.Value.SteamId.ToString();
             byte[] data = packet.Value.Data;
             // Packets are read only while dead and only at exactly 25 + 160 bytes.
-            if (!dead || !p.Spectators.CanTalk(id) || data.Length != 25 + Samples) continue;
+            if (!dead || !plugin.Spectators.CanTalk(id) || data.Length != 25 + Samples) continue;
             using var reader = new BinaryReader(new MemoryStream(data));
             if (reader.ReadInt32() != Magic) continue;
             var packetRound = new Guid(reader.ReadBytes(16));
@@ -174,7 +174,7 @@ internal sealed class DeadVoice : IDisposable
             var packetChannel = (DeadVoiceChannel)reader.ReadByte();
             // The channel must match both our effective channel and the sender's announced
             // presence channel.
-            if (packetSequence < 0 || packetChannel != EffectiveChannel || packetChannel != p.Spectators.Presence(id)?.VoiceChannel) continue;
+            if (packetSequence < 0 || packetChannel != EffectiveChannel || packetChannel != plugin.Spectators.Presence(id)?.VoiceChannel) continue;
             if (!speakers.TryGetValue(id, out var speaker)) speakers[id] = speaker = new Playback(id);
             // Sequence must increase. Duplicate and older packets are dropped. Playback starts at
             // -1, so sequence 0 is accepted.
@@ -186,7 +186,7 @@ internal sealed class DeadVoice : IDisposable
         }
         // Speakers are dropped once we are alive again, once they may no longer talk, or after
         // more than 3 seconds without a packet.
-        foreach (string id in speakers.Keys.Where(id => !dead || !p.Spectators.CanTalk(id) || Transport.Now - speakers[id].LastPacketAt > 3).ToArray())
+        foreach (string id in speakers.Keys.Where(id => !dead || !plugin.Spectators.CanTalk(id) || Transport.Now - speakers[id].LastPacketAt > 3).ToArray())
         {
             speakers[id].Dispose();
             speakers.Remove(id);
@@ -286,10 +286,10 @@ internal sealed class DeadVoice : IDisposable
     }
     public void GateNative(PlayerVoiceChat voice)
     {
-        if (!p.Game.Active || !p.Race.Multiplayer) return;
+        if (!plugin.Game.Active || !plugin.Race.Multiplayer) return;
         var avatar = Access.Read<PlayerAvatar>(voice, "playerAvatar");
         if (avatar == null) return;
-        bool ownDead = p.Race.LocalDead;
+        bool ownDead = plugin.Race.LocalDead;
         bool deadAvatar = Access.Read<bool>(avatar, "deadSet");
         if (avatar == PlayerAvatar.instance && ownDead)
         {

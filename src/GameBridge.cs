@@ -352,7 +352,7 @@ internal sealed class GameBridge
         // The power crystal must be in the catalog because three are always bought below. Checking
         // the level name here also keeps rm.levels.First from throwing later.
         if (!Stages().Contains(plan.LevelName) || plan.Items.Any(x => !Items().Contains(x)) ||
-            !Items().Contains("Item Power Crystal"))
+            !Items().Contains(Supplies.PowerCrystal))
             throw new InvalidOperationException("Host stage/item catalog is unavailable.");
         CaptureNormalState();
         Active = Frozen = true; AllowStart = false; Plan = plan;
@@ -404,8 +404,8 @@ internal sealed class GameBridge
         }
         // This overrides any count the plan gave for this item. There are always exactly three
         // crystals, matching the three charges VerifyStartingStation demands.
-        stats.itemsPurchased["Item Power Crystal"] = 3;
-        stats.itemsPurchasedTotal["Item Power Crystal"] = 3;
+        stats.itemsPurchased[Supplies.PowerCrystal] = Supplies.StationCrystals;
+        stats.itemsPurchasedTotal[Supplies.PowerCrystal] = Supplies.StationCrystals;
         ItemManager.instance.ResetAllItems();
         ItemManager.instance.spawnedItems.Clear();
         ItemManager.instance.localPlayerInventory.Clear();

@@ -100,8 +100,7 @@ internal static class MenuPointerOverlay
         Vector2 leftEdge = ScreenPoint(corners[1]) - ScreenPoint(corners[0]);
         arrow.sizeDelta = new Vector2(bottomEdge.magnitude, leftEdge.magnitude);
         arrow.pivot = pointerImage.rectTransform.pivot;
-        // 57.29578 converts the radians from Atan2 into degrees.
-        arrow.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(bottomEdge.y, bottomEdge.x) * 57.29578f);
+        arrow.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(bottomEdge.y, bottomEdge.x) * Mathf.Rad2Deg);
         // Keeps the image's offset from the cursor root, applied on top of the mouse position.
         Vector2 offset = ScreenPoint(pointerImage.rectTransform.position) - ScreenPoint(MenuCursor.instance.transform.position);
         RectTransformUtility.ScreenPointToLocalPointInRectangle(root, (Vector2)Input.mousePosition + offset, null, out var localPoint);

@@ -1269,7 +1269,7 @@ internal sealed partial class Race
         {
             string directory = Path.Combine(Paths.BepInExRootPath, "ScoreRace", "records");
             Directory.CreateDirectory(directory);
-            var document = new { Version = "4.1.0", RecordedAt = DateTime.UtcNow, Plan, Initial, Result = result };
+            var document = new { Version = Rules.Version, RecordedAt = DateTime.UtcNow, Plan, Initial, Result = result };
             WriteRecord(Path.Combine(directory, result.RoundId + ".json"), Codec.Write(document));
             string bestPath = Path.Combine(directory, "best-" + result.Key + ".json");
             if (result.Scored)

@@ -12,7 +12,7 @@ namespace ZALDEDEX.ScoreRace;
 internal sealed class SpectatorRuntime
 {
     private const int Channel = 94;
-    private readonly Plugin p;
+    private readonly Plugin plugin;
     private readonly Dictionary<string, (SpectatorPresence State,double Time)> peers = new();
     private readonly Dictionary<string,double> watchers = new();
     private readonly MediaPackets.ImageReceiver receiver = new();
@@ -27,24 +27,24 @@ internal sealed class SpectatorRuntime
     private RenderTexture buffer;
     private RectTransform root;private RawImage screen;
     private SimpleButton label,previous,next,results;
-    public SpectatorRuntime(Plugin plugin) { p=plugin; }
+    public SpectatorRuntime(Plugin plugin) { this.plugin=plugin; }
     public SpectatorPresence Local => new()
-    { Round=p.Race.Plan?.Id ?? "", Name=p.Race.Net.Name, Observer=p.Race.Observing,
-        Team=p.Race.Observing?-1:(p.Race.Plan?.Team(p.Race.Net.Self)?.Number ?? 0),
-        Dead=p.Race.LocalDead,Wiped=p.Race.LocalEliminated,Running=p.Race.State==Phase.Running,
-        VoiceChannel=p.Voice.EffectiveChannel };
+    { Round=plugin.Race.Plan?.Id ?? "", Name=plugin.Race.Net.Name, Observer=plugin.Race.Observing,
+        Team=plugin.Race.Observing?-1:(plugin.Race.Plan?.Team(plugin.Race.Net.Self)?.Number ?? 0),
+        Dead=plugin.Race.LocalDead,Wiped=plugin.Race.LocalEliminated,Running=plugin.Race.State==Phase.Running,
+        VoiceChannel=plugin.Voice.EffectiveChannel };
     public void ReceivePresence(string sender,SpectatorPresence state)
     {
         // Team and observer claims must match the local plan, so a peer cannot claim a team it is
         // not on. Names must be non-null and at most 128 characters.
-        if(p.Race.Plan is null||state.Round!=p.Race.Plan.Id||!p.Race.IsParticipant(sender)||
-           state.Observer!=p.Race.IsSpectator(sender)||state.Team!=(p.Race.IsSpectator(sender)?-1:p.Race.Plan.Team(sender)?.Number ?? 0)||state.Name is not {}||
+        if(plugin.Race.Plan is null||state.Round!=plugin.Race.Plan.Id||!plugin.Race.IsParticipant(sender)||
+           state.Observer!=plugin.Race.IsSpectator(sender)||state.Team!=(plugin.Race.IsSpectator(sender)?-1:plugin.Race.Plan.Team(sender)?.Number ?? 0)||state.Name is not {}||
            state.Name.Length>128||!VoiceAudience.Valid(state.VoiceChannel))return;
         peers[sender]=(state,Transport.Now);
     }
     public SpectatorPresence? Presence(string id)
     {
-        if(id==p.Race.Net.Self)return Local;
+        if(id==plugin.Race.Net.Self)return Local;
         // A presence older than 3 seconds counts as absent. Peers send one at least every second,
         // so about three missed sends hide a peer.
         return peers.TryGetValue(id,out var entry)&&Transport.Now-entry.Time<3?entry.State:null;
@@ -59,31 +59,31 @@ internal sealed class SpectatorRuntime
     }
     public void Request(string sender,string wantedRound)
     {
-        if(wantedRound==p.Race.Plan?.Id&&CanWatch(sender,p.Race.Net.Self))watchers[sender]=Transport.Now;
+        if(wantedRound==plugin.Race.Plan?.Id&&CanWatch(sender,plugin.Race.Net.Self))watchers[sender]=Transport.Now;
     }
     /// <summary>
     /// Ordinal ordering keeps the previous and next order stable between frames.
     /// </summary>
-    private string[] Targets=>peers.Keys.Where(id=>CanWatch(p.Race.Net.Self,id)).OrderBy(id=>id,StringComparer.Ordinal).ToArray();
+    private string[] Targets=>peers.Keys.Where(id=>CanWatch(plugin.Race.Net.Self,id)).OrderBy(id=>id,StringComparer.Ordinal).ToArray();
     private void Select(int direction)
     {
         var targets=Targets;
         if(targets.Length==0){target="";receiver.Clear();return;}
-        target=SpectatorTargets.Select(targets,target,direction,p.Race.Net.Self,round);
+        target=SpectatorTargets.Select(targets,target,direction,plugin.Race.Net.Self,round);
         // Resetting lastFrame shows the "CONNECTING" state until the new target's first frame.
         // Resetting nextRequest sends a request on the next Tick.
         receiver.Clear();lastFrame=0;nextRequest=0;
     }
     public void Tick()
     {
-        if(!p.Game.Active||!p.Race.Multiplayer||p.Race.Plan is null||p.Race.State is < Phase.Countdown or > Phase.Finished)
+        if(!plugin.Game.Active||!plugin.Race.Multiplayer||plugin.Race.Plan is null||plugin.Race.State is < Phase.Countdown or > Phase.Finished)
         { Watching=false;watchers.Clear();peers.Clear();round="";if(root)root.gameObject.SetActive(false);return; }
-        if(round!=p.Race.Plan.Id){round=p.Race.Plan.Id;peers.Clear();watchers.Clear();receiver.Clear();
+        if(round!=plugin.Race.Plan.Id){round=plugin.Race.Plan.Id;peers.Clear();watchers.Clear();receiver.Clear();
             preferWatch=true;wasDead=false;target="";lastPresence="";sequence=0;resultSeen=false;watchAfter=0;}
         double now=Transport.Now;var state=Local;string encoded=Codec.Write(state);
         // Presence goes out at once when it changes, and otherwise once a second as a heartbeat.
         if(now>=nextPresence||encoded!=lastPresence)
-        {nextPresence=now+1;lastPresence=encoded;foreach(var other in p.Race.Participants.Where(x=>x!=p.Race.Net.Self))p.Race.SendPeer(other,"presence",state);}
+        {nextPresence=now+1;lastPresence=encoded;foreach(var other in plugin.Race.Participants.Where(x=>x!=plugin.Race.Net.Self))plugin.Race.SendPeer(other,"presence",state);}
         // Each new death turns watching back on, even if F1 had turned it off before.
         if(state.Dead&&!wasDead)preferWatch=true;
         wasDead=state.Dead;
@@ -92,27 +92,27 @@ internal sealed class SpectatorRuntime
         if(mayWatch&&Input.GetKeyDown(KeyCode.F1))preferWatch=!preferWatch;
         // After the round finishes, non-observers wait 2 seconds before the live view can take
         // over.
-        if(!state.Observer&&p.Race.State==Phase.Finished&&!resultSeen){resultSeen=true;watchAfter=now+2;}
+        if(!state.Observer&&plugin.Race.State==Phase.Finished&&!resultSeen){resultSeen=true;watchAfter=now+2;}
         // Once nobody is left to watch, fall back to the results screen.
-        if((p.Race.FinalResults||p.Race.State==Phase.Finished)&&Targets.Length==0)preferWatch=false;
+        if((plugin.Race.FinalResults||plugin.Race.State==Phase.Finished)&&Targets.Length==0)preferWatch=false;
         Watching=mayWatch&&preferWatch&&now>=watchAfter;
         if(Watching)
         {
             // A target that is gone or no longer watchable is replaced. Direction 0 keeps the
             // current target when it is still valid.
-            if(!CanWatch(p.Race.Net.Self,target))Select(0);
+            if(!CanWatch(plugin.Race.Net.Self,target))Select(0);
             if(Input.GetKeyDown(KeyCode.LeftArrow))Select(-1);
             if(Input.GetKeyDown(KeyCode.RightArrow))Select(1);
             // Repeated every second so this player stays in the subject's watcher list, which
             // expires after 3 seconds.
-            if(target.Length>0&&now>=nextRequest){nextRequest=now+1;p.Race.SendPeer(target,"watch",round);}
+            if(target.Length>0&&now>=nextRequest){nextRequest=now+1;plugin.Race.SendPeer(target,"watch",round);}
         }
         else target="";
         // Requests arrive about once a second, so a watcher that stops asking is dropped after 3
         // seconds. ToArray lets the loop remove entries while enumerating.
-        foreach(var id in watchers.Keys.Where(id=>now-watchers[id]>3||!CanWatch(id,p.Race.Net.Self)).ToArray())watchers.Remove(id);
+        foreach(var id in watchers.Keys.Where(id=>now-watchers[id]>3||!CanWatch(id,plugin.Race.Net.Self)).ToArray())watchers.Remove(id);
         // Capture runs at most 5 times a second, and only one capture runs at a time.
-        if(watchers.Count>0&&now>=nextCapture&&!capturing){nextCapture=now+0.2;p.StartCoroutine(Capture());}
+        if(watchers.Count>0&&now>=nextCapture&&!capturing){nextCapture=now+0.2;plugin.StartCoroutine(Capture());}
         if(!SteamClient.IsValid)return;
         // The 256 cap keeps a packet flood from stalling one Tick. Packets are read even when not
         // watching, so the channel never backs up.
@@ -121,7 +121,7 @@ internal sealed class SpectatorRuntime
             var packet=SteamNetworking.ReadP2PPacket(Channel);
             if(packet is null)break;
             // Only frames from the current target are shown.
-            if(!Watching||packet.Value.SteamId.ToString()!=target||!CanWatch(p.Race.Net.Self,target))continue;
+            if(!Watching||packet.Value.SteamId.ToString()!=target||!CanWatch(plugin.Race.Net.Self,target))continue;
             var jpeg=receiver.Accept(round,packet.Value.Data,now);if(jpeg is null||!MediaPackets.SafeJpeg(jpeg))continue;
             // The 2x2 size is a placeholder. LoadImage resizes the texture to fit the JPEG.
             if(receivedTexture==null)receivedTexture=new Texture2D(2,2,TextureFormat.RGB24,false);
@@ -156,10 +156,10 @@ internal sealed class SpectatorRuntime
                 RenderTexture.active=savedActive;}
             var jpeg=captureTexture.EncodeToJPG(45);
             var packets=MediaPackets.Image(round,sequence++,jpeg).ToArray();
-            foreach(var id in watchers.Keys.Where(id=>CanWatch(id,p.Race.Net.Self)).ToArray())
+            foreach(var id in watchers.Keys.Where(id=>CanWatch(id,plugin.Race.Net.Self)).ToArray())
                 foreach(var packet in packets)SteamNetworking.SendP2PPacket(ulong.Parse(id),packet,packet.Length,Channel,P2PSend.Unreliable);
         }
-        catch(Exception e){p.LogMessage("Spectator capture unavailable: "+e.GetType().Name);watchers.Clear();nextCapture=Transport.Now+10;}
+        catch(Exception e){plugin.LogMessage("Spectator capture unavailable: "+e.GetType().Name);watchers.Clear();nextCapture=Transport.Now+10;}
         finally{capturing=false;}
     }
     public void Render()

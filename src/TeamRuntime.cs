@@ -16,7 +16,7 @@ namespace ZALDEDEX.ScoreRace
     internal sealed class TeamRuntime
     {
         public const string IdentityKey = "sr-id", LifeKey = "sr-lives", CheckpointKey = "sr-score", PingKey = "sr-ping", InitialHostKey = "sr-initial-host";
-        private readonly Plugin p; public TeamLives Lives = new TeamLives(); public TeamCheckpoint Latest = new TeamCheckpoint();
+        private readonly Plugin plugin; public TeamLives Lives = new TeamLives(); public TeamCheckpoint Latest = new TeamCheckpoint();
         public bool Connecting, Migrating, Resuming;
         private string round = "", roster = "", lifeJson = "", permit = "", lifeWriting = ""; private byte[] checkpointData; private int master;
         private readonly TeamPingSamples samples = new TeamPingSamples();
@@ -28,10 +28,10 @@ namespace ZALDEDEX.ScoreRace
         private readonly NativeTeamCheckpoint world = new NativeTeamCheckpoint();
         private double nextPing, nextSnapshot, nextWorld, migrationAt, lifeWriteAt;
         private bool finishSent;
-        public TeamRuntime(Plugin plugin) { p = plugin; }
-        public bool Enabled => p.Game.Active && p.Race.Plan?.HasTeams == true && !p.Race.Observing;
+        public TeamRuntime(Plugin plugin) { this.plugin = plugin; }
+        public bool Enabled => plugin.Game.Active && plugin.Race.Plan?.HasTeams == true && !plugin.Race.Observing;
         public bool Authority => Enabled && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && !Connecting && !Migrating;
-        public TeamDefinition Own => p.Race.Plan?.Team(p.Race.Net.Self);
+        public TeamDefinition Own => plugin.Race.Plan?.Team(plugin.Race.Net.Self);
         public bool LocalDead => PlayerAvatar.instance != null && Access.Read<bool>(PlayerAvatar.instance, "deadSet");
         public int Remaining => Lives.Remaining;
         public long Damage => Latest.Damage;
@@ -71,7 +71,7 @@ namespace ZALDEDEX.ScoreRace
             if (!PhotonNetwork.IsConnected) PhotonNetwork.ConnectUsingSettings();
             while (!PhotonNetwork.IsConnectedAndReady) { if (Transport.Now > until) { error("Connecting the team room timed out."); yield break; } yield return null; }
             Player local = PhotonNetwork.LocalPlayer;
-            local.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { IdentityKey, p.Race.Net.Self }, { "sr-round", plan.Id }, { "sr-damage", 0L }, { PingKey, "" } });
+            local.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { IdentityKey, plugin.Race.Net.Self }, { "sr-round", plan.Id }, { "sr-damage", 0L }, { PingKey, "" } });
             RoomOptions options = new RoomOptions
             {
                 MaxPlayers = 6,
@@ -123,7 +123,7 @@ namespace ZALDEDEX.ScoreRace
                         // master cannot replace a choice that is already in the room.
                         PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                         {
-                            { InitialHostKey, Codec.Write(new TeamElection { Roster = currentRoster, Target = HostElection.Choose(Own.Members, rows, PhotonNetwork.Time, 15, p.Race.Net.Host) }) }
+                            { InitialHostKey, Codec.Write(new TeamElection { Roster = currentRoster, Target = HostElection.Choose(Own.Members, rows, PhotonNetwork.Time, 15, plugin.Race.Net.Host) }) }
                         }, new ExitGames.Client.Photon.Hashtable { { InitialHostKey, "" } });
                     }
                 }
@@ -156,7 +156,7 @@ namespace ZALDEDEX.ScoreRace
         /// The game is frozen only on the first detection. migrationAt starts the 20 second
         /// election and handover limits.
         /// </summary>
-        public void MasterChanged() { if (!Enabled || Connecting || p.Race.State < Phase.Preparing || p.Race.State > Phase.Finished) return; if (!Migrating) { Migrating = true; migrationAt = Transport.Now; p.Game.Freeze(); } }
+        public void MasterChanged() { if (!Enabled || Connecting || plugin.Race.State < Phase.Preparing || plugin.Race.State > Phase.Finished) return; if (!Migrating) { Migrating = true; migrationAt = Transport.Now; plugin.Game.Freeze(); } }
         public void Tick()
         {
             if (!Enabled || Connecting || !PhotonNetwork.InRoom || PhotonNetwork.CurrentRoom.CustomProperties["sr-round"] as string != round) return;
@@ -165,7 +165,7 @@ namespace ZALDEDEX.ScoreRace
             // A master change outside Preparing..Finished is simply adopted with no migration.
             if (master != PhotonNetwork.MasterClient.ActorNumber)
             {
-                if (p.Race.State >= Phase.Preparing && p.Race.State <= Phase.Finished) MasterChanged();
+                if (plugin.Race.State >= Phase.Preparing && plugin.Race.State <= Phase.Finished) MasterChanged();
                 else { master = PhotonNetwork.MasterClient.ActorNumber; roster = currentRoster; }
             }
             else if (!Migrating) roster = currentRoster;
@@ -180,10 +180,10 @@ namespace ZALDEDEX.ScoreRace
                     if (PhotonNetwork.IsMasterClient)
                     {
                         Dictionary<string, PingRow> rows = PingRows();
-                        TeamElection replacement = new TeamElection { Roster = currentRoster, Target = HostElection.Choose(Players.Select(Identity).ToArray(), rows, PhotonNetwork.Time, 15, p.Race.Net.Host) };
+                        TeamElection replacement = new TeamElection { Roster = currentRoster, Target = HostElection.Choose(Players.Select(Identity).ToArray(), rows, PhotonNetwork.Time, 15, plugin.Race.Net.Host) };
                         PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "sr-election", Codec.Write(replacement) } });
                     }
-                    if (now - migrationAt > 20) p.Race.Fail("Team host election timed out.", true);
+                    if (now - migrationAt > 20) plugin.Race.Fail("Team host election timed out.", true);
                     return;
                 }
                 string selected = election.Target; Player selectedPlayer = Players.First(x => Identity(x) == selected);
@@ -192,7 +192,7 @@ namespace ZALDEDEX.ScoreRace
                 if (PhotonNetwork.MasterClient.ActorNumber != selectedPlayer.ActorNumber)
                 {
                     if (PhotonNetwork.IsMasterClient) PhotonNetwork.SetMasterClient(selectedPlayer);
-                    if (now - migrationAt > 20) p.Race.Fail("Team host handover timed out.", true);
+                    if (now - migrationAt > 20) plugin.Race.Fail("Team host handover timed out.", true);
                     return;
                 }
                 master = selectedPlayer.ActorNumber; roster = currentRoster;
@@ -213,7 +213,7 @@ namespace ZALDEDEX.ScoreRace
                 }
                 // The simulation resumes only if the race is running. Otherwise it stays frozen
                 // from MasterChanged.
-                Migrating = false; if (p.Race.State == Phase.Running) p.Game.ResumeSimulation();
+                Migrating = false; if (plugin.Race.State == Phase.Running) plugin.Game.ResumeSimulation();
                 Plugin.Log.LogInfo("Team host inherited by " + selected + " using recent mean peer RTT.");
             }
             if (!Authority) return;
@@ -223,10 +223,10 @@ namespace ZALDEDEX.ScoreRace
                 if (player.CustomProperties["sr-damage"] is long damage && damage >= 0 && damage <= int.MaxValue)
                     damageByPlayer[Identity(player)] = Math.Max(damageByPlayer.TryGetValue(Identity(player), out long stored) ? stored : 0, damage);
             // The host's own damage comes from the local race rather than its room property.
-            damageByPlayer[p.Race.Net.Self] = p.Race.Damage;
+            damageByPlayer[plugin.Race.Net.Self] = plugin.Race.Damage;
             // Team damage only ever grows, even if member values later shrink after a restore.
             Latest.Damage = Math.Max(Latest.Damage, damageByPlayer.Values.Sum());
-            if (p.Race.State == Phase.Running)
+            if (plugin.Race.State == Phase.Running)
             {
                 // The copy is made by a serialize-and-parse round trip, so edits to next never
                 // touch Lives. Lives changes only when ReadLives sees the room property come back.
@@ -264,13 +264,13 @@ namespace ZALDEDEX.ScoreRace
                 if (Lives.Eliminated && !finishSent) Finish("death");
             }
             // The checkpoint is published every 0.25 s and world state every 1 s while running.
-            if (p.Race.State == Phase.Running && now >= nextSnapshot) { nextSnapshot = now + 0.25; Flush(); }
-            if (p.Race.State == Phase.Running && now >= nextWorld) { nextWorld = now + 1; world.Publish(); }
+            if (plugin.Race.State == Phase.Running && now >= nextSnapshot) { nextSnapshot = now + 0.25; Flush(); }
+            if (plugin.Race.State == Phase.Running && now >= nextWorld) { nextWorld = now + 1; world.Publish(); }
         }
         public void PublishDamage()
         {
-            if (Enabled && PhotonNetwork.InRoom && p.Race.State == Phase.Running)
-                PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "sr-damage", p.Race.Damage } });
+            if (Enabled && PhotonNetwork.InRoom && plugin.Race.State == Phase.Running)
+                PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "sr-damage", plugin.Race.Damage } });
         }
         private Dictionary<string, PingRow> PingRows()
         {
@@ -296,16 +296,16 @@ namespace ZALDEDEX.ScoreRace
                 // At most one probe per peer is outstanding, and it is retried after 10 seconds
                 // without a pong.
                 string id = Identity(player); if (probes.TryGetValue(id, out double sentAt) && now - sentAt < 10) continue;
-                probes[id] = now; p.Race.SendPeer(id, "team-ping", new Ping { Sent = now, Round = round });
+                probes[id] = now; plugin.Race.SendPeer(id, "team-ping", new Ping { Sent = now, Round = round });
             }
             PingRow row = samples.Snapshot(now, PhotonNetwork.Time);
             // Each probe cycle also republishes the local damage together with the ping row.
-            PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { PingKey, Codec.Write(row) }, { "sr-damage", p.Race.Damage } });
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { PingKey, Codec.Write(row) }, { "sr-damage", plugin.Race.Damage } });
         }
         public void ReceivePing(string sender, Ping ping, bool pong)
         {
             if (!Enabled || Own == null || ping.Round != round || !Own.Members.Contains(sender)) return;
-            if (!pong) { p.Race.SendPeer(sender, "team-pong", ping); return; }
+            if (!pong) { plugin.Race.SendPeer(sender, "team-pong", ping); return; }
             // A pong counts only if it echoes the exact send time stored for that peer. Late or
             // duplicate pongs are dropped.
             if (!probes.TryGetValue(sender, out double start) || start != ping.Sent) return;
@@ -321,7 +321,7 @@ namespace ZALDEDEX.ScoreRace
             string raw = PhotonNetwork.CurrentRoom.CustomProperties[LifeKey] as string ?? ""; if (raw == lifeJson || raw.Length == 0) return;
             // A life state that fails validation for this team and revive count throws instead of
             // being adopted.
-            TeamLives next = Codec.Read<TeamLives>(raw); if (!next.Valid(Own.Members, p.Race.Plan.SharedRevives)) throw new InvalidOperationException("Invalid team revival state.");
+            TeamLives next = Codec.Read<TeamLives>(raw); if (!next.Valid(Own.Members, plugin.Race.Plan.SharedRevives)) throw new InvalidOperationException("Invalid team revival state.");
             // Seeing our own write echoed frees the next WriteLives.
             Lives = next; lifeJson = raw; if (raw == lifeWriting) lifeWriting = "";
         }
@@ -347,7 +347,7 @@ namespace ZALDEDEX.ScoreRace
         {
             if (!Enabled) return true;
             string id = AvatarId(avatar); if (permit == id && Authority && Lives.Allowed(id)) return true;
-            if (!Authority || p.Race.State != Phase.Running || !Own.Members.Contains(id) || !Access.Read<bool>(avatar, "deadSet") || reviving.Contains(id) || Access.Read<PlayerDeathHead>(avatar, "playerDeathHead") == null || Lives.Eliminated || Lives.Remaining <= 0 || !Players.Any(player => Identity(player) == id)) return false;
+            if (!Authority || plugin.Race.State != Phase.Running || !Own.Members.Contains(id) || !Access.Read<bool>(avatar, "deadSet") || reviving.Contains(id) || Access.Read<PlayerDeathHead>(avatar, "playerDeathHead") == null || Lives.Eliminated || Lives.Remaining <= 0 || !Players.Any(player => Identity(player) == id)) return false;
             truckRevives[ObjectId(avatar)] = truck; reviving.Add(id); return false;
         }
         public bool ReviveRpc(PlayerAvatar avatar, PhotonMessageInfo info)
@@ -355,7 +355,7 @@ namespace ZALDEDEX.ScoreRace
             if (!Enabled) return true; ReadLives();
             // A revive RPC is honoured only from the current master, outside migration, while
             // running, and only once per pending serial.
-            if (!Migrating && p.Race.State == Phase.Running && PhotonNetwork.InRoom && info.Sender == PhotonNetwork.MasterClient && Lives.Allowed(AvatarId(avatar)) && !appliedRevives.Contains(AvatarId(avatar) + ":" + Lives.Pending[AvatarId(avatar)])) return Access.Read<bool>(avatar, "deadSet");
+            if (!Migrating && plugin.Race.State == Phase.Running && PhotonNetwork.InRoom && info.Sender == PhotonNetwork.MasterClient && Lives.Allowed(AvatarId(avatar)) && !appliedRevives.Contains(AvatarId(avatar) + ":" + Lives.Pending[AvatarId(avatar)])) return Access.Read<bool>(avatar, "deadSet");
             return false;
         }
         /// <summary>
@@ -365,17 +365,17 @@ namespace ZALDEDEX.ScoreRace
         public void Revived(PlayerAvatar avatar) { string id = AvatarId(avatar); if (Enabled && !Access.Read<bool>(avatar, "deadSet") && Lives.Pending.TryGetValue(id, out int serial)) appliedRevives.Add(id + ":" + serial); }
         public void Flush()
         {
-            if (!Authority || p.Race.Initial == null) return;
+            if (!Authority || plugin.Race.Initial == null) return;
             // Revision grows by one per flush, and ReadCheckpoint rejects any lower revision.
             // Finish is carried forward unchanged.
-            Latest = new TeamCheckpoint { Round = round, Revision = Latest.Revision + 1, Host = PhotonNetwork.LocalPlayer.ActorNumber, Seconds = p.Race.Elapsed, Damage = Latest.Damage, MemberDamage = new Dictionary<string, long>(damageByPlayer), Delivery = p.Game.Deliveries.Ledger.Snapshot(), Boxes = p.Game.Cosmetics.Delivered, Hunts = p.Game.Hunts.Snapshot(), Finish = Latest.Finish };
+            Latest = new TeamCheckpoint { Round = round, Revision = Latest.Revision + 1, Host = PhotonNetwork.LocalPlayer.ActorNumber, Seconds = plugin.Race.Elapsed, Damage = Latest.Damage, MemberDamage = new Dictionary<string, long>(damageByPlayer), Delivery = plugin.Game.Deliveries.Ledger.Snapshot(), Boxes = plugin.Game.Cosmetics.Delivered, Hunts = plugin.Game.Hunts.Snapshot(), Finish = Latest.Finish };
             PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { CheckpointKey, CheckpointPayload.Pack(Codec.Write(Latest)) } });
         }
         /// <summary>
         /// A death finish first writes a terminal life state with Eliminated set, then stores the
         /// finish in the checkpoint.
         /// </summary>
-        public void Finish(string state) { if (!Authority || finishSent) return; finishSent = true; if (state == "death") { TeamLives terminal = Codec.Read<TeamLives>(Codec.Write(Lives)); terminal.Eliminated = true; WriteLives(terminal); } Latest.Finish = Lives.Eliminated ? "death" : state; Flush(); p.Race.FinishTeam(Latest); }
+        public void Finish(string state) { if (!Authority || finishSent) return; finishSent = true; if (state == "death") { TeamLives terminal = Codec.Read<TeamLives>(Codec.Write(Lives)); terminal.Eliminated = true; WriteLives(terminal); } Latest.Finish = Lives.Eliminated ? "death" : state; Flush(); plugin.Race.FinishTeam(Latest); }
         private void ReadCheckpoint()
         {
             byte[] raw = PhotonNetwork.CurrentRoom.CustomProperties[CheckpointKey] as byte[]; if (raw == null || raw.Length == 0 || CheckpointPayload.Same(checkpointData, raw)) return;
@@ -384,14 +384,14 @@ namespace ZALDEDEX.ScoreRace
             TeamCheckpoint next = Codec.Read<TeamCheckpoint>(CheckpointPayload.Unpack(raw)); if (next.Round != round || next.Revision < Latest.Revision || next.Damage < 0 || next.Damage > int.MaxValue || !Rules.Finite(next.Seconds) || next.Seconds < 0) return; checkpointData = raw;
             // Clients that are not host, or are mid-migration, adopt the checkpoint so they can
             // take over from it.
-            if (!PhotonNetwork.IsMasterClient || Migrating) { Latest = next; if (p.Race.Initial != null) RestoreScore(next); }
-            if (next.Finish.Length > 0 && p.Race.State == Phase.Running) p.Race.FinishTeam(next);
+            if (!PhotonNetwork.IsMasterClient || Migrating) { Latest = next; if (plugin.Race.Initial != null) RestoreScore(next); }
+            if (next.Finish.Length > 0 && plugin.Race.State == Phase.Running) plugin.Race.FinishTeam(next);
         }
         private void RestoreScore(TeamCheckpoint snapshot)
         {
-            if (snapshot.Round != round || p.Race.Initial == null) return;
+            if (snapshot.Round != round || plugin.Race.Initial == null) return;
             foreach (KeyValuePair<string, long> item in snapshot.MemberDamage) damageByPlayer[item.Key] = item.Value;
-            p.Game.Deliveries.Ledger.Restore(snapshot.Delivery); p.Game.Cosmetics.Restore(snapshot.Boxes); p.Game.Hunts.Restore(snapshot.Hunts);
+            plugin.Game.Deliveries.Ledger.Restore(snapshot.Delivery); plugin.Game.Cosmetics.Restore(snapshot.Boxes); plugin.Game.Hunts.Restore(snapshot.Hunts);
         }
         private void AdoptNativeAuthority()
         {

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace ZALDEDEX.ScoreRace;
 
-[BepInPlugin(Guid, Name, "4.1.0")]
+[BepInPlugin(Guid, Name, Rules.Version)]
 [BepInDependency("nickklmao.repoconfig", BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {

@@ -61,7 +61,7 @@ namespace ZALDEDEX.ScoreRace.Core {
             // fastest 400 and 450 s: 3000 - 100 = 2900.
             return Math.Max(0, MaximumTimePoints - TimePenaltyPerSecond * Math.Max(0, seconds - fastest));
         }
-        public static double Clamp(double v) { return Math.Max(0, Math.Min(1, v)); }
+        public static double Clamp(double value) { return Math.Max(0, Math.Min(1, value)); }
         public static Score Calculate(int level, double seconds, long delivered, long referenceValue,
             long damage, int maximumHealth, double cosmeticWeight = 0, int cosmeticReferenceWeight = 0,
             double? timePoints = null, int huntBonus = 0, int extractionPoints = 1) {
@@ -203,11 +203,11 @@ namespace ZALDEDEX.ScoreRace.Core {
                 id.StartsWith("Item Gun ", StringComparison.Ordinal) ||
                 id == "Item Cart Cannon" || id == "Item Cart Laser";
         }
-        public static bool ValidWeaponItems(string[] items, Loadout load) {
+        public static bool ValidWeaponItems(string[] items, Loadout loadout) {
             // Items are laid out as carts, heals, melee, control, ranged. Every melee slot, ranged
             // slot and recognised weapon must appear exactly once.
-            var weapons = items.Skip(load.Carts + load.Heals).Take(load.Melee)
-                .Concat(items.Skip(load.Carts + load.Heals + load.Melee + load.Control).Take(load.Ranged))
+            var weapons = items.Skip(loadout.Carts + loadout.Heals).Take(loadout.Melee)
+                .Concat(items.Skip(loadout.Carts + loadout.Heals + loadout.Melee + loadout.Control).Take(loadout.Ranged))
                 .Concat(items.Where(IsWeapon)).Distinct(StringComparer.Ordinal);
             return weapons.All(id => items.Count(x => x == id) == 1);
         }

@@ -5,7 +5,7 @@ namespace UnityEngine;
 
 public static class Mathf
 {
-    public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
+    public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity, Deg2Rad = PI / 180f, Rad2Deg = 57.29578f;
     public static readonly float Epsilon = float.Epsilon;
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int v) => Math.Abs(v);
