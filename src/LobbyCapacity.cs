@@ -47,7 +47,7 @@ internal static class LobbyCapacity
         {
             return true;
         }
-        manager.maxPlayers = 150;
+        manager.maxPlayers = Rules.MaximumPlayers;
         if (!P.Game.Active && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
         {
             // Only the master client may change the room limit, and each linked room has its own
@@ -60,7 +60,7 @@ internal static class LobbyCapacity
             // Only the lobby owner may write MaxMembers.
             if (lobby.Id.IsValid && SteamClient.IsValid && lobby.IsOwnedBy(SteamClient.SteamId))
             {
-                lobby.MaxMembers = 150;
+                lobby.MaxMembers = Rules.MaximumPlayers;
             }
         }
         return false;

@@ -184,7 +184,7 @@ internal sealed class RaceHud
                 var remaining = Math.Max(0, deadline - race.Elapsed);
                 // Two points per remaining second, capped at 3000. For example, 600 s left gives
                 // 1200, and anything from 1500 s up gives 3000.
-                matchClock.text = "TIME POINTS " + Math.Min(3000, remaining * 2).ToString("0.#", English) + "  /  MATCH ENDS " + TimeText(remaining);
+                matchClock.text = "TIME POINTS " + Math.Min(Rules.MaximumTimePoints, remaining * Rules.TimePenaltyPerSecond).ToString("0.#", English) + "  /  MATCH ENDS " + TimeText(remaining);
             }
         }
         switch (race.State)

@@ -14,7 +14,7 @@ internal sealed class Settings {
   public Settings(ConfigFile c) {
     RaceOptions defaults=new();
     randomTeams=Bind("08 Teams","RandomTeams",true,"Reshuffle players in the Random slot each round. False keeps their assignments stable for this lobby. Explicit team choices are always respected.");
-    teamCount=BindRange("08 Teams","TeamCount",0,0,24,"Number of teams for random assignment. Zero provides up to 24 team slots and balances additional competitors across them. Solo teams are individual competition; put multiple players in the same team to cooperate. Manual teams may use any of the 24 team slots.");
+    teamCount=BindRange("08 Teams","TeamCount",0,0,Teams.MaximumTeams,"Number of teams for random assignment. Zero provides up to 24 team slots and balances additional competitors across them. Solo teams are individual competition; put multiple players in the same team to cooperate. Manual teams may use any of the 24 team slots.");
     sharedRevives=BindRange("08 Teams","SharedRevives",3,0,99,"Shared revival budget per team. Each successful revival consumes one. Team elimination permanently blocks revival.");
     underdog=BindRange("08 Teams","UnderdogPerMember",250,0,2000,"Bonus for each member fewer than the largest starting team. Disconnects do not increase this bonus; elimination scores zero.");
     randomLevel=Bind("01 Level","RandomLevel",true,"Draw the stage level randomly. Host setting.");min=BindRange("01 Level","Minimum",1,1,20,"Lowest possible level. Minimum must not exceed Maximum.");max=BindRange("01 Level","Maximum",20,1,20,"Highest possible level.");fixedLevel=BindRange("01 Level","FixedLevel",1,1,20,"Stage level when RandomLevel is false.");

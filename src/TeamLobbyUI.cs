@@ -78,12 +78,12 @@ namespace ZALDEDEX.ScoreRace
                 previous = new SimpleButton(root, source, "< UP");
                 next = new SimpleButton(root, source, "DOWN >");
                 footer = new SimpleButton(root, source, "");
-                foreach (var number in new[] { -1, 0 }.Concat(Enumerable.Range(1, 24)))
+                foreach (var number in new[] { -1, 0 }.Concat(Enumerable.Range(1, Teams.MaximumTeams)))
                     slots.Add(new Slot { Number = number, Card = new SimpleButton(root, source, "") });
                 for (var i = 0; i < VisibleMembers; i++) rosterMembers.Add(new Member { Chip = new SimpleButton(root, source, "") });
                 // 144 chips cover 24 teams of six. Each team card draws at most six, so the
                 // running index "used" stays below 144.
-                for (var i = 0; i < 144; i++) teamMembers.Add(new Member { Chip = new SimpleButton(root, source, "") });
+                for (var i = 0; i < Rules.MaximumCompetitors; i++) teamMembers.Add(new Member { Chip = new SimpleButton(root, source, "") });
                 dragLabel = new SimpleButton(root, source, "");
             }
             root.gameObject.SetActive(true);
@@ -208,7 +208,7 @@ namespace ZALDEDEX.ScoreRace
             // player already in it. Only non-spectators count.
             if (destination > 0 && race.Rows.Count(r => !r.Spectator && r.Team == destination && r.Id != selected.Id) >= 6)
                 hint = "That team already has six members.";
-            else if (destination >= 0 && selected.Spectator && competitors >= 144)
+            else if (destination >= 0 && selected.Spectator && competitors >= Rules.MaximumCompetitors)
                 hint = "All 144 competitor slots are occupied.";
             else if (!LobbyRoles.CanAssign(race.Net.Self, race.Net.Host, race.Rows.Select(r => r.Id).ToArray(),
                 race.Rows.Where(r => r.Spectator).Select(r => r.Id).ToArray(), race.Rows.ToDictionary(r => r.Id, r => r.Team), selected.Id, destination))

@@ -94,7 +94,7 @@ namespace ZALDEDEX.ScoreRace
                         var wire = Codec.Read<Wire>(json);
                         // Other protocol versions and oversized Kind or Session values are dropped
                         // without a warning.
-                        if (wire.Protocol == 13 && wire.Kind.Length < 32 && wire.Session.Length <= 64) onMessage(id, wire);
+                        if (wire.Protocol == Rules.Protocol && wire.Kind.Length < 32 && wire.Session.Length <= 64) onMessage(id, wire);
                     }
                 }
                 catch (Exception error) { Plugin.Log.LogWarning("Ignored malformed ScoreRace packet: " + error.GetType().Name); }

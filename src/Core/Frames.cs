@@ -95,7 +95,7 @@ public static class Frames
     }
 }
 
-public sealed class Wire { public int Protocol = 13; public string Kind = "", Session = "", Data = ""; }
+public sealed class Wire { public int Protocol = Rules.Protocol; public string Kind = "", Session = "", Data = ""; }
 public sealed class StageReady { public long Value; public int Health; public string Hash = ""; public int ExtractionPoints = 1; public CosmeticBox[] CosmeticBoxes = Array.Empty<CosmeticBox>(); public EnemyGroup[] EnemyGroups = Array.Empty<EnemyGroup>(); }
 public sealed class StartStamp { public double HostTime; }
 
