@@ -55,7 +55,7 @@ internal sealed class CosmeticTracker
             string id = Hash.Text("cosmetic:" + pose);
             // Ids come from the pose alone, so two boxes at the same pose would share an id.
             if (boxes.Values.Any(b => b.Id == id)) throw new InvalidOperationException("Cosmetic box positions are ambiguous.");
-            if (boxes.Count >= 1024) throw new InvalidOperationException("Too many cosmetic boxes.");
+            if (boxes.Count >= Cosmetics.MaximumBoxes) throw new InvalidOperationException("Too many cosmetic boxes.");
             boxes.Add(TeamRuntime.ObjectId(box), new CosmeticBox { Id = id, Rarity = (int)box.rarity, MaximumHealth = item.healthMax, InitialHealth = health });
             yield return "cosmetic:" + pose + ":" + ((int)box.rarity).ToString(CultureInfo.InvariantCulture) + ":" + health.ToString(CultureInfo.InvariantCulture) + "/" + item.healthMax.ToString(CultureInfo.InvariantCulture);
         }
